@@ -1391,7 +1391,7 @@ namespace EASendMail
             {
                 response += ReceiveUtill("\n");
                 lines = response.Split("\n".ToCharArray());
-            } while (lines.Length < rcollection.Count + 2);
+            } while (lines.Length < rcollection.Count + 3);
 
             int total = rcollection.Count + 1;
             for (int i = 0; i < lines.Length; i++)
@@ -1880,7 +1880,7 @@ namespace EASendMail
             string uidTemp;
             string url, newurl;
 
-            uidTemp = MimeCodec.BuildMessageId(org, MailStyle.Month,
+            uidTemp = MimeCodec.BuildMessageId(org, MailStyle.Default,
                                      seedkey,
                                      m_messageIdSeed++);
 
@@ -4063,7 +4063,7 @@ namespace EASendMail
             start = end;
 
             // disconnect gracefully
-            pkg.Header.wv = NamedPipeClient.PipeMessageType.Disconnect;
+            pkg.Header.Type = NamedPipeClient.PipeMessageType.Kind2;
             pipe.SendDataMessage(pkg);
             pipe.Close();
 
@@ -4112,7 +4112,7 @@ namespace EASendMail
             pkg = pipe.ReadMessage();
 
             // disconnect gracefully
-            pkg.Header.wv = NamedPipeClient.PipeMessageType.Disconnect;
+            pkg.Header.Type = NamedPipeClient.PipeMessageType.Kind2;
             pipe.SendDataMessage(pkg);
             pipe.Close();
             
@@ -4160,7 +4160,7 @@ namespace EASendMail
             pkg = pipe.ReadMessage();
 
             // disconnect gracefully
-            pkg.Header.wv = NamedPipeClient.PipeMessageType.Disconnect;
+            pkg.Header.Type = NamedPipeClient.PipeMessageType.Kind2;
             
             pipe.SendDataMessage(pkg);
             pipe.Close();

@@ -59,7 +59,7 @@ namespace EASendMail
                 m_server = new SmtpServer("");
             else
                 m_server = server.Copy();
-            if (m_rawMode == true)
+            if (data != null)
             {
                 MessageBuffer mail = (MessageBuffer)data;
                 string strKey = "";
@@ -73,7 +73,7 @@ namespace EASendMail
                     MessageBuffer tmail = mail.Copy();
                     while (MimeCodec.FindHeaderField(tmail, "To", ref strKey, ref pos, ref pb))
                     {
-                        tmail = MessageBuffer.DestroyHeader(tmail, pb);
+                        tmail = MessageBuffer.cf(tmail, pb);
                         pos = 0;
                         pb = 0;
                         strb.Append(strKey);
@@ -84,7 +84,7 @@ namespace EASendMail
                     tmail = mail.Copy();
                     while (MimeCodec.FindHeaderField(tmail, "Cc", ref strKey, ref pos, ref pb))
                     {
-                        tmail = MessageBuffer.DestroyHeader(tmail, pb);
+                        tmail = MessageBuffer.cf(tmail, pb);
                         pos = 0;
                         pb = 0;
                         strb.Append(strKey);
@@ -97,7 +97,7 @@ namespace EASendMail
                     tmail = mail.Copy();
                     while (MimeCodec.FindHeaderField(tmail, "Bcc", ref strKey, ref pos, ref pb))
                     {
-                        tmail = MessageBuffer.DestroyHeader(tmail, pb);
+                        tmail = MessageBuffer.cf(tmail, pb);
                         pos = 0;
                         pb = 0;
                         strb.Append(strKey);
@@ -161,7 +161,7 @@ namespace EASendMail
 			    }
 			    if ( m_server == null || m_server.Server.Length == 0 )
 			    {
-				    m_smtp.PerformMxLookup(m_recipients[0] as MailAddress,m_server);
+				    m_smtp.ConnectByRecipient(m_recipients[0] as MailAddress,m_server);
 			    }
 			    else
 			    {

@@ -1,0 +1,242 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+
+namespace EASendMail.Tests
+{
+    /// <summary>
+    /// A fake SMTP server on loopback: it answers each command as it reads it and records what it received.
+    /// </summary>
+    public class FakeSmtpServer : IDisposable
+    {
+        /// <summary>One mail transaction: envelope and data.</summary>
+        public class Message
+        {
+            public string MailFrom;
+            public List<string> Rcpt = new List<string>();
+            public byte[] Data;
+        }
+
+        /// <summary>One connection: every line the client sent and the mails it delivered.</summary>
+        public class Session
+        {
+            public List<string> Lines = new List<string>();
+            public List<Message> Messages = new List<Message>();
+        }
+
+        private readonly TcpListener m_listener;
+        public readonly List<Session> Sessions = new List<Session>();
+
+        /// <summary>EHLO extension lines, such as "PIPELINING".</summary>
+        public List<string> Extensions = new List<string>();
+
+        /// <summary>Recipients answered 550 at RCPT TO.</summary>
+        public HashSet<string> RejectedRcpt = new HashSet<string>();
+
+        public FakeSmtpServer(string address = "127.0.0.1", int port = 0)
+        {
+            m_listener = new TcpListener(IPAddress.Parse(address), port);
+            m_listener.Start();
+            new Thread(AcceptLoop) { IsBackground = true }.Start();
+        }
+
+        public int Port
+        {
+            get { return ((IPEndPoint)m_listener.LocalEndpoint).Port; }
+        }
+
+        /// <summary>Every mail received, in order.</summary>
+        public List<Message> Messages
+        {
+            get
+            {
+                List<Message> all = new List<Message>();
+                lock (Sessions)
+                {
+                    Sessions.ForEach(s => all.AddRange(s.Messages));
+                }
+                return all;
+            }
+        }
+
+        public SmtpServer Server()
+        {
+            return new SmtpServer("127.0.0.1", Port);
+        }
+
+        public void Dispose()
+        {
+            m_listener.Stop();
+        }
+
+        private void AcceptLoop()
+        {
+            try
+            {
+                while (true)
+                {
+                    TcpClient client = m_listener.AcceptTcpClient();
+                    new Thread(() => Serve(client)) { IsBackground = true }.Start();
+                }
+            }
+            catch (SocketException)
+            {
+            }
+            catch (ObjectDisposedException)
+            {
+            }
+        }
+
+        private void Serve(TcpClient client)
+        {
+            Session session = new Session();
+            lock (Sessions)
+            {
+                Sessions.Add(session);
+            }
+            Stream stream = client.GetStream();
+            try
+            {
+                Converse(session, stream);
+            }
+            catch (IOException)
+            {
+            }
+            finally
+            {
+                client.Close();
+            }
+        }
+
+        protected static void Reply(Stream stream, string text)
+        {
+            byte[] data = Encoding.ASCII.GetBytes(text + "\r\n");
+            stream.Write(data, 0, data.Length);
+            stream.Flush();
+        }
+
+        protected static string ReadLine(Stream stream)
+        {
+            StringBuilder sb = new StringBuilder();
+            int b;
+            while ((b = stream.ReadByte()) != -1)
+            {
+                if (b == '\n')
+                {
+                    return sb.ToString().TrimEnd('\r');
+                }
+                sb.Append((char)b);
+            }
+            throw new IOException("connection closed");
+        }
+
+        private static byte[] ReadData(Stream stream)
+        {
+            MemoryStream data = new MemoryStream();
+            byte[] end = Encoding.ASCII.GetBytes("\r\n.\r\n");
+            int b;
+            while ((b = stream.ReadByte()) != -1)
+            {
+                data.WriteByte((byte)b);
+                if (data.Length >= 5 && EndsWith(data, end))
+                {
+                    // the CRLF before the dot belongs to the terminator
+                    byte[] all = data.ToArray();
+                    return all.AsSpan(0, all.Length - 3).ToArray();
+                }
+            }
+            throw new IOException("connection closed in DATA");
+        }
+
+        private static bool EndsWith(MemoryStream data, byte[] end)
+        {
+            byte[] buffer = data.GetBuffer();
+            long start = data.Length - end.Length;
+            for (int i = 0; i < end.Length; i++)
+            {
+                if (buffer[start + i] != end[i])
+                {
+                    return false;
+                }
+            }
+            return true;
+        }
+
+        private void Converse(Session session, Stream stream)
+        {
+            Message message = null;
+            Reply(stream, "220 fake.test ESMTP");
+            while (true)
+            {
+                string line = ReadLine(stream);
+                lock (Sessions)
+                {
+                    session.Lines.Add(line);
+                }
+                string verb = line.Split(' ')[0].ToUpperInvariant();
+                string arg = line.Length > verb.Length ? line.Substring(verb.Length + 1) : "";
+                switch (verb)
+                {
+                    case "EHLO":
+                        List<string> lines = new List<string> { "fake.test" };
+                        lines.AddRange(Extensions);
+                        for (int i = 0; i < lines.Count; i++)
+                        {
+                            Reply(stream, String.Format("250{0}{1}", i == lines.Count - 1 ? " " : "-", lines[i]));
+                        }
+                        break;
+                    case "HELO":
+                        Reply(stream, "250 fake.test");
+                        break;
+                    case "MAIL":
+                        message = new Message { MailFrom = arg };
+                        Reply(stream, "250 sender ok");
+                        break;
+                    case "RCPT":
+                        string address = arg.Substring(arg.IndexOf('<') + 1, arg.IndexOf('>') - arg.IndexOf('<') - 1);
+                        if (RejectedRcpt.Contains(address))
+                        {
+                            Reply(stream, "550 5.1.1 no such user");
+                            break;
+                        }
+                        message.Rcpt.Add(arg);
+                        Reply(stream, "250 recipient ok");
+                        break;
+                    case "DATA":
+                        if (message == null || message.Rcpt.Count == 0)
+                        {
+                            Reply(stream, "554 no valid recipients");
+                            break;
+                        }
+                        Thread.Sleep(20);
+                        Reply(stream, "354 go ahead");
+                        message.Data = ReadData(stream);
+                        lock (Sessions)
+                        {
+                            session.Messages.Add(message);
+                        }
+                        message = null;
+                        Reply(stream, "250 queued");
+                        break;
+                    case "RSET":
+                        message = null;
+                        Reply(stream, "250 reset");
+                        break;
+                    case "NOOP":
+                        Reply(stream, "250 OK");
+                        break;
+                    case "QUIT":
+                        Reply(stream, "221 bye");
+                        return;
+                    default:
+                        Reply(stream, "502 not implemented");
+                        break;
+                }
+            }
+        }
+    }
+}
