@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 
@@ -26,6 +27,10 @@ namespace EASendMail.Tests
         {
             public List<string> Lines = new List<string>();
             public List<Message> Messages = new List<Message>();
+            public string AuthMechanism;
+            public string AuthUser;
+            public List<string> AuthLines = new List<string>();
+            public bool CommandsAhead;
         }
 
         private readonly TcpListener m_listener;
@@ -36,6 +41,10 @@ namespace EASendMail.Tests
 
         /// <summary>Recipients answered 550 at RCPT TO.</summary>
         public HashSet<string> RejectedRcpt = new HashSet<string>();
+
+        /// <summary>The credentials AUTH accepts.</summary>
+        public string User = "user";
+        public string Password = "secret";
 
         public FakeSmtpServer(string address = "127.0.0.1", int port = 0)
         {
@@ -86,7 +95,7 @@ namespace EASendMail.Tests
             catch (SocketException)
             {
             }
-            catch (ObjectDisposedException)
+            catch (InvalidOperationException)
             {
             }
         }
@@ -98,6 +107,8 @@ namespace EASendMail.Tests
             {
                 Sessions.Add(session);
             }
+            // each reply in its own segment, so pipelined replies come in more than one read
+            client.NoDelay = true;
             Stream stream = client.GetStream();
             try
             {
@@ -144,9 +155,9 @@ namespace EASendMail.Tests
                 data.WriteByte((byte)b);
                 if (data.Length >= 5 && EndsWith(data, end))
                 {
-                    // the CRLF before the dot belongs to the terminator
+                    // the data ends before the CRLF "." CRLF that terminates it
                     byte[] all = data.ToArray();
-                    return all.AsSpan(0, all.Length - 3).ToArray();
+                    return all.AsSpan(0, all.Length - 5).ToArray();
                 }
             }
             throw new IOException("connection closed in DATA");
@@ -192,7 +203,15 @@ namespace EASendMail.Tests
                     case "HELO":
                         Reply(stream, "250 fake.test");
                         break;
+                    case "AUTH":
+                        Authenticate(session, stream, arg);
+                        break;
                     case "MAIL":
+                        // with PIPELINING, see whether the next commands came before this reply
+                        if (Extensions.Contains("PIPELINING") && stream is NetworkStream network)
+                        {
+                            session.CommandsAhead = SpinWait.SpinUntil(() => network.DataAvailable, 500);
+                        }
                         message = new Message { MailFrom = arg };
                         Reply(stream, "250 sender ok");
                         break;
@@ -237,6 +256,62 @@ namespace EASendMail.Tests
                         break;
                 }
             }
+        }
+    
+        private static string Decode(string base64)
+        {
+            return Encoding.UTF8.GetString(Convert.FromBase64String(base64));
+        }
+
+        private string ReadAuthLine(Session session, Stream stream)
+        {
+            string line = ReadLine(stream);
+            lock (Sessions)
+            {
+                session.AuthLines.Add(line);
+            }
+            return line;
+        }
+
+        // verifies the credentials by the mechanism: 235 when right, 535 when wrong
+        protected virtual void Authenticate(Session session, Stream stream, string arg)
+        {
+            session.AuthMechanism = arg.Split(' ')[0].ToUpperInvariant();
+            string user;
+            bool accepted;
+            switch (session.AuthMechanism)
+            {
+                case "LOGIN":
+                    Reply(stream, "334 VXNlcm5hbWU6");
+                    user = Decode(ReadAuthLine(session, stream));
+                    Reply(stream, "334 UGFzc3dvcmQ6");
+                    accepted = user == User && Decode(ReadAuthLine(session, stream)) == Password;
+                    break;
+                case "PLAIN":
+                    Reply(stream, "334 ");
+                    string[] fields = Decode(ReadAuthLine(session, stream)).Split('\0');
+                    user = fields[1];
+                    accepted = fields.Length == 3 && fields[0] == "" && user == User && fields[2] == Password;
+                    break;
+                case "CRAM-MD5":
+                    string challenge = String.Format("<{0}@fake.test>", Guid.NewGuid().ToString("N"));
+                    Reply(stream, "334 " + Convert.ToBase64String(Encoding.ASCII.GetBytes(challenge)));
+                    string[] answer = Decode(ReadAuthLine(session, stream)).Split(' ');
+                    byte[] digest = new HMACMD5(Encoding.UTF8.GetBytes(Password)).ComputeHash(Encoding.ASCII.GetBytes(challenge));
+                    user = answer[0];
+                    accepted = user == User && answer[1] == Convert.ToHexString(digest).ToLowerInvariant();
+                    break;
+                default:
+                    Reply(stream, "504 mechanism not supported");
+                    return;
+            }
+            if (!accepted)
+            {
+                Reply(stream, "535 5.7.8 authentication failed");
+                return;
+            }
+            session.AuthUser = user;
+            Reply(stream, "235 authenticated");
         }
     }
 }
