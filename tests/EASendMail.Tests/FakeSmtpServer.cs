@@ -42,6 +42,11 @@ namespace EASendMail.Tests
         /// <summary>Recipients answered 550 at RCPT TO.</summary>
         public HashSet<string> RejectedRcpt = new HashSet<string>();
 
+        /// <summary>Milliseconds to wait before the greeting; the most sessions open at once.</summary>
+        public int GreetingDelay = 0;
+        public int MaxActive = 0;
+        private int m_active = 0;
+
         /// <summary>The credentials AUTH accepts.</summary>
         public string User = "user";
         public string Password = "secret";
@@ -110,8 +115,13 @@ namespace EASendMail.Tests
             // each reply in its own segment, so pipelined replies come in more than one read
             client.NoDelay = true;
             Stream stream = client.GetStream();
+            lock (Sessions)
+            {
+                MaxActive = Math.Max(MaxActive, ++m_active);
+            }
             try
             {
+                Thread.Sleep(GreetingDelay);
                 Converse(session, stream);
             }
             catch (IOException)
@@ -120,6 +130,10 @@ namespace EASendMail.Tests
             finally
             {
                 client.Close();
+                lock (Sessions)
+                {
+                    m_active--;
+                }
             }
         }
 
