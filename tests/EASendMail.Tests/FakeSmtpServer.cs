@@ -55,7 +55,7 @@ namespace EASendMail.Tests
         {
             m_listener = new TcpListener(IPAddress.Parse(address), port);
             m_listener.Start();
-            new Thread(AcceptLoop) { IsBackground = true }.Start();
+            new Thread(() => AcceptLoop(m_listener, Serve)) { IsBackground = true }.Start();
         }
 
         public int Port
@@ -87,14 +87,15 @@ namespace EASendMail.Tests
             m_listener.Stop();
         }
 
-        private void AcceptLoop()
+        /// <summary>Serves each connection on a thread of its own until the listener stops.</summary>
+        public static void AcceptLoop(TcpListener listener, Action<TcpClient> serve)
         {
             try
             {
                 while (true)
                 {
-                    TcpClient client = m_listener.AcceptTcpClient();
-                    new Thread(() => Serve(client)) { IsBackground = true }.Start();
+                    TcpClient client = listener.AcceptTcpClient();
+                    new Thread(() => serve(client)) { IsBackground = true }.Start();
                 }
             }
             catch (SocketException)

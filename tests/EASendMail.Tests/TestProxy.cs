@@ -31,7 +31,7 @@ namespace EASendMail.Tests
         {
             m_protocol = protocol;
             m_listener.Start();
-            new Thread(AcceptLoop) { IsBackground = true }.Start();
+            new Thread(() => FakeSmtpServer.AcceptLoop(m_listener, Serve)) { IsBackground = true }.Start();
         }
 
         public void Dispose()
@@ -48,24 +48,6 @@ namespace EASendMail.Tests
             server.SocksProxyUser = user;
             server.SocksProxyPassword = password;
             return server;
-        }
-
-        private void AcceptLoop()
-        {
-            try
-            {
-                while (true)
-                {
-                    TcpClient client = m_listener.AcceptTcpClient();
-                    new Thread(() => Serve(client)) { IsBackground = true }.Start();
-                }
-            }
-            catch (SocketException)
-            {
-            }
-            catch (InvalidOperationException)
-            {
-            }
         }
 
         private byte[] Read(Stream stream, int count)
