@@ -46,11 +46,9 @@ namespace EASendMail.Tests
                     m_udp.Send(answer, answer.Length, client);
                 }
             }
-            catch (SocketException)
+            catch (Exception)
             {
-            }
-            catch (ObjectDisposedException)
-            {
+                // closed
             }
         }
 
