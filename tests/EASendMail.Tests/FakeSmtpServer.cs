@@ -2,8 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
 using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
 
@@ -31,6 +33,8 @@ namespace EASendMail.Tests
             public string AuthUser;
             public List<string> AuthLines = new List<string>();
             public bool CommandsAhead;
+            public bool Encrypted;
+            public bool Left;
         }
 
         private readonly TcpListener m_listener;
@@ -41,6 +45,10 @@ namespace EASendMail.Tests
 
         /// <summary>Recipients answered 550 at RCPT TO.</summary>
         public HashSet<string> RejectedRcpt = new HashSet<string>();
+
+        /// <summary>With a certificate the server offers STARTTLS, or speaks TLS from the start when DirectTls.</summary>
+        public X509Certificate2 Certificate;
+        public bool DirectTls;
 
         /// <summary>Milliseconds to wait before the greeting; the most sessions open at once.</summary>
         public int GreetingDelay = 0;
@@ -79,7 +87,7 @@ namespace EASendMail.Tests
 
         public SmtpServer Server()
         {
-            return new SmtpServer("127.0.0.1", Port);
+            return new SmtpServer(((IPEndPoint)m_listener.LocalEndpoint).Address.ToString(), Port);
         }
 
         public void Dispose()
@@ -128,13 +136,13 @@ namespace EASendMail.Tests
             catch (IOException)
             {
             }
+            catch (System.Security.Authentication.AuthenticationException)
+            {
+            }
             finally
             {
                 client.Close();
-                lock (Sessions)
-                {
-                    m_active--;
-                }
+                Leave(session);
             }
         }
 
@@ -192,9 +200,34 @@ namespace EASendMail.Tests
             return true;
         }
 
+        // a session stops counting as open at QUIT, before its reply lets the client go on
+        private void Leave(Session session)
+        {
+            lock (Sessions)
+            {
+                if (!session.Left)
+                {
+                    session.Left = true;
+                    m_active--;
+                }
+            }
+        }
+
+        private Stream Secure(Session session, Stream stream)
+        {
+            SslStream ssl = new SslStream(stream);
+            ssl.AuthenticateAsServer(Certificate);
+            session.Encrypted = ssl.IsEncrypted;
+            return ssl;
+        }
+
         private void Converse(Session session, Stream stream)
         {
             Message message = null;
+            if (DirectTls)
+            {
+                stream = Secure(session, stream);
+            }
             Reply(stream, "220 fake.test ESMTP");
             while (true)
             {
@@ -210,6 +243,10 @@ namespace EASendMail.Tests
                     case "EHLO":
                         List<string> lines = new List<string> { "fake.test" };
                         lines.AddRange(Extensions);
+                        if (Certificate != null && !DirectTls && !session.Encrypted)
+                        {
+                            lines.Add("STARTTLS");
+                        }
                         for (int i = 0; i < lines.Count; i++)
                         {
                             Reply(stream, String.Format("250{0}{1}", i == lines.Count - 1 ? " " : "-", lines[i]));
@@ -256,6 +293,15 @@ namespace EASendMail.Tests
                         message = null;
                         Reply(stream, "250 queued");
                         break;
+                    case "STARTTLS":
+                        if (Certificate == null || session.Encrypted)
+                        {
+                            Reply(stream, "502 not implemented");
+                            break;
+                        }
+                        Reply(stream, "220 ready to start TLS");
+                        stream = Secure(session, stream);
+                        break;
                     case "RSET":
                         message = null;
                         Reply(stream, "250 reset");
@@ -264,6 +310,7 @@ namespace EASendMail.Tests
                         Reply(stream, "250 OK");
                         break;
                     case "QUIT":
+                        Leave(session);
                         Reply(stream, "221 bye");
                         return;
                     default:
