@@ -1,15 +1,19 @@
 /*
  * Stand-in for the Windows Secur32.dll (SSPI) functions that EASendMail calls, for Linux.
  * Built by src/EASendMail.csproj with gcc as Secur32.dll beside every program that uses the
- * library. One package is provided, chosen by the package name passed in:
+ * library. The package is chosen by the package name passed in:
  *   "Microsoft Unified Security Protocol Provider" (Schannel): a TLS client over OpenSSL
  *   memory BIOs, at most TLS 1.2, with no certificate verification.
+ *   "NTLM" and "MSN" (the same exchange): NTLM messages built by libntlm from the
+ *   SEC_WINNT_AUTH_IDENTITY given to AcquireCredentialsHandleW, type 1 first, then type 3
+ *   from the server's challenge, written into the caller's token buffer.
  * Handles hold a pointer to the stand-in's own state in dwLower.
  */
 #include <stdint.h>
 #include <stdlib.h>
 #include <string.h>
 #include <arpa/inet.h>
+#include <ntlm.h>
 #include <openssl/ssl.h>
 
 #define SEC_E_OK 0
@@ -20,6 +24,7 @@
 #define SEC_E_INVALID_TOKEN ((int32_t)0x80090308)
 #define SEC_E_BUFFER_TOO_SMALL ((int32_t)0x80090321)
 #define SEC_E_UNSUPPORTED_FUNCTION ((int32_t)0x80090302)
+#define SEC_E_NO_CREDENTIALS ((int32_t)0x8009030E)
 
 #define SECBUFFER_EMPTY 0
 #define SECBUFFER_DATA 1
@@ -43,15 +48,23 @@ typedef struct
 } SecPkgInfoW;
 typedef struct
 {
+    uint16_t *User; uint32_t UserLength; uint16_t *Domain; uint32_t DomainLength;
+    uint16_t *Password; uint32_t PasswordLength; uint32_t Flags;
+} SEC_WINNT_AUTH_IDENTITY_W;
+typedef struct
+{
     uint32_t cbHeader; uint32_t cbTrailer; uint32_t cbMaximumMessage; uint32_t cBuffers; uint32_t cbBlockSize;
 } SecPkgContext_StreamSizes;
 
-enum { PACKAGE_SCHANNEL = 1 };
+enum { PACKAGE_SCHANNEL = 1, PACKAGE_NTLM = 2 };
 
 typedef struct
 {
     int package;
     SSL_CTX *ssl_ctx;
+    char *user;
+    char *domain;
+    char *password;
 } Credential;
 
 typedef struct
@@ -60,6 +73,7 @@ typedef struct
     SSL *ssl;
     BIO *in;
     BIO *out;
+    int ntlm_started;
 } Context;
 
 static const char SCHANNEL_NAME[] = "Microsoft Unified Security Protocol Provider";
@@ -87,6 +101,8 @@ static int package_of(const uint16_t *name)
     int package = 0;
     if (strcmp(text, SCHANNEL_NAME) == 0)
         package = PACKAGE_SCHANNEL;
+    else if (strcmp(text, "NTLM") == 0 || strcmp(text, "MSN") == 0)
+        package = PACKAGE_NTLM;
     free(text);
     return package;
 }
@@ -107,7 +123,7 @@ int32_t QuerySecurityPackageInfoW(const uint16_t *name, SecPkgInfoW **info)
         return SEC_E_SECPKG_NOT_FOUND;
     *info = calloc(1, sizeof(SecPkgInfoW));
     (*info)->wVersion = 1;
-    (*info)->cbMaxToken = TLS_HEADER_SIZE + TLS_MAX_PLAINTEXT + TLS_TRAILER_SIZE;
+    (*info)->cbMaxToken = (package == PACKAGE_NTLM) ? sizeof(tSmbNtlmAuthResponse) : TLS_HEADER_SIZE + TLS_MAX_PLAINTEXT + TLS_TRAILER_SIZE;
     return SEC_E_OK;
 }
 
@@ -127,9 +143,25 @@ int32_t AcquireCredentialsHandleW(const uint16_t *principal, const uint16_t *pac
 
     cred = calloc(1, sizeof(Credential));
     cred->package = package;
-    cred->ssl_ctx = SSL_CTX_new(TLS_client_method());
-    SSL_CTX_set_max_proto_version(cred->ssl_ctx, TLS1_2_VERSION);
-    SSL_CTX_set_verify(cred->ssl_ctx, SSL_VERIFY_NONE, NULL);
+    if (package == PACKAGE_NTLM)
+    {
+        SEC_WINNT_AUTH_IDENTITY_W *identity = auth_data;
+        /* the logged-on user's credentials do not exist here */
+        if (identity == NULL)
+        {
+            free(cred);
+            return SEC_E_NO_CREDENTIALS;
+        }
+        cred->user = narrow(identity->User, (int)identity->UserLength);
+        cred->domain = narrow(identity->Domain, (int)identity->DomainLength);
+        cred->password = narrow(identity->Password, (int)identity->PasswordLength);
+    }
+    else
+    {
+        cred->ssl_ctx = SSL_CTX_new(TLS_client_method());
+        SSL_CTX_set_max_proto_version(cred->ssl_ctx, TLS1_2_VERSION);
+        SSL_CTX_set_verify(cred->ssl_ctx, SSL_VERIFY_NONE, NULL);
+    }
     credential->dwLower = (uintptr_t)cred;
     credential->dwUpper = 0;
     return SEC_E_OK;
@@ -141,6 +173,9 @@ int32_t FreeCredentialsHandle(SecHandle *credential)
     if (cred == NULL)
         return SEC_E_OK;
     SSL_CTX_free(cred->ssl_ctx);
+    free(cred->user);
+    free(cred->domain);
+    free(cred->password);
     free(cred);
     credential->dwLower = 0;
     return SEC_E_OK;
@@ -160,6 +195,49 @@ int32_t DeleteSecurityContext(SecHandle *context)
 int32_t CompleteAuthToken(SecHandle *context, SecBufferDesc *token)
 {
     return SEC_E_OK;
+}
+
+static int32_t write_token(SecBuffer *token, const void *data, uint32_t length, int32_t status)
+{
+    if (token == NULL || length > token->cbBuffer)
+        return SEC_E_BUFFER_TOO_SMALL;
+    memcpy(token->pvBuffer, data, length);
+    token->cbBuffer = length;
+    return status;
+}
+
+/* type 1 on the first call; type 3 from the server's type 2 on the next */
+static int32_t ntlm_step(Credential *cred, Context *ctx, SecBufferDesc *input, SecBufferDesc *output)
+{
+    SecBuffer *token = find_buffer(output, SECBUFFER_TOKEN);
+    SecBuffer *in = find_buffer(input, SECBUFFER_TOKEN);
+    tSmbNtlmAuthChallenge challenge;
+    tSmbNtlmAuthResponse response;
+    char *user;
+
+    if (!ctx->ntlm_started)
+    {
+        tSmbNtlmAuthRequest request;
+        buildSmbNtlmAuthRequest(&request, cred->user, cred->domain);
+        ctx->ntlm_started = 1;
+        return write_token(token, &request, SmbLength(&request), SEC_I_CONTINUE_NEEDED);
+    }
+    if (in == NULL || in->cbBuffer < 32 || in->cbBuffer > sizeof(challenge) - sizeof(challenge.bufIndex))
+        return SEC_E_INVALID_TOKEN;
+    memset(&challenge, 0, sizeof(challenge));
+    memcpy(&challenge, in->pvBuffer, in->cbBuffer);
+
+    /* libntlm takes the domain from user@domain, else from the challenge */
+    user = malloc(strlen(cred->user) + strlen(cred->domain) + 2);
+    strcpy(user, cred->user);
+    if (cred->domain[0] != 0)
+    {
+        strcat(user, "@");
+        strcat(user, cred->domain);
+    }
+    buildSmbNtlmAuthResponse(&challenge, &response, user, cred->password);
+    free(user);
+    return write_token(token, &response, SmbLength(&response), SEC_E_OK);
 }
 
 /* feeds the server's bytes to OpenSSL and hands back its reply; the unread rest is the extra */
@@ -199,6 +277,21 @@ static int32_t tls_handshake(Context *ctx, SecBufferDesc *input, SecBufferDesc *
     return SEC_E_OK;
 }
 
+/* a TLS client on memory BIOs; SNI carries host names only */
+static void start_tls(Context *ctx, Credential *cred, const uint16_t *target)
+{
+    char *host = narrow(target, -1);
+    unsigned char address[16];
+    ctx->ssl = SSL_new(cred->ssl_ctx);
+    ctx->in = BIO_new(BIO_s_mem());
+    ctx->out = BIO_new(BIO_s_mem());
+    SSL_set_bio(ctx->ssl, ctx->in, ctx->out);
+    SSL_set_connect_state(ctx->ssl);
+    if (host[0] != 0 && inet_pton(AF_INET, host, address) != 1 && inet_pton(AF_INET6, host, address) != 1)
+        SSL_set_tlsext_host_name(ctx->ssl, host);
+    free(host);
+}
+
 int32_t InitializeSecurityContextW(SecHandle *credential, SecHandle *context, const uint16_t *target,
     uint32_t context_req, uint32_t reserved1, uint32_t data_rep, SecBufferDesc *input, uint32_t reserved2,
     SecHandle *new_context, SecBufferDesc *output, uint32_t *context_attr, void *expiry)
@@ -211,22 +304,15 @@ int32_t InitializeSecurityContextW(SecHandle *credential, SecHandle *context, co
         ctx = (Context *)context->dwLower;
     else
     {
-        char *host = narrow(target, -1);
-        unsigned char address[16];
         ctx = calloc(1, sizeof(Context));
         ctx->package = cred->package;
-        ctx->ssl = SSL_new(cred->ssl_ctx);
-        ctx->in = BIO_new(BIO_s_mem());
-        ctx->out = BIO_new(BIO_s_mem());
-        SSL_set_bio(ctx->ssl, ctx->in, ctx->out);
-        SSL_set_connect_state(ctx->ssl);
-        /* SNI carries host names only */
-        if (host[0] != 0 && inet_pton(AF_INET, host, address) != 1 && inet_pton(AF_INET6, host, address) != 1)
-            SSL_set_tlsext_host_name(ctx->ssl, host);
-        free(host);
+        if (ctx->package == PACKAGE_SCHANNEL)
+            start_tls(ctx, cred, target);
     }
     new_context->dwLower = (uintptr_t)ctx;
     new_context->dwUpper = 0;
+    if (ctx->package == PACKAGE_NTLM)
+        return ntlm_step(cred, ctx, input, output);
     return tls_handshake(ctx, input, output);
 }
 

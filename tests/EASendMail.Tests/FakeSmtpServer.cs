@@ -363,6 +363,14 @@ namespace EASendMail.Tests
                     user = answer[0];
                     accepted = user == User && answer[1] == Convert.ToHexString(digest).ToLowerInvariant();
                     break;
+                case "NTLM":
+                case "MSN":
+                    Reply(stream, "334 ");
+                    bool negotiated = Ntlm.IsMessage(Convert.FromBase64String(ReadAuthLine(session, stream)), 1);
+                    Reply(stream, "334 " + Convert.ToBase64String(Ntlm.Challenge()));
+                    user = Ntlm.UserOf(Convert.FromBase64String(ReadAuthLine(session, stream)));
+                    accepted = negotiated && user == User;
+                    break;
                 default:
                     Reply(stream, "504 mechanism not supported");
                     return;

@@ -21,6 +21,9 @@ namespace EASendMail.Tests
         public string User = "";
         public string Password = "";
 
+        /// <summary>HTTP: ask for NTLM instead of Basic; User is then "DOMAIN\user".</summary>
+        public bool UseNtlm;
+
         /// <summary>SOCKS4: refuse every request (91).</summary>
         public bool Reject;
 
@@ -144,8 +147,8 @@ namespace EASendMail.Tests
                 }
                 else
                 {
-                    string authorization = String.Format("Proxy-Authorization: Basic {0}", Convert.ToBase64String(Encoding.ASCII.GetBytes(User + ":" + Password)));
                     string request;
+                    string challenge;
                     while (true)
                     {
                         MemoryStream header = new MemoryStream();
@@ -154,11 +157,11 @@ namespace EASendMail.Tests
                             header.Write(Read(stream, 1));
                         }
                         request = Encoding.ASCII.GetString(Record(header));
-                        if (User.Length == 0 || request.Contains(authorization + "\r\n"))
+                        if ((challenge = Authorize(request)) == null)
                         {
                             break;
                         }
-                        stream.Write(Encoding.ASCII.GetBytes("HTTP/1.1 407 Proxy Authentication Required\r\nProxy-Authenticate: Basic realm=\"test\"\r\nContent-Length: 0\r\n\r\n"));
+                        stream.Write(Encoding.ASCII.GetBytes(String.Format("HTTP/1.1 407 Proxy Authentication Required\r\nProxy-Authenticate: {0}\r\nContent-Length: 0\r\n\r\n", challenge)));
                     }
                     string target = request.Split(' ')[1];
                     host = target.Substring(0, target.LastIndexOf(':'));
@@ -179,6 +182,33 @@ namespace EASendMail.Tests
             {
                 client.Close();
             }
+        }
+
+        // null when the request may pass, else the Proxy-Authenticate value of the 407
+        private string Authorize(string request)
+        {
+            if (User.Length == 0)
+            {
+                return null;
+            }
+            if (!UseNtlm)
+            {
+                string basic = "Proxy-Authorization: Basic " + Convert.ToBase64String(Encoding.ASCII.GetBytes(User + ":" + Password)) + "\r\n";
+                return request.Contains(basic) ? null : "Basic realm=\"test\"";
+            }
+            string prefix = "Proxy-Authorization: NTLM ";
+            int pos = request.IndexOf(prefix);
+            if (pos == -1)
+            {
+                return "NTLM";
+            }
+            pos += prefix.Length;
+            byte[] message = Convert.FromBase64String(request.Substring(pos, request.IndexOf("\r\n", pos) - pos));
+            if (Ntlm.IsMessage(message, 1))
+            {
+                return "NTLM " + Convert.ToBase64String(Ntlm.Challenge());
+            }
+            return (Ntlm.UserOf(message) == User) ? null : "Basic realm=\"test\"";
         }
 
         private static void Relay(Stream from, Stream to)
