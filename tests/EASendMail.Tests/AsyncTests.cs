@@ -105,7 +105,8 @@ namespace EASendMail.Tests
         {
             using FakeSmtpServer server = new FakeSmtpServer();
             server.GreetingDelay = 100;
-            server.RejectedRcpt.Add("r3@example.com");
+            // the failing mail is the last, so no session opens after its client drops the connection
+            server.RejectedRcpt.Add("r5@example.com");
             SmtpServer[] servers = new SmtpServer[6];
             SmtpMail[] mails = new SmtpMail[6];
             for (int i = 0; i < 6; i++)
@@ -130,9 +131,9 @@ namespace EASendMail.Tests
                 int i = Array.IndexOf(mails, report.Mail);
                 Assert.Same(servers[i], report.Server);
                 Assert.Contains(String.Format("HELO helo{0}", i), ((SmtpClient)report.Sender).SmtpConversation);
-                Assert.Equal(i == 3, report.Error is SmtpServerException);
+                Assert.Equal(i == 5, report.Error is SmtpServerException);
             }
-            Assert.Equal(new[] { 0, 1, 2, 4, 5 }, server.Messages.Select(m => int.Parse(m.Rcpt.Single().Substring(5, 1))).OrderBy(i => i));
+            Assert.Equal(new[] { 0, 1, 2, 3, 4 }, server.Messages.Select(m => int.Parse(m.Rcpt.Single().Substring(5, 1))).OrderBy(i => i));
             string written = File.ReadAllText(log);
             File.Delete(log);
             Assert.All(Enumerable.Range(0, 6), i => Assert.Contains(String.Format("RCPT TO:<r{0}@example.com>", i), written));

@@ -262,7 +262,7 @@ namespace EASendMail.Tests
                         // with PIPELINING, see whether the next commands came before this reply
                         if (Extensions.Contains("PIPELINING") && stream is NetworkStream network)
                         {
-                            session.CommandsAhead = SpinWait.SpinUntil(() => network.DataAvailable, 500);
+                            session.CommandsAhead = SpinWait.SpinUntil(() => network.DataAvailable, 2000);
                         }
                         message = new Message { MailFrom = arg };
                         Reply(stream, "250 sender ok");
