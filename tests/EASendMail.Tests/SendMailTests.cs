@@ -78,6 +78,30 @@ namespace EASendMail.Tests
         }
 
         [Fact]
+        public void EncodedContentUsesCharsetAndBase64HeaderEncoding()
+        {
+            SmtpMail mail = new SmtpMail("TryIt");
+            mail.Charset = "iso-8859-1";
+            mail.HeaderEncoding = HeaderEncodingType.EncodingBase64;
+            mail.Headers.Add(new HeaderItem("X-First", "1"));
+            mail.From = new MailAddress("Zoë Müller <z@example.com>");
+            mail.To = new AddressCollection("to@example.com", false);
+            mail.Subject = "Café crème";
+            mail.HtmlBody = "<p>Déjà vu</p>";
+
+            byte[] content = mail.EncodedContent;
+
+            string text = Encoding.ASCII.GetString(content);
+            Assert.StartsWith("X-First: 1\r\n", text);
+            Assert.Contains("Subject: =?iso-8859-1?B?", text);
+            MimeMessage parsed = Parse(content);
+            Assert.Equal("Café crème", parsed.Subject);
+            Assert.Equal("Zoë Müller", parsed.From.Mailboxes.Single().Name);
+            Assert.Equal("<p>Déjà vu</p>", parsed.HtmlBody.TrimEnd('\r', '\n'));
+            Assert.Null(parsed.TextBody);
+        }
+
+        [Fact]
         public void WrongLicenceCodeThrows()
         {
             Assert.ThrowsAny<Exception>(() => new SmtpMail("NotALicenceCode"));
