@@ -41,6 +41,10 @@ namespace EASendMail.Tests
             Assert.Equal(new byte[] { 5, 1, 0 }, open.Requests[0]);
             Assert.Equal(new byte[] { 5, 1, 0, 1, 127, 0, 0, 1 }.Concat(Port(server)), open.Requests[1]);
 
+            open.BindIPv6 = true;
+            SendMailTests.NewClient().SendMail(open.Route(server.Server()), SendMailTests.NewMail());
+            Assert.Equal(2, server.Messages.Count);
+
             using TestProxy guarded = new TestProxy(SocksProxyProtocol.Socks5);
             guarded.User = "pu";
             guarded.Password = "pw";
@@ -50,11 +54,11 @@ namespace EASendMail.Tests
             Assert.Equal(new byte[] { 5, 2, 0, 2 }, guarded.Requests[0]);
             Assert.Equal(new byte[] { 1, 2, (byte)'p', (byte)'u', 2, (byte)'p', (byte)'w' }, guarded.Requests[1]);
             Assert.Equal(new byte[] { 5, 1, 0, 3, 9 }.Concat(Encoding.ASCII.GetBytes("localhost")).Concat(Port(server)), guarded.Requests[2]);
-            Assert.Equal(2, server.Messages.Count);
+            Assert.Equal(3, server.Messages.Count);
 
             Assert.Throws<ProxyServerException>(() => SendMailTests.NewClient().SendMail(guarded.Route(server.Server(), "pu", "bad"), SendMailTests.NewMail()));
             Assert.Throws<ProxyServerException>(() => SendMailTests.NewClient().SendMail(guarded.Route(server.Server()), SendMailTests.NewMail()));
-            Assert.Equal(2, server.Messages.Count);
+            Assert.Equal(3, server.Messages.Count);
         }
 
         [Fact]

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -26,6 +27,9 @@ namespace EASendMail.Tests
 
         /// <summary>SOCKS4: refuse every request (91).</summary>
         public bool Reject;
+
+        /// <summary>SOCKS5: answer with an IPv6 bound address.</summary>
+        public bool BindIPv6;
 
         /// <summary>Every message the clients sent before the tunnel opened.</summary>
         public readonly List<byte[]> Requests = new List<byte[]>();
@@ -143,7 +147,7 @@ namespace EASendMail.Tests
                     Record(request);
                     host = (head[3] == 3) ? Encoding.ASCII.GetString(address) : new IPAddress(address).ToString();
                     port = (portData[0] << 8) | portData[1];
-                    stream.Write(new byte[] { 5, 0, 0, 1, 127, 0, 0, 1, 0, 0 });
+                    stream.Write(BindIPv6 ? new byte[] { 5, 0, 0, 4 }.Concat(IPAddress.IPv6Loopback.GetAddressBytes()).Concat(new byte[] { 0, 0 }).ToArray() : new byte[] { 5, 0, 0, 1, 127, 0, 0, 1, 0, 0 });
                 }
                 else
                 {

@@ -3549,7 +3549,7 @@ namespace EASendMail
             }
             else if (resp[3] == 0x04)
             {
-                MethodSize = 7;
+                MethodSize = 17;
             }
             else
             {
