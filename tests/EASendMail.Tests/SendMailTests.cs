@@ -45,7 +45,7 @@ namespace EASendMail.Tests
             mail.To = new AddressCollection("to@example.com, \"Ann, Smith\" <ann@example.com>", false);
             mail.Cc = new AddressCollection("cc@example.com", false);
             mail.Bcc = new AddressCollection("hidden@example.com", false);
-            mail.Subject = "Grüße aus Köln";
+            mail.Subject = "Grüße aus_Köln";
             mail.TextBody = text;
             mail.HtmlBody = "<p>Hallo <b>Welt</b></p>";
             mail.AddAttachment(file);
@@ -59,7 +59,7 @@ namespace EASendMail.Tests
             Assert.Equal(new[] { "TO:<to@example.com>", "TO:<ann@example.com>", "TO:<cc@example.com>", "TO:<hidden@example.com>" }, received.Rcpt);
 
             MimeMessage parsed = Parse(received.Data);
-            Assert.Equal("Grüße aus Köln", parsed.Subject);
+            Assert.Equal("Grüße aus_Köln", parsed.Subject);
             Assert.Equal("Jürgen Groß", parsed.From.Mailboxes.Single().Name);
             Assert.Equal("Ann, Smith", parsed.To.Mailboxes.Last().Name);
             Assert.Equal("cc@example.com", parsed.Cc.Mailboxes.Single().Address);

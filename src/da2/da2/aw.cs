@@ -847,11 +847,8 @@ namespace EASendMail
                 } while (position < length);
                 return result;
             }
-            for (int i = 0; i < bytes.Length; i++)
-                if (bytes[i] == 32)
-                    bytes[i] = 95;
             string quoted = EncodeQuotedPrintableText(bytes, LineLength, FoldedNewLine, QuotedPrintableEncodingType.EncodingHeader);
-            quoted = quoted.Trim("\r\n\t ".ToCharArray());
+            quoted = quoted.Replace(' ', '_').Trim("\r\n\t ".ToCharArray());
             result = string.Format("=?{0}?Q?{1}?=", charset, quoted);
             return result;
         }
@@ -1319,7 +1316,7 @@ namespace EASendMail
                     escaped = string.Format("={0}", value.ToString("X2"));
                     encoded.Append(escaped);
                 }
-                else if (value == 63 && encodingType == QuotedPrintableEncodingType.EncodingHeader) {
+                else if ((value == 63 || value == 95) && encodingType == QuotedPrintableEncodingType.EncodingHeader) {
                     escaped = string.Format("={0}", value.ToString("X2"));
                     encoded.Append(escaped);
                 }
