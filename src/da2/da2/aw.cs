@@ -887,30 +887,32 @@ namespace EASendMail
                     sb.Append(encoding.GetString(data, position, data.Length - position));
                     break;
                 }
-                int chunkLength = maxLength;
-                string chunk = encoding.GetString(data, position, chunkLength);
+                char[] chars = new char[maxLength];
+                int chunkLength = encoding.GetDecoder().GetChars(data, position, maxLength, chars, 0, false);
+                string chunk = new string(chars, 0, chunkLength);
                 int index = -1;
                 while ((index = chunk.IndexOf("\n")) != -1) {
                     sb.Append(chunk.Substring(0, index + 1));
+                    position += encoding.GetByteCount(chunk.Substring(0, index + 1));
                     chunk = chunk.Substring(index + 1);
-                    position += index + 1;
                 }
-                if (chunk.Length >= maxLength) {
-                    if (position + chunk.Length < data.Length - 1 && (data[position + chunk.Length + 1] == 13 || data[position + chunk.Length + 1] == 10)) {
+                if (chunk.Length >= chunkLength) {
+                    int chunkBytes = encoding.GetByteCount(chunk);
+                    if (position + chunkBytes < data.Length - 1 && (data[position + chunkBytes + 1] == 13 || data[position + chunkBytes + 1] == 10)) {
                         sb.Append(chunk);
-                        position += chunk.Length;
+                        position += chunkBytes;
                         continue;
                     }
                     index = chunk.LastIndexOfAny(breakChars);
                     if (index != -1) {
                         sb.Append(chunk.Substring(0, index + 1));
                         sb.Append(newLine);
-                        position += index + 1;
+                        position += encoding.GetByteCount(chunk.Substring(0, index + 1));
                     }
                     else {
                         sb.Append(chunk);
                         sb.Append(newLine);
-                        position += chunk.Length;
+                        position += chunkBytes;
                     }
                 }
             }
