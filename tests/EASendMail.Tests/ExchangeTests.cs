@@ -12,7 +12,7 @@ namespace EASendMail.Tests
 {
     public class ExchangeTests
     {
-        private static readonly byte[] s_raw = Encoding.ASCII.GetBytes("From: raw@example.com\r\nTo: a@example.com\r\nSubject: raw\r\n\r\nraw body\r\n");
+        private static readonly byte[] s_raw = Encoding.ASCII.GetBytes("From: raw@example.com\r\nTo: a@example.com\r\nSubject: raw\r\n\r\n" + String.Concat(Enumerable.Range(0, 3000).Select(i => String.Format("raw body line {0}\r\n", i))));
 
         private static ExchangeStandIn Start(bool formLogin, out string folder, out SmtpServer server, ServerProtocol protocol)
         {

@@ -2577,8 +2577,8 @@ namespace EASendMail
 
                 if (nCount > 0)
                 {
-                    stream.BeginWrite(async_obj.m_data, async_obj.startIndex, nCount, new System.AsyncCallback(HttpPostDataCallback), async_obj);
                     async_obj.startIndex += nCount;
+                    stream.BeginWrite(async_obj.m_data, async_obj.startIndex - nCount, nCount, new System.AsyncCallback(HttpPostDataCallback), async_obj);
                     return;
                 }
                 else
