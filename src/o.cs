@@ -782,7 +782,7 @@ namespace EASendMail
 			// Call with pbSignedBlob == NULL.
 			iRet = CryptSignMessage(
 				ref SignPara,
-				sha1,
+				false,
 				1,
 				rgpbToBeSigned,
 				rgcbToBeSigned,
@@ -827,7 +827,7 @@ namespace EASendMail
 			// Call the function to get the signed BLOB.
 			iRet = CryptSignMessage(
 				ref SignPara,
-				sha1,
+				false,
 				1,
 				rgpbToBeSigned,
 				rgcbToBeSigned,
