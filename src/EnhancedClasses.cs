@@ -73,7 +73,7 @@ namespace EASendMail
                     MessageBuffer tmail = mail.Copy();
                     while (MimeCodec.FindHeaderField(tmail, "To", ref strKey, ref pos, ref pb))
                     {
-                        tmail = MessageBuffer.cf(tmail, pb);
+                        tmail = MessageBuffer.Advance(tmail, pb);
                         pos = 0;
                         pb = 0;
                         strb.Append(strKey);
@@ -84,7 +84,7 @@ namespace EASendMail
                     tmail = mail.Copy();
                     while (MimeCodec.FindHeaderField(tmail, "Cc", ref strKey, ref pos, ref pb))
                     {
-                        tmail = MessageBuffer.cf(tmail, pb);
+                        tmail = MessageBuffer.Advance(tmail, pb);
                         pos = 0;
                         pb = 0;
                         strb.Append(strKey);
@@ -97,7 +97,7 @@ namespace EASendMail
                     tmail = mail.Copy();
                     while (MimeCodec.FindHeaderField(tmail, "Bcc", ref strKey, ref pos, ref pb))
                     {
-                        tmail = MessageBuffer.cf(tmail, pb);
+                        tmail = MessageBuffer.Advance(tmail, pb);
                         pos = 0;
                         pb = 0;
                         strb.Append(strKey);

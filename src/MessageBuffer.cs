@@ -39,7 +39,7 @@ namespace EASendMail
         /// <summary>
         /// The offset of the cursor.
         /// </summary>
-        public int zv
+        public int Offset
         {
             get { return m_offset; }
         }
@@ -47,7 +47,7 @@ namespace EASendMail
         /// <summary>
         /// The bytes left from the cursor.
         /// </summary>
-        public int zy
+        public int Remaining
         {
             get { return m_buffer.Length - m_offset; }
         }
@@ -55,7 +55,7 @@ namespace EASendMail
         /// <summary>
         /// true at the end of the array.
         /// </summary>
-        public bool zt
+        public bool AtEnd
         {
             get { return m_offset >= m_buffer.Length; }
         }
@@ -63,31 +63,23 @@ namespace EASendMail
         /// <summary>
         /// The byte at the cursor, 0 at the end.
         /// </summary>
-        public byte zw
+        public byte CurrentByte
         {
-            get { return zt ? (byte)0 : m_buffer[m_offset]; }
+            get { return AtEnd ? (byte)0 : m_buffer[m_offset]; }
         }
 
         /// <summary>
         /// The byte at the cursor, lower-cased.
         /// </summary>
-        public byte zx
+        public byte CurrentByteLower
         {
-            get { return LowerCase(zw); }
-        }
-
-        /// <summary>
-        /// The byte at the cursor, 0 at the end.
-        /// </summary>
-        public byte cd()
-        {
-            return zw;
+            get { return LowerCase(CurrentByte); }
         }
 
         /// <summary>
         /// Writes a byte at the cursor.
         /// </summary>
-        public void ct(byte value)
+        public void WriteByte(byte value)
         {
             m_buffer[m_offset] = value;
         }
@@ -95,7 +87,7 @@ namespace EASendMail
         /// <summary>
         /// true when the array holds no data.
         /// </summary>
-        public bool bw()
+        public bool IsEmpty()
         {
             return m_buffer.Length == 0;
         }
@@ -122,7 +114,7 @@ namespace EASendMail
         /// </summary>
         public override string ToString()
         {
-            return s_textEncoding.GetString(m_buffer, m_offset, zy);
+            return s_textEncoding.GetString(m_buffer, m_offset, Remaining);
         }
 
         /// <summary>
@@ -130,31 +122,31 @@ namespace EASendMail
         /// </summary>
         public string ToString(int count)
         {
-            return s_textEncoding.GetString(m_buffer, m_offset, Math.Min(count, zy));
+            return s_textEncoding.GetString(m_buffer, m_offset, Math.Min(count, Remaining));
         }
 
         /// <summary>
         /// The start of the next line, null when no line follows.
         /// </summary>
-        public MessageBuffer cj()
+        public MessageBuffer NextLine()
         {
             MessageBuffer lf = IndexOf((byte)10);
-            return (lf == null) ? null : ce(lf);
+            return (lf == null) ? null : Next(lf);
         }
 
         /// <summary>
         /// The blank line that ends a header block, null when none.
         /// </summary>
-        public MessageBuffer cm()
+        public MessageBuffer FindHeaderEnd()
         {
-            MessageBuffer line = cj();
+            MessageBuffer line = NextLine();
             while (line != null)
             {
-                if (line.zw == 10 || (line.zw == 13 && ce(line).zw == 10))
+                if (line.CurrentByte == 10 || (line.CurrentByte == 13 && Next(line).CurrentByte == 10))
                 {
                     return line;
                 }
-                line = line.cj();
+                line = line.NextLine();
             }
             return null;
         }
@@ -162,7 +154,7 @@ namespace EASendMail
         /// <summary>
         /// One byte on.
         /// </summary>
-        public static MessageBuffer ce(MessageBuffer b)
+        public static MessageBuffer Next(MessageBuffer b)
         {
             return new MessageBuffer(b.m_buffer, b.m_offset + 1);
         }
@@ -170,7 +162,7 @@ namespace EASendMail
         /// <summary>
         /// count bytes on.
         /// </summary>
-        public static MessageBuffer cf(MessageBuffer b, int count)
+        public static MessageBuffer Advance(MessageBuffer b, int count)
         {
             return new MessageBuffer(b.m_buffer, b.m_offset + count);
         }
@@ -178,7 +170,7 @@ namespace EASendMail
         /// <summary>
         /// The distance from b to a.
         /// </summary>
-        public static int ch(MessageBuffer a, MessageBuffer b)
+        public static int Distance(MessageBuffer a, MessageBuffer b)
         {
             return a.m_offset - b.m_offset;
         }
@@ -186,7 +178,7 @@ namespace EASendMail
         /// <summary>
         /// true when a stands before b.
         /// </summary>
-        public static bool ca(MessageBuffer a, MessageBuffer b)
+        public static bool IsBefore(MessageBuffer a, MessageBuffer b)
         {
             return a.m_offset < b.m_offset;
         }
@@ -194,16 +186,16 @@ namespace EASendMail
         /// <summary>
         /// The next occurrence of text from b on, null when none.
         /// </summary>
-        public static MessageBuffer cs(MessageBuffer b, string text)
+        public static MessageBuffer Find(MessageBuffer b, string text)
         {
             MessageBuffer pos = b;
             while ((pos = pos.IndexOf((byte)text[0])) != null)
             {
-                if (pos.zy >= text.Length && s_textEncoding.GetString(pos.m_buffer, pos.m_offset, text.Length) == text)
+                if (pos.Remaining >= text.Length && s_textEncoding.GetString(pos.m_buffer, pos.m_offset, text.Length) == text)
                 {
                     return pos;
                 }
-                pos = ce(pos);
+                pos = Next(pos);
             }
             return null;
         }
@@ -211,9 +203,9 @@ namespace EASendMail
         /// <summary>
         /// Compares count bytes at b with text, ignoring case; 0 when equal.
         /// </summary>
-        public static int cr(MessageBuffer b, string text, int count)
+        public static int CompareNoCase(MessageBuffer b, string text, int count)
         {
-            if (b.zy < count || text.Length < count)
+            if (b.Remaining < count || text.Length < count)
             {
                 return 1;
             }

@@ -245,22 +245,22 @@ namespace EASendMail
 
         public static string DecodeHeaderText(MessageBuffer source, string charset, ref string lastCharset)
         {
-            if (source.zy == 0)
+            if (source.Remaining == 0)
                 return "";
             lastCharset = charset;
             MessageBuffer cursor = source.Copy();
-            byte[] unfolded = new byte[cursor.zy];
+            byte[] unfolded = new byte[cursor.Remaining];
             int length = 0;
             bool hasEncodedWords = true;
-            if (MessageBuffer.cs(cursor, "=?") == null)
+            if (MessageBuffer.Find(cursor, "=?") == null)
                 hasEncodedWords = false;
-            while (!cursor.zt)
-                if (cursor.zw == 13) {
-                    cursor = MessageBuffer.ce(cursor);
-                    if (cursor.zw == 10) {
-                        cursor = MessageBuffer.ce(cursor);
-                        if (cursor.zw == 32 || cursor.zw == 9) {
-                            cursor = MessageBuffer.ce(cursor);
+            while (!cursor.AtEnd)
+                if (cursor.CurrentByte == 13) {
+                    cursor = MessageBuffer.Next(cursor);
+                    if (cursor.CurrentByte == 10) {
+                        cursor = MessageBuffer.Next(cursor);
+                        if (cursor.CurrentByte == 32 || cursor.CurrentByte == 9) {
+                            cursor = MessageBuffer.Next(cursor);
                             if (!hasEncodedWords) {
                                 unfolded[length] = 32;
                                 length++;
@@ -268,10 +268,10 @@ namespace EASendMail
                         }
                     }
                 }
-                else if (cursor.zw == 10) {
-                    cursor = MessageBuffer.ce(cursor);
-                    if (cursor.zw == 32 || cursor.zw == 9) {
-                        cursor = MessageBuffer.ce(cursor);
+                else if (cursor.CurrentByte == 10) {
+                    cursor = MessageBuffer.Next(cursor);
+                    if (cursor.CurrentByte == 32 || cursor.CurrentByte == 9) {
+                        cursor = MessageBuffer.Next(cursor);
                         if (!hasEncodedWords) {
                             unfolded[length] = 32;
                             length++;
@@ -279,9 +279,9 @@ namespace EASendMail
                     }
                 }
                 else {
-                    unfolded[length] = cursor.zw;
+                    unfolded[length] = cursor.CurrentByte;
                     length++;
-                    cursor = MessageBuffer.ce(cursor);
+                    cursor = MessageBuffer.Next(cursor);
                 }
             Encoding encoding = null;
             try {
@@ -303,10 +303,10 @@ namespace EASendMail
             var sb = new StringBuilder();
             byte[] pending = null;
             MessageBuffer wordStart;
-            while ((wordStart = MessageBuffer.cs(rest, "=?")) != null) {
-                int gap = MessageBuffer.ch(wordStart, rest);
+            while ((wordStart = MessageBuffer.Find(rest, "=?")) != null) {
+                int gap = MessageBuffer.Distance(wordStart, rest);
                 if (gap > 0) {
-                    string plainText = encoding.GetString(rest.Buffer, rest.zv, gap);
+                    string plainText = encoding.GetString(rest.Buffer, rest.Offset, gap);
                     string trimmedText = plainText.Trim(" \t".ToCharArray());
                     if (trimmedText.Length > 0) {
                         if (pending != null) {
@@ -316,12 +316,12 @@ namespace EASendMail
                         sb.Append(plainText);
                     }
                 }
-                wordStart = MessageBuffer.cf(wordStart, "=?".Length);
+                wordStart = MessageBuffer.Advance(wordStart, "=?".Length);
                 MessageBuffer marker = wordStart.IndexOf((byte)63);
                 if (marker == null)
                     break;
-                string wordCharset = encoding.GetString(wordStart.Buffer, wordStart.zv, MessageBuffer.ch(marker, wordStart));
-                marker = MessageBuffer.ce(marker);
+                string wordCharset = encoding.GetString(wordStart.Buffer, wordStart.Offset, MessageBuffer.Distance(marker, wordStart));
+                marker = MessageBuffer.Next(marker);
                 if (lastCharset.Length > 0 && pending != null && string.Compare(lastCharset, wordCharset, true) != 0) {
                     sb.Append(encoding.GetString(pending, 0, pending.Length));
                     pending = null;
@@ -335,24 +335,24 @@ namespace EASendMail
                 if (encoding == null)
                     encoding = Encoding.Default;
                 bool isQuotedPrintable;
-                if (marker.zx == 98)
+                if (marker.CurrentByteLower == 98)
                     isQuotedPrintable = false;
                 else {
-                    if (marker.zx != 113)
+                    if (marker.CurrentByteLower != 113)
                         break;
                     isQuotedPrintable = true;
                 }
-                marker = MessageBuffer.ce(marker);
-                if (marker.zw != 63)
+                marker = MessageBuffer.Next(marker);
+                if (marker.CurrentByte != 63)
                     break;
-                marker = MessageBuffer.ce(marker);
+                marker = MessageBuffer.Next(marker);
                 wordStart = marker.Copy();
-                marker = MessageBuffer.cs(wordStart, "?=");
+                marker = MessageBuffer.Find(wordStart, "?=");
                 if (marker == null)
                     break;
-                if (MessageBuffer.ch(marker, wordStart) > 0) {
-                    byte[] encoded = new byte[MessageBuffer.ch(marker, wordStart)];
-                    Buffer.BlockCopy(wordStart.Buffer, wordStart.zv, encoded, 0, MessageBuffer.ch(marker, wordStart));
+                if (MessageBuffer.Distance(marker, wordStart) > 0) {
+                    byte[] encoded = new byte[MessageBuffer.Distance(marker, wordStart)];
+                    Buffer.BlockCopy(wordStart.Buffer, wordStart.Offset, encoded, 0, MessageBuffer.Distance(marker, wordStart));
                     if (isQuotedPrintable) {
                         if (pending != null) {
                             sb.Append(encoding.GetString(pending, 0, pending.Length));
@@ -383,15 +383,15 @@ namespace EASendMail
                         }
                     }
                 }
-                marker = MessageBuffer.cf(marker, "?=".Length);
+                marker = MessageBuffer.Advance(marker, "?=".Length);
                 rest = marker.Copy();
             }
             if (pending != null) {
                 sb.Append(encoding.GetString(pending, 0, pending.Length));
                 pending = null;
             }
-            if (!rest.zt) {
-                string tail = encoding.GetString(rest.Buffer, rest.zv, rest.zy);
+            if (!rest.AtEnd) {
+                string tail = encoding.GetString(rest.Buffer, rest.Offset, rest.Remaining);
                 string trimmedTail = tail.Trim(" \t".ToCharArray());
                 if (trimmedTail.Length > 0)
                     sb.Append(tail);
@@ -431,21 +431,21 @@ namespace EASendMail
             int lineLength = 0;
             int quadIndex = 0;
             MessageBuffer cursor = (MessageBuffer)data;
-            cursor = MessageBuffer.cf(cursor, offset);
+            cursor = MessageBuffer.Advance(cursor, offset);
             MessageBuffer end = cursor.Copy();
-            end = MessageBuffer.cf(end, count);
-            while (cursor.zv != end.zv) {
+            end = MessageBuffer.Advance(end, count);
+            while (cursor.Offset != end.Offset) {
                 var quad = new byte[4];
                 quadIndex = 0;
                 byte value;
                 do {
-                    value = cursor.cd();
-                    cursor = MessageBuffer.ce(cursor);
+                    value = cursor.CurrentByte;
+                    cursor = MessageBuffer.Next(cursor);
                     if (value == 96)
                         value = 32;
                     else if (value == 13 || value == 10) {
-                        cursor = MessageBuffer.ce(cursor);
-                        if (cursor.cd() == 0)
+                        cursor = MessageBuffer.Next(cursor);
+                        if (cursor.CurrentByte == 0)
                             break;
                         lineLength = 0;
                     }
@@ -460,7 +460,7 @@ namespace EASendMail
                         quad[quadIndex] = value;
                         quadIndex++;
                     }
-                } while (MessageBuffer.ca(cursor, end) && quadIndex < 4);
+                } while (MessageBuffer.IsBefore(cursor, end) && quadIndex < 4);
                 if (output != null) {
                     output[written] = (byte)((quad[0] << 2) + (quad[1] >> 4));
                     output[written + 1] = (byte)((quad[1] << 4) + (quad[2] >> 2));
@@ -1136,13 +1136,13 @@ namespace EASendMail
         public static bool ParseHeaderToken(MessageBuffer source, ref string value)
         {
             value = "";
-            if (source.bw())
+            if (source.IsEmpty())
                 return false;
             MessageBuffer separator = source.IndexOf((byte)59);
             if (separator == null)
                 value = source.ToString();
             else
-                value = source.ToString(MessageBuffer.ch(separator, source));
+                value = source.ToString(MessageBuffer.Distance(separator, source));
             value = value.Trim(" \r\n\t;".ToCharArray());
             return true;
         }
@@ -1150,35 +1150,35 @@ namespace EASendMail
         public static bool GetHeaderParameter(MessageBuffer source, string name, ref string value)
         {
             value = "";
-            if (source.bw() || name.Length == 0)
+            if (source.IsEmpty() || name.Length == 0)
                 return false;
             MessageBuffer cursor = source.Copy();
-            if (cursor.zy == 0)
+            if (cursor.Remaining == 0)
                 return false;
             while ((cursor = cursor.IndexOf((byte)59)) != null) {
-                while (cursor.zw == 59 || cursor.zw == 32 || cursor.zw == 9 || cursor.zw == 13 || cursor.zw == 10)
-                    cursor = MessageBuffer.ce(cursor);
-                if (cursor.zt)
+                while (cursor.CurrentByte == 59 || cursor.CurrentByte == 32 || cursor.CurrentByte == 9 || cursor.CurrentByte == 13 || cursor.CurrentByte == 10)
+                    cursor = MessageBuffer.Next(cursor);
+                if (cursor.AtEnd)
                     return false;
-                if (MessageBuffer.cr(cursor, name, name.Length) == 0) {
-                    cursor = MessageBuffer.cf(cursor, name.Length);
-                    while (cursor.zw == 32 || cursor.zw == 9 || cursor.zw == 13 || cursor.zw == 10)
-                        cursor = MessageBuffer.ce(cursor);
-                    if (cursor.zt)
+                if (MessageBuffer.CompareNoCase(cursor, name, name.Length) == 0) {
+                    cursor = MessageBuffer.Advance(cursor, name.Length);
+                    while (cursor.CurrentByte == 32 || cursor.CurrentByte == 9 || cursor.CurrentByte == 13 || cursor.CurrentByte == 10)
+                        cursor = MessageBuffer.Next(cursor);
+                    if (cursor.AtEnd)
                         return false;
-                    if (cursor.zw == 61) {
-                        cursor = MessageBuffer.ce(cursor);
-                        while (cursor.zw == 32 || cursor.zw == 9 || cursor.zw == 13 || cursor.zw == 10)
-                            cursor = MessageBuffer.ce(cursor);
-                        if (cursor.zt)
+                    if (cursor.CurrentByte == 61) {
+                        cursor = MessageBuffer.Next(cursor);
+                        while (cursor.CurrentByte == 32 || cursor.CurrentByte == 9 || cursor.CurrentByte == 13 || cursor.CurrentByte == 10)
+                            cursor = MessageBuffer.Next(cursor);
+                        if (cursor.AtEnd)
                             return true;
                         byte terminator = 59;
-                        if (cursor.zw == 34) {
-                            cursor = MessageBuffer.ce(cursor);
+                        if (cursor.CurrentByte == 34) {
+                            cursor = MessageBuffer.Next(cursor);
                             terminator = 34;
                         }
                         MessageBuffer end = cursor.IndexOf(terminator);
-                        value = end == null ? cursor.ToString() : cursor.ToString(MessageBuffer.ch(end, cursor));
+                        value = end == null ? cursor.ToString() : cursor.ToString(MessageBuffer.Distance(end, cursor));
                         value = value.Trim(" \r\n\t;\"".ToCharArray());
                         return true;
                     }
@@ -1194,34 +1194,34 @@ namespace EASendMail
             bool first = true;
             value = "";
             name = "";
-            if (cursor.bw())
+            if (cursor.IsEmpty())
                 return false;
-            if (cursor.zy == 0)
+            if (cursor.Remaining == 0)
                 return false;
             while (true) {
                 if (!first) {
-                    if (cursor.zt)
+                    if (cursor.AtEnd)
                         return false;
                     cursor = cursor.IndexOf((byte)10);
                     if (cursor == null)
                         return false;
                 }
                 first = false;
-                if (cursor.zw == 10) {
-                    cursor = MessageBuffer.ce(cursor);
-                    if (cursor.zw == 32 || cursor.zw == 9)
+                if (cursor.CurrentByte == 10) {
+                    cursor = MessageBuffer.Next(cursor);
+                    if (cursor.CurrentByte == 32 || cursor.CurrentByte == 9)
                         continue;
-                    if (MessageBuffer.cr(cursor, "\r\n", "\r\n".Length) == 0)
+                    if (MessageBuffer.CompareNoCase(cursor, "\r\n", "\r\n".Length) == 0)
                         return false;
                 }
                 MessageBuffer colon = cursor.IndexOf((byte)58);
                 if (colon == null)
-                    cursor = MessageBuffer.ce(cursor);
+                    cursor = MessageBuffer.Next(cursor);
                 else {
-                    name = cursor.ToString(MessageBuffer.ch(colon, cursor));
+                    name = cursor.ToString(MessageBuffer.Distance(colon, cursor));
                     cursor = colon.Copy();
-                    if (cursor.zw == 58) {
-                        cursor = MessageBuffer.ce(cursor);
+                    if (cursor.CurrentByte == 58) {
+                        cursor = MessageBuffer.Next(cursor);
                         if (count == index)
                             break;
                         count++;
@@ -1234,9 +1234,9 @@ namespace EASendMail
                 MessageBuffer next = scan.IndexOf((byte)10);
                 if (next == null)
                     break;
-                next = MessageBuffer.ce(next);
-                if (next.zw != 32 && next.zw != 9) {
-                    value = cursor.ToString(MessageBuffer.ch(next, cursor));
+                next = MessageBuffer.Next(next);
+                if (next.CurrentByte != 32 && next.CurrentByte != 9) {
+                    value = cursor.ToString(MessageBuffer.Distance(next, cursor));
                     found = true;
                     break;
                 }
@@ -1244,7 +1244,7 @@ namespace EASendMail
             }
             if (!found)
                 value = cursor.ToString();
-            end = MessageBuffer.ch(cursor, source) + value.Length;
+            end = MessageBuffer.Distance(cursor, source) + value.Length;
             name = name.Trim("\r\n\t ".ToCharArray());
             value = value.Trim("\r\n\t ".ToCharArray());
             return true;
@@ -1257,37 +1257,37 @@ namespace EASendMail
             value = "";
             if (name.Length == 0)
                 return false;
-            if (cursor.bw())
+            if (cursor.IsEmpty())
                 return false;
             while (true) {
                 if (!first) {
-                    if (cursor.zt)
+                    if (cursor.AtEnd)
                         return false;
-                    cursor = cursor.cj();
+                    cursor = cursor.NextLine();
                     if (cursor == null)
                         return false;
-                    if (cursor.zw == 32 || cursor.zw == 9)
+                    if (cursor.CurrentByte == 32 || cursor.CurrentByte == 9)
                         continue;
-                    if (cursor.zw == 13 || cursor.zw == 10)
+                    if (cursor.CurrentByte == 13 || cursor.CurrentByte == 10)
                         return false;
                 }
                 first = false;
-                if (MessageBuffer.cr(cursor, name, name.Length) == 0) {
-                    start = cursor.zv;
-                    cursor = MessageBuffer.cf(cursor, name.Length);
-                    if (cursor.zw == 58)
+                if (MessageBuffer.CompareNoCase(cursor, name, name.Length) == 0) {
+                    start = cursor.Offset;
+                    cursor = MessageBuffer.Advance(cursor, name.Length);
+                    if (cursor.CurrentByte == 58)
                         break;
                 }
             }
-            cursor = MessageBuffer.ce(cursor);
+            cursor = MessageBuffer.Next(cursor);
             MessageBuffer scan = cursor.Copy();
             bool found = false;
             while (true) {
-                MessageBuffer next = scan.cj();
+                MessageBuffer next = scan.NextLine();
                 if (next == null)
                     break;
-                if (next.zw != 32 && next.zw != 9) {
-                    value = cursor.ToString(MessageBuffer.ch(next, cursor));
+                if (next.CurrentByte != 32 && next.CurrentByte != 9) {
+                    value = cursor.ToString(MessageBuffer.Distance(next, cursor));
                     found = true;
                     break;
                 }
@@ -1295,7 +1295,7 @@ namespace EASendMail
             }
             if (!found)
                 value = cursor.ToString();
-            end = MessageBuffer.ch(cursor, source) + value.Length;
+            end = MessageBuffer.Distance(cursor, source) + value.Length;
             value = value.Trim("\r\n \t".ToCharArray());
             return true;
         }

@@ -1160,7 +1160,7 @@ namespace EASendMail
                         ref VirtualIncSize,
                         ref lineSize))
                     {
-                        rc2 = MessageBuffer.cf(rc2, lineSize); // skip current line                        
+                        rc2 = MessageBuffer.Advance(rc2, lineSize); // skip current line                        
                         VirtualIncSize = 0;
                         lineSize = 0;
                         sb.Append(headervalue);
@@ -1175,7 +1175,7 @@ namespace EASendMail
                         ref VirtualIncSize,
                         ref lineSize))
                     {
-                        rc2 = MessageBuffer.cf(rc2, lineSize); // skip current line
+                        rc2 = MessageBuffer.Advance(rc2, lineSize); // skip current line
                         VirtualIncSize = 0;
                         lineSize = 0;
                         sb.Append(headervalue);
@@ -1194,7 +1194,7 @@ namespace EASendMail
                         ref VirtualIncSize,
                         ref lineSize))
                     {
-                        rc2 = MessageBuffer.cf(rc2, lineSize); // skip current line
+                        rc2 = MessageBuffer.Advance(rc2, lineSize); // skip current line
                         VirtualIncSize = 0;
                         lineSize = 0;
                         sb.Append(headervalue);
@@ -3054,38 +3054,38 @@ namespace EASendMail
         {
             HeaderCollection hc = new HeaderCollection();
             MessageBuffer content = (MessageBuffer)data;
-            content = MessageBuffer.cf(content, start); // skip HTTP response
-            MessageBuffer line = content.cm();
+            content = MessageBuffer.Advance(content, start); // skip HTTP response
+            MessageBuffer line = content.FindHeaderEnd();
 
             byte[] hdrData = null;
             int MaxLineSize = 20480;
             if (line != null)
             {
-                int count = MessageBuffer.ch(line, content);
+                int count = MessageBuffer.Distance(line, content);
                 if (count >= MaxLineSize)
                 {
                     count = MaxLineSize;
                 }
                 hdrData = new byte[count];
-                System.Buffer.BlockCopy(data, content.zv, hdrData, 0, count);
+                System.Buffer.BlockCopy(data, content.Offset, hdrData, 0, count);
                 content = (MessageBuffer)hdrData;
             }
 
-            if (content.zy > MaxLineSize)
+            if (content.Remaining > MaxLineSize)
             {
                 hdrData = new byte[MaxLineSize];
-                System.Buffer.BlockCopy(content.Buffer, content.zv, hdrData, 0, MaxLineSize);
+                System.Buffer.BlockCopy(content.Buffer, content.Offset, hdrData, 0, MaxLineSize);
                 content = (MessageBuffer)hdrData;
             }
 
             MessageBuffer content1 = content.Copy();
             line = content1.Copy();
-            while ((line = line.cj()) != null)
+            while ((line = line.NextLine()) != null)
             {
                 // not started with space or tab?
-                if (line.zw != 0x20 && line.zw != '\t')
+                if (line.CurrentByte != 0x20 && line.CurrentByte != '\t')
                 {
-                    string strheader = content1.ToString(MessageBuffer.ch(line, content1)).Trim("\r\n \t".ToCharArray());
+                    string strheader = content1.ToString(MessageBuffer.Distance(line, content1)).Trim("\r\n \t".ToCharArray());
                     if (strheader.Length > 0 && strheader.IndexOf(":") != -1)
                     {
                         HeaderItem hi = new HeaderItem(strheader);
@@ -3225,35 +3225,35 @@ namespace EASendMail
                     MessageBuffer srcBuffer = (MessageBuffer)new byte[SizeNeeded];
 
                     // VER
-                    srcBuffer.ct(0x04);
-                    srcBuffer = MessageBuffer.ce(srcBuffer);
+                    srcBuffer.WriteByte(0x04);
+                    srcBuffer = MessageBuffer.Next(srcBuffer);
                     // CD
-                    srcBuffer.ct(0x1);
-                    srcBuffer = MessageBuffer.ce(srcBuffer);
+                    srcBuffer.WriteByte(0x1);
+                    srcBuffer = MessageBuffer.Next(srcBuffer);
 
                     byte[] portData = BitConverter.GetBytes((UInt16)cserver.Port);
 
                     for (int i = portData.Length - 1; i >= 0; i--)
                     {
-                        srcBuffer.ct(portData[i]);
-                        srcBuffer = MessageBuffer.ce(srcBuffer);
+                        srcBuffer.WriteByte(portData[i]);
+                        srcBuffer = MessageBuffer.Next(srcBuffer);
                     }
 
                     System.Buffer.BlockCopy(destIP.GetAddressBytes(), 0, srcBuffer.Buffer,
-                        srcBuffer.zv, 4);
-                    srcBuffer = MessageBuffer.cf(srcBuffer, 4);
+                        srcBuffer.Offset, 4);
+                    srcBuffer = MessageBuffer.Advance(srcBuffer, 4);
 
                     if (cserver.SocksProxyUser.Length > 0)
                     {
                         byte[] tmpBuffer = Encoding.ASCII.GetBytes(cserver.SocksProxyUser);
                         System.Buffer.BlockCopy(tmpBuffer, 0, srcBuffer.Buffer,
-                            srcBuffer.zv, tmpBuffer.Length);
-                        srcBuffer = MessageBuffer.cf(srcBuffer, tmpBuffer.Length);
+                            srcBuffer.Offset, tmpBuffer.Length);
+                        srcBuffer = MessageBuffer.Advance(srcBuffer, tmpBuffer.Length);
 
                     }
 
-                    srcBuffer.ct(0);
-                    srcBuffer = MessageBuffer.ce(srcBuffer);
+                    srcBuffer.WriteByte(0);
+                    srcBuffer = MessageBuffer.Next(srcBuffer);
 
                     SendSocket(srcBuffer.Buffer, false);
 
@@ -3335,20 +3335,20 @@ namespace EASendMail
             MessageBuffer answer = (MessageBuffer)new byte[MethodSize];
 
             // VER
-            answer.ct(0x05);
-            answer = MessageBuffer.ce(answer);
+            answer.WriteByte(0x05);
+            answer = MessageBuffer.Next(answer);
 
             // NMETHODS, METHODS
-            answer.ct((byte)(MethodSize == 4 ? 0x02 : 0x01));
-            answer = MessageBuffer.ce(answer);
+            answer.WriteByte((byte)(MethodSize == 4 ? 0x02 : 0x01));
+            answer = MessageBuffer.Next(answer);
 
-            answer.ct(0x00);
-            answer = MessageBuffer.ce(answer);
+            answer.WriteByte(0x00);
+            answer = MessageBuffer.Next(answer);
 
             if (MethodSize == 4)
             {
-                answer.ct(0x02);
-                answer = MessageBuffer.ce(answer);
+                answer.WriteByte(0x02);
+                answer = MessageBuffer.Next(answer);
             }
 
             SendSocket(answer.Buffer, false);
@@ -3372,20 +3372,20 @@ namespace EASendMail
                 answer = (MessageBuffer)new byte[MethodSize];
 
                 // VER
-                answer.ct(0x01);
-                answer = MessageBuffer.ce(answer);
+                answer.WriteByte(0x01);
+                answer = MessageBuffer.Next(answer);
 
-                answer.ct((byte)cserver.SocksProxyUser.Length);
-                answer = MessageBuffer.ce(answer);
+                answer.WriteByte((byte)cserver.SocksProxyUser.Length);
+                answer = MessageBuffer.Next(answer);
 
-                System.Buffer.BlockCopy(Encoding.ASCII.GetBytes(cserver.SocksProxyUser), 0, answer.Buffer, answer.zv, cserver.SocksProxyUser.Length);
-                answer = MessageBuffer.cf(answer, cserver.SocksProxyUser.Length);
+                System.Buffer.BlockCopy(Encoding.ASCII.GetBytes(cserver.SocksProxyUser), 0, answer.Buffer, answer.Offset, cserver.SocksProxyUser.Length);
+                answer = MessageBuffer.Advance(answer, cserver.SocksProxyUser.Length);
 
-                answer.ct((byte)cserver.SocksProxyPassword.Length);
-                answer = MessageBuffer.ce(answer);
+                answer.WriteByte((byte)cserver.SocksProxyPassword.Length);
+                answer = MessageBuffer.Next(answer);
 
-                System.Buffer.BlockCopy(Encoding.ASCII.GetBytes(cserver.SocksProxyPassword), 0, answer.Buffer, answer.zv, cserver.SocksProxyPassword.Length);
-                answer = MessageBuffer.cf(answer, cserver.SocksProxyPassword.Length);
+                System.Buffer.BlockCopy(Encoding.ASCII.GetBytes(cserver.SocksProxyPassword), 0, answer.Buffer, answer.Offset, cserver.SocksProxyPassword.Length);
+                answer = MessageBuffer.Advance(answer, cserver.SocksProxyPassword.Length);
 
                 SendSocket(answer.Buffer, false);
 
@@ -3407,58 +3407,58 @@ namespace EASendMail
                 {
                     answer = (MessageBuffer)new byte[6 + ipdata.Length];
                     // ver = 5
-                    answer.ct(0x05);
-                    answer = MessageBuffer.ce(answer);
+                    answer.WriteByte(0x05);
+                    answer = MessageBuffer.Next(answer);
 
                     // 01 = connect, 02 = bind, 03 = udp associate
-                    answer.ct(0x01);
-                    answer = MessageBuffer.ce(answer);
+                    answer.WriteByte(0x01);
+                    answer = MessageBuffer.Next(answer);
 
                     // 00 = reserved
-                    answer.ct(0x00);
-                    answer = MessageBuffer.ce(answer);
+                    answer.WriteByte(0x00);
+                    answer = MessageBuffer.Next(answer);
 
                     // 01/ipv4, 03/domain name, 04/ipv6
-                    answer.ct(0x01);
-                    answer = MessageBuffer.ce(answer);
+                    answer.WriteByte(0x01);
+                    answer = MessageBuffer.Next(answer);
 
-                    System.Buffer.BlockCopy(ipdata, 0, answer.Buffer, answer.zv, ipdata.Length);
+                    System.Buffer.BlockCopy(ipdata, 0, answer.Buffer, answer.Offset, ipdata.Length);
 
-                    answer = MessageBuffer.cf(answer, ipdata.Length);
+                    answer = MessageBuffer.Advance(answer, ipdata.Length);
 
                     for (int i = PortData.Length - 1; i >= 0; i--)
                     {
-                        answer.ct(PortData[i]);
-                        answer = MessageBuffer.ce(answer);
+                        answer.WriteByte(PortData[i]);
+                        answer = MessageBuffer.Next(answer);
                     }
                 }
                 else if (destIP.AddressFamily == AddressFamily.InterNetworkV6)
                 {
                     answer = (MessageBuffer)new byte[6 + ipdata.Length];
                     // ver = 5
-                    answer.ct(0x05);
-                    answer = MessageBuffer.ce(answer);
+                    answer.WriteByte(0x05);
+                    answer = MessageBuffer.Next(answer);
 
                     // 01 = connect, 02 = bind, 03 = udp associate
-                    answer.ct(0x01);
-                    answer = MessageBuffer.ce(answer);
+                    answer.WriteByte(0x01);
+                    answer = MessageBuffer.Next(answer);
 
                     // 00 = reserved
-                    answer.ct(0x00);
-                    answer = MessageBuffer.ce(answer);
+                    answer.WriteByte(0x00);
+                    answer = MessageBuffer.Next(answer);
 
                     // 01/ipv4, 03/domain name, 04/ipv6
-                    answer.ct(0x04);
-                    answer = MessageBuffer.ce(answer);
+                    answer.WriteByte(0x04);
+                    answer = MessageBuffer.Next(answer);
 
-                    System.Buffer.BlockCopy(ipdata, 0, answer.Buffer, answer.zv, ipdata.Length);
+                    System.Buffer.BlockCopy(ipdata, 0, answer.Buffer, answer.Offset, ipdata.Length);
 
-                    answer = MessageBuffer.cf(answer, ipdata.Length);
+                    answer = MessageBuffer.Advance(answer, ipdata.Length);
 
                     for (int i = PortData.Length - 1; i >= 0; i--)
                     {
-                        answer.ct(PortData[i]);
-                        answer = MessageBuffer.ce(answer);
+                        answer.WriteByte(PortData[i]);
+                        answer = MessageBuffer.Next(answer);
                     }
 
                 }
@@ -3478,32 +3478,32 @@ namespace EASendMail
                 answer = (MessageBuffer)new byte[MethodSize];
 
                 // ver = 5
-                answer.ct(0x05);
-                answer = MessageBuffer.ce(answer);
+                answer.WriteByte(0x05);
+                answer = MessageBuffer.Next(answer);
 
                 // 01 = connect, 02 = bind, 03 = udp associate
-                answer.ct(0x01);
-                answer = MessageBuffer.ce(answer);
+                answer.WriteByte(0x01);
+                answer = MessageBuffer.Next(answer);
 
                 // 00 = reserved
-                answer.ct(0x00);
-                answer = MessageBuffer.ce(answer);
+                answer.WriteByte(0x00);
+                answer = MessageBuffer.Next(answer);
 
                 // 01/ipv4, 03/domain name, 04/ipv6
-                answer.ct(0x03);
-                answer = MessageBuffer.ce(answer);
+                answer.WriteByte(0x03);
+                answer = MessageBuffer.Next(answer);
 
-                answer.ct((byte)cserver.Server.Length);
-                answer = MessageBuffer.ce(answer);
+                answer.WriteByte((byte)cserver.Server.Length);
+                answer = MessageBuffer.Next(answer);
 
                 // copy host name
-                System.Buffer.BlockCopy(System.Text.Encoding.ASCII.GetBytes(cserver.Server), 0, answer.Buffer, answer.zv, cserver.Server.Length);
-                answer = MessageBuffer.cf(answer, cserver.Server.Length);
+                System.Buffer.BlockCopy(System.Text.Encoding.ASCII.GetBytes(cserver.Server), 0, answer.Buffer, answer.Offset, cserver.Server.Length);
+                answer = MessageBuffer.Advance(answer, cserver.Server.Length);
 
                 for (int i = PortData.Length - 1; i >= 0; i--)
                 {
-                    answer.ct(PortData[i]);
-                    answer = MessageBuffer.ce(answer);
+                    answer.WriteByte(PortData[i]);
+                    answer = MessageBuffer.Next(answer);
                 }
             }
 
