@@ -24,7 +24,7 @@ namespace EASendMail
         /// <summary>
         /// The local end point the connections bind to.
         /// </summary>
-        public EndPoint bi = null;
+        public EndPoint BindEndPoint = null;
 
         private int m_maxThreads;
         private SmtpServer[] m_servers;
@@ -75,7 +75,7 @@ namespace EASendMail
 
                 SmtpServer server = (m_servers != null && index < m_servers.Length) ? m_servers[index] : null;
                 SmtpClient smtp = new SmtpClient();
-                smtp.BindEndPoint = bi;
+                smtp.BindEndPoint = BindEndPoint;
                 Exception ep = null;
                 try
                 {

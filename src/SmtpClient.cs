@@ -513,13 +513,13 @@ namespace EASendMail
                 maxThreads = 1;
             }
 
-            BatchSender bw = new BatchSender(maxThreads, servers, mails);
-            bw.bi = this.BindEndPoint;
+            BatchSender sender = new BatchSender(maxThreads, servers, mails);
+            sender.BindEndPoint = this.BindEndPoint;
             if (OnBatchSendMail != null)
             {
-                bw.OnBatchSendMail += new BatchSender.OnBatchSendMailEventHandler(OnBatchSendMailCallback);
+                sender.OnBatchSendMail += new BatchSender.OnBatchSendMailEventHandler(OnBatchSendMailCallback);
             }
-            bw.Send();
+            sender.Send();
         }
 
         private void AuthSspi(string user, string password, string package, object reserved1, object reserved2, object reserved3)
@@ -1460,7 +1460,7 @@ namespace EASendMail
                         se.SmtpConversation = this.m_smtpConversation.ToString();
                         se.Server = this.m_server.Copy();
                         se.PreviousCommand = m_previousCommand;
-                        hfail.aaa = se;
+                        hfail.RcptToError = se;
                         m_recipientsFailed.Add(address);
                         if (OnRcptToError != null)
                         {
@@ -1632,7 +1632,7 @@ namespace EASendMail
                         se.SmtpConversation = this.m_smtpConversation.ToString();
                         se.Server = this.m_server.Copy();
                         se.PreviousCommand = m_previousCommand;
-                        hfail.aaa = se;
+                        hfail.RcptToError = se;
                         m_recipientsFailed.Add(address);
 
                         // give the application a chance to ignore the invalid recipient

@@ -293,7 +293,7 @@ namespace EASendMail
         /// <summary>
         /// The server error for this recipient, set when RCPT TO fails.
         /// </summary>
-        internal SmtpServerException aaa = null;
+        internal SmtpServerException RcptToError = null;
 
         /// <summary>
         /// Parses "Name &lt;a@b&gt;", "&lt;a@b&gt;" or "a@b".
