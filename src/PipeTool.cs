@@ -320,14 +320,14 @@ internal sealed class NamedPipeClient
     public enum PipeMessageType
     {
         Kind0 = 0,
-        Kind1 = 1,
-        Kind2 = 2,
+        Mail = 1,
+        Disconnect = 2,
         Kind3 = 3,
         Kind4 = 4,
         Kind5 = 5,
-        Kind6 = 6,
+        Cancel = 6,
         Kind7 = 7,
-        Kind8 = 8,
+        Instance = 8,
     }
 
     public void Connect()
@@ -423,7 +423,7 @@ internal sealed class NamedPipeClient
     public void SendInstanceMessage(String str)
     {
         int ivs = IPAddress.HostToNetworkOrder(MagicNumber);
-        int t = IPAddress.HostToNetworkOrder((int)PipeMessageType.Kind8);
+        int t = IPAddress.HostToNetworkOrder((int)PipeMessageType.Instance);
 
         String str2 = String.Format("inst: {0}\r\n", str);
         byte[] bstr = Encoding.Default.GetBytes(str2);
@@ -451,7 +451,7 @@ internal sealed class NamedPipeClient
     public void SendConfigMessage(SmtpServer server, byte[] data)
     {
         int ivs = IPAddress.HostToNetworkOrder(MagicNumber);
-        int t = IPAddress.HostToNetworkOrder((int)PipeMessageType.Kind1);
+        int t = IPAddress.HostToNetworkOrder((int)PipeMessageType.Mail);
         int dataLen = data.Length; 
         byte[] svrData = null;
 
@@ -512,7 +512,7 @@ internal sealed class NamedPipeClient
         }
 
         int ivs = IPAddress.HostToNetworkOrder(MagicNumber);
-        int t = IPAddress.HostToNetworkOrder((int)PipeMessageType.Kind1);
+        int t = IPAddress.HostToNetworkOrder((int)PipeMessageType.Mail);
         int dataLen = data.Length; 
 
         byte[] dkData = null;

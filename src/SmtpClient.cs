@@ -4063,7 +4063,7 @@ namespace EASendMail
             start = end;
 
             // disconnect gracefully
-            pkg.Header.Type = NamedPipeClient.PipeMessageType.Kind2;
+            pkg.Header.Type = NamedPipeClient.PipeMessageType.Disconnect;
             pipe.SendDataMessage(pkg);
             pipe.Close();
 
@@ -4112,7 +4112,7 @@ namespace EASendMail
             pkg = pipe.ReadMessage();
 
             // disconnect gracefully
-            pkg.Header.Type = NamedPipeClient.PipeMessageType.Kind2;
+            pkg.Header.Type = NamedPipeClient.PipeMessageType.Disconnect;
             pipe.SendDataMessage(pkg);
             pipe.Close();
             
@@ -4135,7 +4135,7 @@ namespace EASendMail
 
             byte[] rawdata = new byte[16];
             int szSig = System.Net.IPAddress.HostToNetworkOrder(NamedPipeClient.MagicNumber);
-            int iType = System.Net.IPAddress.HostToNetworkOrder(6);
+            int iType = System.Net.IPAddress.HostToNetworkOrder((int)NamedPipeClient.PipeMessageType.Cancel);
             MessageID = String.Format("Message-ID: <{0}>\r\n", MessageID.Trim("<>".ToCharArray()));
             byte[] data = Encoding.Default.GetBytes(MessageID);
             int messageIDLen = data.Length;
@@ -4160,7 +4160,7 @@ namespace EASendMail
             pkg = pipe.ReadMessage();
 
             // disconnect gracefully
-            pkg.Header.Type = NamedPipeClient.PipeMessageType.Kind2;
+            pkg.Header.Type = NamedPipeClient.PipeMessageType.Disconnect;
             
             pipe.SendDataMessage(pkg);
             pipe.Close();
