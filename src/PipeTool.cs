@@ -377,8 +377,8 @@ internal sealed class NamedPipeClient
         int sig, type, dataLen;
 
         sig = Marshal.ReadInt32(headerBuffer);
-        type = Marshal.ReadInt32(IntPtr_Add(headerBuffer, 4));
-        dataLen = Marshal.ReadInt32(IntPtr_Add(headerBuffer, 8));
+        type = Marshal.ReadInt32(IntPtr.Add(headerBuffer, 4));
+        dataLen = Marshal.ReadInt32(IntPtr.Add(headerBuffer, 8));
 
         PipeMessage data = new PipeMessage();
 
@@ -406,20 +406,6 @@ internal sealed class NamedPipeClient
         return data;
     }
 
-    private static IntPtr IntPtr_Add(IntPtr a, int b)
-    {
-        if (Marshal.SizeOf(typeof(IntPtr)) ==
-            Marshal.SizeOf(typeof(int)))
-        {
-            int c = a.ToInt32() + b;
-            return new IntPtr(c);
-        }
-
-        long d = a.ToInt64() + b;
-        return new IntPtr(d);
-
-    }
-
     public void SendInstanceMessage(String str)
     {
         int ivs = IPAddress.HostToNetworkOrder(MagicNumber);
@@ -434,9 +420,9 @@ internal sealed class NamedPipeClient
 
         IntPtr buffer = Marshal.AllocHGlobal(16);
         Marshal.WriteInt32(buffer, ivs);
-        Marshal.WriteInt32(IntPtr_Add(buffer, 4), t);
-        Marshal.WriteInt32(IntPtr_Add(buffer, 8), tlen);
-        Marshal.WriteInt32(IntPtr_Add(buffer, 12), dlen);
+        Marshal.WriteInt32(IntPtr.Add(buffer, 4), t);
+        Marshal.WriteInt32(IntPtr.Add(buffer, 8), tlen);
+        Marshal.WriteInt32(IntPtr.Add(buffer, 12), dlen);
 
         byte[] b = new byte[16 + bstrLen];
 
@@ -470,9 +456,9 @@ internal sealed class NamedPipeClient
 
         IntPtr buffer = Marshal.AllocHGlobal(16);
         Marshal.WriteInt32(buffer, ivs);
-        Marshal.WriteInt32(IntPtr_Add(buffer, 4), t);
-        Marshal.WriteInt32(IntPtr_Add(buffer, 8), tlen);
-        Marshal.WriteInt32(IntPtr_Add(buffer, 12), dlen);
+        Marshal.WriteInt32(IntPtr.Add(buffer, 4), t);
+        Marshal.WriteInt32(IntPtr.Add(buffer, 8), tlen);
+        Marshal.WriteInt32(IntPtr.Add(buffer, 12), dlen);
 
         byte[] b = new byte[16];
         Marshal.Copy(buffer, b, 0, 16);
@@ -596,9 +582,9 @@ internal sealed class NamedPipeClient
 
         IntPtr buffer = Marshal.AllocHGlobal(16);
         Marshal.WriteInt32(buffer, ivs);
-        Marshal.WriteInt32(IntPtr_Add(buffer, 4), t);
-        Marshal.WriteInt32(IntPtr_Add(buffer, 8), tlen);
-        Marshal.WriteInt32(IntPtr_Add(buffer, 12), dlen);
+        Marshal.WriteInt32(IntPtr.Add(buffer, 4), t);
+        Marshal.WriteInt32(IntPtr.Add(buffer, 8), tlen);
+        Marshal.WriteInt32(IntPtr.Add(buffer, 12), dlen);
 
         byte[] b = new byte[16];
         Marshal.Copy(buffer, b, 0, 16);
@@ -636,9 +622,9 @@ internal sealed class NamedPipeClient
 
         IntPtr buffer = Marshal.AllocHGlobal(16);
         Marshal.WriteInt32(buffer, data.Header.Magic);
-        Marshal.WriteInt32(IntPtr_Add(buffer, 4), type);
-        Marshal.WriteInt32(IntPtr_Add(buffer, 8), tlen);
-        Marshal.WriteInt32(IntPtr_Add(buffer, 12), dlen);
+        Marshal.WriteInt32(IntPtr.Add(buffer, 4), type);
+        Marshal.WriteInt32(IntPtr.Add(buffer, 8), tlen);
+        Marshal.WriteInt32(IntPtr.Add(buffer, 12), dlen);
 
         byte[] b = new byte[16];
         Marshal.Copy(buffer, b, 0, 16);

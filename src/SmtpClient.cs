@@ -4145,9 +4145,9 @@ namespace EASendMail
             IntPtr dest = Marshal.AllocHGlobal(16);
 
             Marshal.WriteInt32(dest, szSig);
-            Marshal.WriteInt32(GetIntPtrPos(dest, 4), iType);
-            Marshal.WriteInt32(GetIntPtrPos(dest, 8), headerIDLen);
-            Marshal.WriteInt32(GetIntPtrPos(dest, 12), realMessageIDLen);
+            Marshal.WriteInt32(IntPtr.Add(dest, 4), iType);
+            Marshal.WriteInt32(IntPtr.Add(dest, 8), headerIDLen);
+            Marshal.WriteInt32(IntPtr.Add(dest, 12), realMessageIDLen);
 
             Marshal.Copy(dest, rawdata, 0, 16);
 
@@ -4489,7 +4489,7 @@ namespace EASendMail
                 {
 
                     IntPtr nPayloadBuf = Marshal.AllocHGlobal((int)MsgSize);
-                    IntPtr nDataBuf = GetIntPtrPos(nPayloadBuf, (int)secSize.HeaderSize);
+                    IntPtr nDataBuf = IntPtr.Add(nPayloadBuf, (int)secSize.HeaderSize);
 
                     int count = nRemain;
                     if (nRemain > (int)(secSize.MaximumMessageSize - 1))
@@ -4530,22 +4530,22 @@ namespace EASendMail
                     ab1.BufferSize = secSize.HeaderSize;
                     ab1.BufferPointer = nPayloadBuf;
                     ab1.BufferType = SspiNative.SecBufferStreamAlt;
-                    Marshal.StructureToPtr(ab1, GetIntPtrPos(pt1, count2 * nSizeOfBuffer), bunicode);
+                    Marshal.StructureToPtr(ab1, IntPtr.Add(pt1, count2 * nSizeOfBuffer), bunicode);
 
                     count2++;
                     ab1 = new SspiNative.SecBuffer();
                     ab1.BufferSize = (UInt32)count;
                     ab1.BufferPointer = nDataBuf;
                     ab1.BufferType = SspiNative.SecBufferEmptyType;
-                    Marshal.StructureToPtr(ab1, GetIntPtrPos(pt1, count2 * nSizeOfBuffer), bunicode);
+                    Marshal.StructureToPtr(ab1, IntPtr.Add(pt1, count2 * nSizeOfBuffer), bunicode);
 
                     count2++;
 
                     ab1 = new SspiNative.SecBuffer();
                     ab1.BufferSize = secSize.TrailerSize;
-                    ab1.BufferPointer = GetIntPtrPos(nDataBuf, count);
+                    ab1.BufferPointer = IntPtr.Add(nDataBuf, count);
                     ab1.BufferType = SspiNative.SecBufferPadAlt;
-                    Marshal.StructureToPtr(ab1, GetIntPtrPos(pt1, count2 * nSizeOfBuffer), bunicode);
+                    Marshal.StructureToPtr(ab1, IntPtr.Add(pt1, count2 * nSizeOfBuffer), bunicode);
 
                     count2++;
 
@@ -4553,7 +4553,7 @@ namespace EASendMail
                     ab1.BufferSize = 0;
                     ab1.BufferPointer = IntPtr.Zero;
                     ab1.BufferType = SspiNative.NativeZeroValueAlt;
-                    Marshal.StructureToPtr(ab1, GetIntPtrPos(pt1, count2 * nSizeOfBuffer), bunicode);
+                    Marshal.StructureToPtr(ab1, IntPtr.Add(pt1, count2 * nSizeOfBuffer), bunicode);
                     count2++;
 
                     MessageDesc.Version = 4;
@@ -4574,7 +4574,7 @@ namespace EASendMail
                     count2 = 0;
                     while (count2 < 3)
                     {
-                        ab1 = (SspiNative.SecBuffer)Marshal.PtrToStructure(GetIntPtrPos(pt1, count2 * nSizeOfBuffer), typeof(SspiNative.SecBuffer));
+                        ab1 = (SspiNative.SecBuffer)Marshal.PtrToStructure(IntPtr.Add(pt1, count2 * nSizeOfBuffer), typeof(SspiNative.SecBuffer));
 
                         cbSize += (int)ab1.BufferSize;
 
@@ -4657,7 +4657,7 @@ namespace EASendMail
                     ab1.BufferSize = 0;
                     ab1.BufferPointer = IntPtr.Zero;
                     ab1.BufferType = SspiNative.NativeZeroValueAlt;
-                    Marshal.StructureToPtr(ab1, GetIntPtrPos(ptrbufdesc, num * nSizeOfBuffer), bunicode);
+                    Marshal.StructureToPtr(ab1, IntPtr.Add(ptrbufdesc, num * nSizeOfBuffer), bunicode);
 
                     num++;
                 }
@@ -4687,7 +4687,7 @@ namespace EASendMail
 
                 for (num = 0; num < 4; num++)
                 {
-                    ab1 = (SspiNative.SecBuffer)Marshal.PtrToStructure(GetIntPtrPos(ptrbufdesc, num * nSizeOfBuffer), typeof(SspiNative.SecBuffer));
+                    ab1 = (SspiNative.SecBuffer)Marshal.PtrToStructure(IntPtr.Add(ptrbufdesc, num * nSizeOfBuffer), typeof(SspiNative.SecBuffer));
 
                     if (ab1.BufferType == SspiNative.SecBufferEmptyType)
                     {
@@ -4722,24 +4722,6 @@ namespace EASendMail
             return response;
         }
 
-        /// <summary>
-        ///   Offset IntPtr
-        /// </summary>
-        private static IntPtr GetIntPtrPos(IntPtr p, int k)
-        {
-            if (Marshal.SizeOf(typeof(IntPtr)) == Marshal.SizeOf(typeof(int)))
-            {
-                int iptr = p.ToInt32();
-                iptr = iptr + k;
-                return new IntPtr(iptr);
-            }
-
-            long nptr = p.ToInt64();
-            nptr = nptr + k;
-            return new IntPtr(nptr);
-        }
-
-        
         private void NegotiateSsl(object newServer)
         {
             const bool bunicode = true;
@@ -4812,7 +4794,7 @@ namespace EASendMail
                     m_secBuffer1.BufferType = SspiNative.NativeZeroValueAlt;
                     m_secBuffer1.BufferPointer = IntPtr.Zero;
                     m_secBuffer1.BufferSize = 0;
-                    Marshal.StructureToPtr(m_secBuffer1, GetIntPtrPos(secbuffer0, nSizeOfBuffer), bunicode);
+                    Marshal.StructureToPtr(m_secBuffer1, IntPtr.Add(secbuffer0, nSizeOfBuffer), bunicode);
 
                     SspiNative.SecBufferDesc m_SecBufferDesc;
                     m_SecBufferDesc = new SspiNative.SecBufferDesc();
@@ -4910,7 +4892,7 @@ namespace EASendMail
                                 Marshal.PtrToStructure(ptrPayload, typeof(SspiNative.SecBufferDesc));
 
                             IntPtr inBuffers = m_SecBufferDesc.Buffers;
-                            m_secBuffer1 = (SspiNative.SecBuffer)Marshal.PtrToStructure(GetIntPtrPos(inBuffers, nSizeOfBuffer), typeof(SspiNative.SecBuffer));
+                            m_secBuffer1 = (SspiNative.SecBuffer)Marshal.PtrToStructure(IntPtr.Add(inBuffers, nSizeOfBuffer), typeof(SspiNative.SecBuffer));
                             if (m_secBuffer1.BufferType == SspiNative.SecBufferTokenAlt && m_secBuffer1.BufferSize > 0)
                             {
                                 s_bufferRecv = new byte[(int)m_secBuffer1.BufferSize];
@@ -4939,7 +4921,7 @@ namespace EASendMail
                                 Marshal.PtrToStructure(ptrPayload, typeof(SspiNative.SecBufferDesc));
 
                             IntPtr inBuffers = m_SecBufferDesc.Buffers;
-                            m_secBuffer1 = (SspiNative.SecBuffer)Marshal.PtrToStructure(GetIntPtrPos(inBuffers, nSizeOfBuffer), typeof(SspiNative.SecBuffer));
+                            m_secBuffer1 = (SspiNative.SecBuffer)Marshal.PtrToStructure(IntPtr.Add(inBuffers, nSizeOfBuffer), typeof(SspiNative.SecBuffer));
                             if (m_secBuffer1.BufferType == SspiNative.SecBufferTokenAlt && m_secBuffer1.BufferSize > 0)
                             {
                                 // keep the extra data for the next round
