@@ -72,19 +72,19 @@ internal class SspiNative
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Ansi)]
     public struct ChannelBindings 
     {
-        public UInt32 AddressType;
-        public UInt16 AddressLength;
-        public UInt16 Flags;
-        public UInt32 Offset;
+        public UInt32 Capabilities;
+        public UInt16 Version;
+        public UInt16 RpcId;
+        public UInt32 MaxToken;
         public IntPtr Name;
-        public IntPtr Size;
+        public IntPtr Comment;
     }
 
     [StructLayout(LayoutKind.Sequential, Pack=4, CharSet = CharSet.Ansi)]
     public struct SecBufferDesc 
     {
-        public UInt32 Count; 
         public UInt32 Version; 
+        public UInt32 Count; 
         public IntPtr Buffers;
     }
 
@@ -190,51 +190,43 @@ internal class SspiNative
     public static readonly uint CredentialFlagsBase = 41984;
 
     //Credential use flag
-    public static readonly uint CredentialUseOutbound = 1;
-    public static readonly uint CredentialUseInbound = 2;
-    public static readonly uint CredentialUseBoth = 3;
-    public static readonly uint CredentialUseDefault = 4;
+    public static readonly uint SECPKG_CRED_INBOUND = 1;
+    public static readonly uint SECPKG_CRED_OUTBOUND = 2;
+    public static readonly uint SECPKG_CRED_BOTH = 3;
+    public static readonly uint SECPKG_CRED_DEFAULT = 4;
 
     public static readonly uint ErrorSeverityMask = 0xF0000000;
 
-    public static readonly uint DelegateFlag = 16;
-    public static readonly uint MutualAuthFlag = 8;
-    public static readonly uint ReplayDetectFlag = 16;
-    public static readonly uint SequenceDetectFlag = 32;
-    public static readonly uint ReplayOrSequenceFlags = ReplayDetectFlag | SequenceDetectFlag;
-    public static readonly uint ConfidentialityFlagShort = 4;
-    public static readonly uint ChannelBindingFlagA = 64;
-    public static readonly uint ChannelBindingFlagB = 128;
-    public static readonly uint ChannelBindingFlags = ChannelBindingFlagA | ChannelBindingFlagB;
-    public static readonly uint IntegrityFlagShort = 4;
-    public static readonly uint ConfidentialFlagShort = 8;
-    public static readonly uint IntegrityOrConfidentialityFlags = IntegrityFlagShort | ConfidentialFlagShort;
-    public static readonly uint NoFlags = 0;
+    public static readonly uint SCH_CRED_NO_DEFAULT_CREDS = 16;
+    public static readonly uint SCH_CRED_MANUAL_CRED_VALIDATION = 8;
+    public static readonly uint SP_PROT_SSL3_CLIENT = 32;
+    public static readonly uint SCHANNEL_CRED_VERSION = 4;
+    public static readonly uint SP_PROT_TLS1_CLIENT = 128;
+    public static readonly uint SP_PROT_SSL2_CLIENT = 8;
+    public static readonly uint SEC_E_OK = 0;
 
-    public static readonly uint StatusContinueNeeded = 590610;
-    public static readonly uint StatusCompleteNeeded = 590612;
-    public static readonly uint StatusCompleteAndContinue = 590611;
-    public static readonly uint StatusLogonDenied = 0x80090318;
-    public static readonly uint StatusInvalidToken = 590624;
+    public static readonly uint SEC_I_CONTINUE_NEEDED = 590610;
+    public static readonly uint SEC_I_COMPLETE_AND_CONTINUE = 590612;
+    public static readonly uint SEC_I_COMPLETE_NEEDED = 590611;
+    public static readonly uint SEC_E_INCOMPLETE_MESSAGE = 0x80090318;
+    public static readonly uint SEC_I_INCOMPLETE_CREDENTIALS = 590624;
 
-    public static readonly uint SecBufferDataType = 4;
-    public static readonly uint SecBufferTokenType = 2;
-    public static readonly uint SecBufferPaddingType = 8;
-    public static readonly uint SecBufferStreamType = 4;
-    public static readonly uint SecBufferDataFlag = 16;
-    public static readonly uint SecBufferReadOnlyFlag = 256;
-    public static readonly uint SecBufferSignFlag = 16384;
-    public static readonly uint SecBufferEncryptFlag = 32768;
-    public static readonly uint SecBufferExtraFlag = 16;
-    public static readonly uint NativeZeroValue = 0;
-    public static readonly uint NativeZeroValueAlt = 0;
-    public static readonly uint SecBufferEmptyType = 1;
-    public static readonly uint SecBufferDataTypeAlt = 2;
-    public static readonly uint SecBufferTokenAlt = 5;
-    public static readonly uint SecBufferPadAlt = 6;
-    public static readonly uint SecBufferStreamAlt = 7;
-    public static readonly uint SecBufferSignatureType = 89;
-    public static readonly int SchannelVersion = 2;
+    public static readonly uint SECPKG_ATTR_STREAM_SIZES = 4;
+    public static readonly uint ISC_REQ_SEQUENCE_DETECT = 8;
+    public static readonly uint ISC_REQ_REPLAY_DETECT = 4;
+    public static readonly uint ISC_REQ_CONFIDENTIALITY = 16;
+    public static readonly uint ISC_REQ_ALLOCATE_MEMORY = 256;
+    public static readonly uint ISC_REQ_EXTENDED_ERROR = 16384;
+    public static readonly uint ISC_REQ_STREAM = 32768;
+    public static readonly uint SECURITY_NATIVE_DREP = 16;
+    public static readonly uint SECBUFFER_VERSION = 0;
+    public static readonly uint SECBUFFER_EMPTY = 0;
+    public static readonly uint SECBUFFER_DATA = 1;
+    public static readonly uint SECBUFFER_TOKEN = 2;
+    public static readonly uint SECBUFFER_EXTRA = 5;
+    public static readonly uint SECBUFFER_STREAM_TRAILER = 6;
+    public static readonly uint SECBUFFER_STREAM_HEADER = 7;
+    public static readonly int SEC_WINNT_AUTH_IDENTITY_UNICODE = 2;
 
     #endregion;
 

@@ -561,7 +561,7 @@ namespace EASendMail
 
                 IntPtr ptrPI = IntPtr.Zero;
                 res = SspiNative.QuerySecurityPackageInfoW(inst, ref ptrPI);
-                if (res != (long)SspiNative.NoFlags)
+                if (res != (long)SspiNative.SEC_E_OK)
                 {
                     throw new Win32Exception();
                 }
@@ -569,14 +569,14 @@ namespace EASendMail
                 SspiNative.ChannelBindings sp = (SspiNative.ChannelBindings)
                     Marshal.PtrToStructure(ptrPI, typeof(SspiNative.ChannelBindings));
 
-                uint MaxTokenSize = sp.Offset;
+                uint MaxTokenSize = sp.MaxToken;
 
                 pAuthBuffer = Marshal.AllocHGlobal((int)MaxTokenSize);
 
                 SspiNative.FreeContextBuffer(ptrPI);
 
                 SspiNative.AuthIdentity ai = new SspiNative.AuthIdentity();
-                ai.Flags = (UInt32)SspiNative.SchannelVersion;
+                ai.Flags = (UInt32)SspiNative.SEC_WINNT_AUTH_IDENTITY_UNICODE;
 
                 string responseUser = user;
                 string responseDomain = "";
@@ -780,7 +780,7 @@ namespace EASendMail
                 {
                     res = SspiNative.AcquireCredentialsHandleW(IntPtr.Zero,
                                                       package,
-                                                      SspiNative.CredentialUseInbound,
+                                                      SspiNative.SECPKG_CRED_OUTBOUND,
                                                       IntPtr.Zero,
                                                       authData,
                                                       IntPtr.Zero,
@@ -805,23 +805,23 @@ namespace EASendMail
                 ptrInBuffer = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(SspiNative.SecBuffer)));
 
                 outBuffer.BufferSize = outTokenSize;
-                outBuffer.BufferType = SspiNative.SecBufferDataTypeAlt;
+                outBuffer.BufferType = SspiNative.SECBUFFER_TOKEN;
                 outBuffer.BufferPointer = outToken;
                 Marshal.StructureToPtr(outBuffer, ptrOutBuffer, bunicode);
 
-                outDesc.Count = SspiNative.NativeZeroValue;
-                outDesc.Version = 1;
+                outDesc.Version = SspiNative.SECBUFFER_VERSION;
+                outDesc.Count = 1;
                 outDesc.Buffers = ptrOutBuffer;
 
                 if (state.Initialized)
                 {
                     inBuffer.BufferSize = inTokenSize;
-                    inBuffer.BufferType = SspiNative.SecBufferDataTypeAlt;
+                    inBuffer.BufferType = SspiNative.SECBUFFER_TOKEN;
                     inBuffer.BufferPointer = inToken;
                     Marshal.StructureToPtr(inBuffer, ptrInBuffer, bunicode);
 
-                    inDesc.Count = 0;
-                    inDesc.Version = 1;
+                    inDesc.Version = SspiNative.SECBUFFER_VERSION;
+                    inDesc.Count = 1;
                     inDesc.Buffers = ptrInBuffer;
                 }
 
@@ -846,7 +846,7 @@ namespace EASendMail
                     IntPtr.Zero,
                     requiredFlags,
                     0,
-                    SspiNative.SecBufferExtraFlag,
+                    SspiNative.SECURITY_NATIVE_DREP,
                     state.Initialized ? ptrInDesc : IntPtr.Zero,
                     0,
                     ref newContext,
@@ -864,7 +864,7 @@ namespace EASendMail
 
                 state.Continue = true;
 
-                if (res == (int)SspiNative.StatusCompleteAndContinue || res == (int)SspiNative.StatusCompleteNeeded)
+                if (res == (int)SspiNative.SEC_I_COMPLETE_NEEDED || res == (int)SspiNative.SEC_I_COMPLETE_AND_CONTINUE)
                 {
                     res = SspiNative.CompleteAuthToken(ref state.ContextHandle, ptrOutDesc);
                     if (res < 0)
@@ -882,7 +882,7 @@ namespace EASendMail
                     state.Initialized = true;
                 }
 
-                done = (res != (int)SspiNative.StatusContinueNeeded && res != (int)SspiNative.StatusCompleteNeeded);
+                done = (res != (int)SspiNative.SEC_I_CONTINUE_NEEDED && res != (int)SspiNative.SEC_I_COMPLETE_AND_CONTINUE);
             }
             catch (Exception e)
             {
@@ -3688,7 +3688,7 @@ namespace EASendMail
                 {
                     IntPtr ptrPI = IntPtr.Zero;
                     if (SspiNative.QuerySecurityPackageInfoW(inst,
-                        ref ptrPI) != (long)SspiNative.NoFlags)
+                        ref ptrPI) != (long)SspiNative.SEC_E_OK)
                     {
                         throw new Win32Exception();
                     }
@@ -3697,14 +3697,14 @@ namespace EASendMail
                         Marshal.PtrToStructure(ptrPI,
                         typeof(SspiNative.ChannelBindings));
 
-                    uint MaxTokenSize = sp.Offset;
+                    uint MaxTokenSize = sp.MaxToken;
 
                     pAuthBuffer = Marshal.AllocHGlobal((int)MaxTokenSize);
 
                     SspiNative.FreeContextBuffer(ptrPI);
 
                     SspiNative.AuthIdentity ai = new SspiNative.AuthIdentity();
-                    ai.Flags = (UInt32)SspiNative.SchannelVersion;
+                    ai.Flags = (UInt32)SspiNative.SEC_WINNT_AUTH_IDENTITY_UNICODE;
 
 
                     // NTLM Proxy Authentication
@@ -4312,11 +4312,11 @@ namespace EASendMail
                     Marshal.WriteIntPtr(m_schannelCredentials.Certificates, cert.Context);
                 }
 
-                m_schannelCredentials.Version = SspiNative.ConfidentialityFlagShort;
-                m_schannelCredentials.Protocols = SspiNative.ChannelBindingFlagB | SspiNative.SequenceDetectFlag | SspiNative.ConfidentialFlagShort;
+                m_schannelCredentials.Version = SspiNative.SCHANNEL_CRED_VERSION;
+                m_schannelCredentials.Protocols = SspiNative.SP_PROT_TLS1_CLIENT | SspiNative.SP_PROT_SSL3_CLIENT | SspiNative.SP_PROT_SSL2_CLIENT;
                 m_schannelCredentials.AlgorithmCount = 0;
                 m_schannelCredentials.Algorithms = IntPtr.Zero;
-                m_schannelCredentials.Flags = SspiNative.DelegateFlag | SspiNative.MutualAuthFlag;
+                m_schannelCredentials.Flags = SspiNative.SCH_CRED_NO_DEFAULT_CREDS | SspiNative.SCH_CRED_MANUAL_CRED_VALIDATION;
 
                 IntPtr ptr2 = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(SspiNative.SchannelCredentials)));
                 Marshal.StructureToPtr(m_schannelCredentials, ptr2, bunicode);
@@ -4325,7 +4325,7 @@ namespace EASendMail
 
                 res = SspiNative.AcquireCredentialsHandleW(IntPtr.Zero,
                                                       ptrInst,
-                                                      SspiNative.CredentialUseInbound,
+                                                      SspiNative.SECPKG_CRED_OUTBOUND,
                                                       IntPtr.Zero,
                                                       ptr2,
                                                       IntPtr.Zero,
@@ -4340,7 +4340,7 @@ namespace EASendMail
                 Marshal.FreeHGlobal(ptr2);
                 
 
-                if (res != (int)SspiNative.NoFlags)
+                if (res != (int)SspiNative.SEC_E_OK)
                 {
                     throw new Win32Exception(res);
                 }
@@ -4385,25 +4385,25 @@ namespace EASendMail
 
                 buffer.BufferSize = 0;
                 buffer.BufferPointer = IntPtr.Zero;
-                buffer.BufferType = SspiNative.SecBufferDataTypeAlt;
+                buffer.BufferType = SspiNative.SECBUFFER_TOKEN;
 
                 ptrSecBuffer = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(SspiNative.SecBuffer)));
                 Marshal.StructureToPtr(buffer, ptrSecBuffer, bunicode);
 
-                bufferDesc.Version = 1;
-                bufferDesc.Count = SspiNative.NativeZeroValue;
+                bufferDesc.Count = 1;
+                bufferDesc.Version = SspiNative.SECBUFFER_VERSION;
                 bufferDesc.Buffers = ptrSecBuffer;
 
                 ptrSecBufferDesc = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(SspiNative.SecBufferDesc)));
                 Marshal.StructureToPtr(bufferDesc, ptrSecBufferDesc, bunicode);
 
-                requiredFlags = SspiNative.SecBufferPaddingType | SspiNative.SecBufferStreamType | SspiNative.SecBufferDataFlag | SspiNative.SecBufferSignFlag | SspiNative.SecBufferReadOnlyFlag | SspiNative.SecBufferEncryptFlag;
+                requiredFlags = SspiNative.ISC_REQ_SEQUENCE_DETECT | SspiNative.ISC_REQ_REPLAY_DETECT | SspiNative.ISC_REQ_CONFIDENTIALITY | SspiNative.ISC_REQ_EXTENDED_ERROR | SspiNative.ISC_REQ_ALLOCATE_MEMORY | SspiNative.ISC_REQ_STREAM;
 
                 IntPtr ptrInst = Marshal.StringToBSTR(m_server.Server);
 
                 res = SspiNative.InitializeSecurityContextW(ref this.m_credentialHandle, IntPtr.Zero,
                                                     ptrInst, requiredFlags, 0,
-                                                    SspiNative.SecBufferExtraFlag, IntPtr.Zero, 0,
+                                                    SspiNative.SECURITY_NATIVE_DREP, IntPtr.Zero, 0,
                                                     ref this.m_contextHandle, ptrSecBufferDesc,
                                                     ref outFlags, ptrTSC);
 
@@ -4418,7 +4418,7 @@ namespace EASendMail
                 ptrSecBuffer = IntPtr.Zero;
 
 
-                if (res != (int)SspiNative.StatusContinueNeeded)
+                if (res != (int)SspiNative.SEC_I_CONTINUE_NEEDED)
                 {
                     throw new Win32Exception(res);
                 }
@@ -4473,7 +4473,7 @@ namespace EASendMail
                 IntPtr var = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(SspiNative.StreamSizes)));
                 Marshal.StructureToPtr(secSize, var, bunicode);
 
-                res = SspiNative.QueryContextAttributes(ref m_contextHandle, SspiNative.SecBufferDataType, var);
+                res = SspiNative.QueryContextAttributes(ref m_contextHandle, SspiNative.SECPKG_ATTR_STREAM_SIZES, var);
 
                 secSize = (SspiNative.StreamSizes)Marshal.PtrToStructure(var, typeof(SspiNative.StreamSizes));
                 Marshal.FreeHGlobal(var);
@@ -4529,14 +4529,14 @@ namespace EASendMail
 
                     ab1.BufferSize = secSize.HeaderSize;
                     ab1.BufferPointer = nPayloadBuf;
-                    ab1.BufferType = SspiNative.SecBufferStreamAlt;
+                    ab1.BufferType = SspiNative.SECBUFFER_STREAM_HEADER;
                     Marshal.StructureToPtr(ab1, IntPtr.Add(pt1, count2 * nSizeOfBuffer), bunicode);
 
                     count2++;
                     ab1 = new SspiNative.SecBuffer();
                     ab1.BufferSize = (UInt32)count;
                     ab1.BufferPointer = nDataBuf;
-                    ab1.BufferType = SspiNative.SecBufferEmptyType;
+                    ab1.BufferType = SspiNative.SECBUFFER_DATA;
                     Marshal.StructureToPtr(ab1, IntPtr.Add(pt1, count2 * nSizeOfBuffer), bunicode);
 
                     count2++;
@@ -4544,7 +4544,7 @@ namespace EASendMail
                     ab1 = new SspiNative.SecBuffer();
                     ab1.BufferSize = secSize.TrailerSize;
                     ab1.BufferPointer = IntPtr.Add(nDataBuf, count);
-                    ab1.BufferType = SspiNative.SecBufferPadAlt;
+                    ab1.BufferType = SspiNative.SECBUFFER_STREAM_TRAILER;
                     Marshal.StructureToPtr(ab1, IntPtr.Add(pt1, count2 * nSizeOfBuffer), bunicode);
 
                     count2++;
@@ -4552,13 +4552,13 @@ namespace EASendMail
                     ab1 = new SspiNative.SecBuffer();
                     ab1.BufferSize = 0;
                     ab1.BufferPointer = IntPtr.Zero;
-                    ab1.BufferType = SspiNative.NativeZeroValueAlt;
+                    ab1.BufferType = SspiNative.SECBUFFER_EMPTY;
                     Marshal.StructureToPtr(ab1, IntPtr.Add(pt1, count2 * nSizeOfBuffer), bunicode);
                     count2++;
 
-                    MessageDesc.Version = 4;
+                    MessageDesc.Count = 4;
                     MessageDesc.Buffers = pt1;
-                    MessageDesc.Count = SspiNative.NativeZeroValue;
+                    MessageDesc.Version = SspiNative.SECBUFFER_VERSION;
 
                     res = SspiNative.EncryptMessage(ref m_contextHandle,
                     0, ref MessageDesc, 0);
@@ -4647,7 +4647,7 @@ namespace EASendMail
                 SspiNative.SecBuffer ab1 = new SspiNative.SecBuffer();
                 ab1.BufferSize = (uint)bytesLength;
                 ab1.BufferPointer = ptrReserve;
-                ab1.BufferType = SspiNative.SecBufferEmptyType;
+                ab1.BufferType = SspiNative.SECBUFFER_DATA;
                 Marshal.StructureToPtr(ab1, ptrbufdesc, bunicode);
 
                 int num = 1;
@@ -4656,21 +4656,21 @@ namespace EASendMail
                     ab1 = new SspiNative.SecBuffer();
                     ab1.BufferSize = 0;
                     ab1.BufferPointer = IntPtr.Zero;
-                    ab1.BufferType = SspiNative.NativeZeroValueAlt;
+                    ab1.BufferType = SspiNative.SECBUFFER_EMPTY;
                     Marshal.StructureToPtr(ab1, IntPtr.Add(ptrbufdesc, num * nSizeOfBuffer), bunicode);
 
                     num++;
                 }
 
-                msgRecv.Version = 4;
+                msgRecv.Count = 4;
                 msgRecv.Buffers = ptrbufdesc;
-                msgRecv.Count = SspiNative.NativeZeroValue;
+                msgRecv.Version = SspiNative.SECBUFFER_VERSION;
 
                 uint num2 = 0;
 
                 res = SspiNative.DecryptMessage(ref m_contextHandle, ref msgRecv, 0, ref num2);
 
-                if (res == unchecked((int)SspiNative.StatusLogonDenied))
+                if (res == unchecked((int)SspiNative.SEC_E_INCOMPLETE_MESSAGE))
                 {
                     // Read more data from the server
                     Marshal.FreeHGlobal(ptrbufdesc);
@@ -4689,13 +4689,13 @@ namespace EASendMail
                 {
                     ab1 = (SspiNative.SecBuffer)Marshal.PtrToStructure(IntPtr.Add(ptrbufdesc, num * nSizeOfBuffer), typeof(SspiNative.SecBuffer));
 
-                    if (ab1.BufferType == SspiNative.SecBufferEmptyType)
+                    if (ab1.BufferType == SspiNative.SECBUFFER_DATA)
                     {
                         response = new byte[(int)ab1.BufferSize];
 
                         Marshal.Copy(ab1.BufferPointer, response, 0, (int)ab1.BufferSize);
                     }
-                    else if (ab1.BufferType == SspiNative.SecBufferTokenAlt)
+                    else if (ab1.BufferType == SspiNative.SECBUFFER_EXTRA)
                     {
                         s_bufferRecv = new byte[(int)ab1.BufferSize];
 
@@ -4743,7 +4743,7 @@ namespace EASendMail
             IntPtr secbufferDesc = IntPtr.Zero;
             IntPtr secbuffer = IntPtr.Zero;
 
-            contextAttrib = SspiNative.SecBufferPaddingType | SspiNative.SecBufferStreamType | SspiNative.SecBufferDataFlag | SspiNative.SecBufferSignFlag | SspiNative.SecBufferReadOnlyFlag | SspiNative.SecBufferEncryptFlag;
+            contextAttrib = SspiNative.ISC_REQ_SEQUENCE_DETECT | SspiNative.ISC_REQ_REPLAY_DETECT | SspiNative.ISC_REQ_CONFIDENTIALITY | SspiNative.ISC_REQ_EXTENDED_ERROR | SspiNative.ISC_REQ_ALLOCATE_MEMORY | SspiNative.ISC_REQ_STREAM;
 
 
             try
@@ -4751,14 +4751,14 @@ namespace EASendMail
                 int nPayload = 0;
 
                 // start handshake
-                res = (int)SspiNative.StatusContinueNeeded;
+                res = (int)SspiNative.SEC_I_CONTINUE_NEEDED;
 
-                while (res == (int)SspiNative.StatusContinueNeeded ||
-                    res == unchecked((int)SspiNative.StatusLogonDenied) ||
-                    res == unchecked((int)SspiNative.StatusInvalidToken))
+                while (res == (int)SspiNative.SEC_I_CONTINUE_NEEDED ||
+                    res == unchecked((int)SspiNative.SEC_E_INCOMPLETE_MESSAGE) ||
+                    res == unchecked((int)SspiNative.SEC_I_INCOMPLETE_CREDENTIALS))
                 {
 
-                    if (nPayload == 0 || res == unchecked((int)SspiNative.StatusLogonDenied))
+                    if (nPayload == 0 || res == unchecked((int)SspiNative.SEC_E_INCOMPLETE_MESSAGE))
                     {
                         // Read from network
                         int size_read = ReceiveSocket(outPayload, nPayload, readsize - nPayload);
@@ -4777,7 +4777,7 @@ namespace EASendMail
                     // input buffers: received data and an empty buffer for extra data
                     SspiNative.SecBuffer m_secBuffer1 = new SspiNative.SecBuffer();
 
-                    m_secBuffer1.BufferType = SspiNative.SecBufferDataTypeAlt;
+                    m_secBuffer1.BufferType = SspiNative.SECBUFFER_TOKEN;
                     m_secBuffer1.BufferPointer = Payload;
                     m_secBuffer1.BufferSize = (uint)nPayload;
 
@@ -4791,7 +4791,7 @@ namespace EASendMail
                     Marshal.StructureToPtr(m_secBuffer1, secbuffer0, bunicode);
 
                     m_secBuffer1 = new SspiNative.SecBuffer();
-                    m_secBuffer1.BufferType = SspiNative.NativeZeroValueAlt;
+                    m_secBuffer1.BufferType = SspiNative.SECBUFFER_EMPTY;
                     m_secBuffer1.BufferPointer = IntPtr.Zero;
                     m_secBuffer1.BufferSize = 0;
                     Marshal.StructureToPtr(m_secBuffer1, IntPtr.Add(secbuffer0, nSizeOfBuffer), bunicode);
@@ -4799,9 +4799,9 @@ namespace EASendMail
                     SspiNative.SecBufferDesc m_SecBufferDesc;
                     m_SecBufferDesc = new SspiNative.SecBufferDesc();
 
-                    m_SecBufferDesc.Version = 2;
+                    m_SecBufferDesc.Count = 2;
                     m_SecBufferDesc.Buffers = secbuffer0;
-                    m_SecBufferDesc.Count = SspiNative.NativeZeroValue;
+                    m_SecBufferDesc.Version = SspiNative.SECBUFFER_VERSION;
 
                     if (ptrPayload != IntPtr.Zero)
                     {
@@ -4819,7 +4819,7 @@ namespace EASendMail
                     m_secBuffer = new SspiNative.SecBuffer();
                     m_secBuffer.BufferSize = 0;
                     m_secBuffer.BufferPointer = IntPtr.Zero;
-                    m_secBuffer.BufferType = SspiNative.SecBufferDataTypeAlt;
+                    m_secBuffer.BufferType = SspiNative.SECBUFFER_TOKEN;
 
                     if (secbuffer != IntPtr.Zero)
                     {
@@ -4829,8 +4829,8 @@ namespace EASendMail
                     secbuffer = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(SspiNative.SecBuffer)));
                     Marshal.StructureToPtr(m_secBuffer, secbuffer, bunicode);
 
-                    m_SecBufferDesc1.Version = 1;
-                    m_SecBufferDesc1.Count = SspiNative.NativeZeroValue;
+                    m_SecBufferDesc1.Count = 1;
+                    m_SecBufferDesc1.Version = SspiNative.SECBUFFER_VERSION;
                     m_SecBufferDesc1.Buffers = secbuffer;
 
                     if (secbufferDesc != IntPtr.Zero)
@@ -4853,7 +4853,7 @@ namespace EASendMail
                         ref m_credentialHandle, ptrPI,
                         IntPtr.Zero,
                         contextAttrib, 0,
-                        SspiNative.SecBufferExtraFlag,
+                        SspiNative.SECURITY_NATIVE_DREP,
                         ptrPayload,
                         0,
                         ref tempContext,
@@ -4862,8 +4862,8 @@ namespace EASendMail
                     m_contextHandle = (SspiNative.SecurityHandle)Marshal.PtrToStructure(ptrPI, typeof(SspiNative.SecurityHandle));
                     Marshal.FreeHGlobal(ptrPI);
 
-                    if (res == (int)SspiNative.NoFlags || res == (int)SspiNative.StatusContinueNeeded ||
-                        (res < 0 && (responseFlags & SspiNative.SecBufferSignFlag) > 0))
+                    if (res == (int)SspiNative.SEC_E_OK || res == (int)SspiNative.SEC_I_CONTINUE_NEEDED ||
+                        (res < 0 && (responseFlags & SspiNative.ISC_REQ_EXTENDED_ERROR) > 0))
                     {
                         m_SecBufferDesc1 = (SspiNative.SecBufferDesc)Marshal.PtrToStructure(secbufferDesc, typeof(SspiNative.SecBufferDesc));
                         SspiNative.SecBuffer m_secBufferout = (SspiNative.SecBuffer)Marshal.PtrToStructure(m_SecBufferDesc1.Buffers, typeof(SspiNative.SecBuffer));
@@ -4881,9 +4881,9 @@ namespace EASendMail
                         }
                     }
 
-                    if (res != unchecked((int)SspiNative.StatusLogonDenied))
+                    if (res != unchecked((int)SspiNative.SEC_E_INCOMPLETE_MESSAGE))
                     {
-                        if (res == (int)SspiNative.NoFlags)
+                        if (res == (int)SspiNative.SEC_E_OK)
                         {
                             // finished
                             m_contextCreated = true;
@@ -4893,7 +4893,7 @@ namespace EASendMail
 
                             IntPtr inBuffers = m_SecBufferDesc.Buffers;
                             m_secBuffer1 = (SspiNative.SecBuffer)Marshal.PtrToStructure(IntPtr.Add(inBuffers, nSizeOfBuffer), typeof(SspiNative.SecBuffer));
-                            if (m_secBuffer1.BufferType == SspiNative.SecBufferTokenAlt && m_secBuffer1.BufferSize > 0)
+                            if (m_secBuffer1.BufferType == SspiNative.SECBUFFER_EXTRA && m_secBuffer1.BufferSize > 0)
                             {
                                 s_bufferRecv = new byte[(int)m_secBuffer1.BufferSize];
                                 Buffer.BlockCopy(outPayload, (int)(nPayload - m_secBuffer1.BufferSize), s_bufferRecv, 0, (int)m_secBuffer1.BufferSize);
@@ -4911,9 +4911,9 @@ namespace EASendMail
                             throw new Win32Exception(res);
                         }
 
-                        if (res == unchecked((int)SspiNative.StatusInvalidToken))
+                        if (res == unchecked((int)SspiNative.SEC_I_INCOMPLETE_CREDENTIALS))
                         {
-                            res = (int)SspiNative.StatusContinueNeeded;
+                            res = (int)SspiNative.SEC_I_CONTINUE_NEEDED;
                         }
                         else
                         {
@@ -4922,7 +4922,7 @@ namespace EASendMail
 
                             IntPtr inBuffers = m_SecBufferDesc.Buffers;
                             m_secBuffer1 = (SspiNative.SecBuffer)Marshal.PtrToStructure(IntPtr.Add(inBuffers, nSizeOfBuffer), typeof(SspiNative.SecBuffer));
-                            if (m_secBuffer1.BufferType == SspiNative.SecBufferTokenAlt && m_secBuffer1.BufferSize > 0)
+                            if (m_secBuffer1.BufferType == SspiNative.SECBUFFER_EXTRA && m_secBuffer1.BufferSize > 0)
                             {
                                 // keep the extra data for the next round
                                 s_bufferRecv = new byte[(int)m_secBuffer1.BufferSize];
