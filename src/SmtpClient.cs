@@ -249,7 +249,7 @@ namespace EASendMail
         private SspiNative.SecurityHandle m_contextHandle = new SspiNative.SecurityHandle();
 
         // decrypted data left over from the last TLS record
-        private byte[] s_bufferRecv = new byte[0];
+        private byte[] m_bufferRecv = new byte[0];
 
         private static RemoteCertificateValidationCallback s_owaCertificateValidation = null;
         private static RemoteCertificateValidationCallback s_davCertificateValidation = null;
@@ -1798,7 +1798,7 @@ namespace EASendMail
                 RemoteCertificateValidationCallback oldvalidate = System.Net.ServicePointManager.ServerCertificateValidationCallback;
                 if (s_owaCertificateValidation == null)
                 {
-                    s_owaCertificateValidation = new RemoteCertificateValidationCallback(CertificateValidation);
+                    s_owaCertificateValidation = new RemoteCertificateValidationCallback(OwaCertificateValidation);
                 }
                 System.Net.ServicePointManager.ServerCertificateValidationCallback = (RemoteCertificateValidationCallback)System.Delegate.Combine(oldvalidate, s_owaCertificateValidation);
                 
@@ -2015,7 +2015,7 @@ namespace EASendMail
                 RemoteCertificateValidationCallback oldvalidate = System.Net.ServicePointManager.ServerCertificateValidationCallback;
                 if (s_davCertificateValidation == null)
                 {
-                    s_davCertificateValidation = new RemoteCertificateValidationCallback(CertificateValidation1);
+                    s_davCertificateValidation = new RemoteCertificateValidationCallback(DavCertificateValidation);
                 }
                 System.Net.ServicePointManager.ServerCertificateValidationCallback = (RemoteCertificateValidationCallback)System.Delegate.Combine(oldvalidate, s_davCertificateValidation);
                 
@@ -2340,7 +2340,7 @@ namespace EASendMail
                 RemoteCertificateValidationCallback oldvalidate = System.Net.ServicePointManager.ServerCertificateValidationCallback;
                 if (s_ewsCertificateValidation == null)
                 {
-                    s_ewsCertificateValidation = new RemoteCertificateValidationCallback(CertificateValidation2);
+                    s_ewsCertificateValidation = new RemoteCertificateValidationCallback(EwsCertificateValidation);
                 }
                 System.Net.ServicePointManager.ServerCertificateValidationCallback = (RemoteCertificateValidationCallback)System.Delegate.Combine(oldvalidate, s_ewsCertificateValidation);
 
@@ -4697,9 +4697,9 @@ namespace EASendMail
                     }
                     else if (ab1.BufferType == SspiNative.SECBUFFER_EXTRA)
                     {
-                        s_bufferRecv = new byte[(int)ab1.BufferSize];
+                        m_bufferRecv = new byte[(int)ab1.BufferSize];
 
-                        Marshal.Copy(ab1.BufferPointer, s_bufferRecv, 0, (int)ab1.BufferSize);
+                        Marshal.Copy(ab1.BufferPointer, m_bufferRecv, 0, (int)ab1.BufferSize);
 
                     }
 
@@ -4895,12 +4895,12 @@ namespace EASendMail
                             m_secBuffer1 = (SspiNative.SecBuffer)Marshal.PtrToStructure(IntPtr.Add(inBuffers, nSizeOfBuffer), typeof(SspiNative.SecBuffer));
                             if (m_secBuffer1.BufferType == SspiNative.SECBUFFER_EXTRA && m_secBuffer1.BufferSize > 0)
                             {
-                                s_bufferRecv = new byte[(int)m_secBuffer1.BufferSize];
-                                Buffer.BlockCopy(outPayload, (int)(nPayload - m_secBuffer1.BufferSize), s_bufferRecv, 0, (int)m_secBuffer1.BufferSize);
+                                m_bufferRecv = new byte[(int)m_secBuffer1.BufferSize];
+                                Buffer.BlockCopy(outPayload, (int)(nPayload - m_secBuffer1.BufferSize), m_bufferRecv, 0, (int)m_secBuffer1.BufferSize);
                             }
                             else
                             {
-                                s_bufferRecv = new byte[0];
+                                m_bufferRecv = new byte[0];
                             }
 
                             break; // OK
@@ -4925,15 +4925,15 @@ namespace EASendMail
                             if (m_secBuffer1.BufferType == SspiNative.SECBUFFER_EXTRA && m_secBuffer1.BufferSize > 0)
                             {
                                 // keep the extra data for the next round
-                                s_bufferRecv = new byte[(int)m_secBuffer1.BufferSize];
+                                m_bufferRecv = new byte[(int)m_secBuffer1.BufferSize];
 
-                                Buffer.BlockCopy(outPayload, (int)(nPayload - m_secBuffer1.BufferSize), s_bufferRecv, 0, (int)m_secBuffer1.BufferSize);
+                                Buffer.BlockCopy(outPayload, (int)(nPayload - m_secBuffer1.BufferSize), m_bufferRecv, 0, (int)m_secBuffer1.BufferSize);
 
                                 nPayload = (int)m_secBuffer1.BufferSize;
 
-                                Buffer.BlockCopy(s_bufferRecv, 0, outPayload, 0, (int)nPayload);
+                                Buffer.BlockCopy(m_bufferRecv, 0, outPayload, 0, (int)nPayload);
 
-                                s_bufferRecv = new byte[0];
+                                m_bufferRecv = new byte[0];
 
                             }
                             else
@@ -5409,13 +5409,13 @@ namespace EASendMail
             {
                 bEnd = true;
 
-                // s_bufferRecv holds the data left over from the last TLS record
-                if (m_secure && s_bufferRecv.Length > 0)
+                // m_bufferRecv holds the data left over from the last TLS record
+                if (m_secure && m_bufferRecv.Length > 0)
                 {
-                    startIndex = s_bufferRecv.Length;
-                    receiveCount = s_bufferRecv.Length;
-                    Buffer.BlockCopy(s_bufferRecv, 0, response, 0, receiveCount);
-                    s_bufferRecv = new byte[0];
+                    startIndex = m_bufferRecv.Length;
+                    receiveCount = m_bufferRecv.Length;
+                    Buffer.BlockCopy(m_bufferRecv, 0, response, 0, receiveCount);
+                    m_bufferRecv = new byte[0];
                     bEnd = false;
                 }
 
@@ -5778,17 +5778,17 @@ namespace EASendMail
             }
         }
 
-        private static bool CertificateValidation(object sender, X509Certificate cert, X509Chain chain, SslPolicyErrors errors)
+        private static bool OwaCertificateValidation(object sender, X509Certificate cert, X509Chain chain, SslPolicyErrors errors)
         {
             return errors == SslPolicyErrors.None;
         }
 
-        private static bool CertificateValidation1(object sender, X509Certificate cert, X509Chain chain, SslPolicyErrors errors)
+        private static bool DavCertificateValidation(object sender, X509Certificate cert, X509Chain chain, SslPolicyErrors errors)
         {
             return errors == SslPolicyErrors.None;
         }
 
-        private static bool CertificateValidation2(object sender, X509Certificate cert, X509Chain chain, SslPolicyErrors errors)
+        private static bool EwsCertificateValidation(object sender, X509Certificate cert, X509Chain chain, SslPolicyErrors errors)
         {
             return errors == SslPolicyErrors.None;
         }
