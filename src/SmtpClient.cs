@@ -411,13 +411,13 @@ namespace EASendMail
             m_previousCommand = "RSET\r\n";
             Send(this.m_previousCommand);
 
-            string rsp = "";
-            string reply_code = "";
+            string rspcode = "";
+            string rspdesc = "";
             
-            ReceiveResponse(ref rsp, ref reply_code);
-            if (rsp[0] != '2')
+            ReceiveResponse(ref rspcode, ref rspdesc);
+            if (rspcode[0] != '2')
             {
-                SmtpServerException se = new SmtpServerException(rsp, reply_code);
+                SmtpServerException se = new SmtpServerException(rspcode, rspdesc);
                 se.SmtpConversation = this.m_smtpConversation.ToString();
                 se.Server = this.m_server.Copy();
                 se.PreviousCommand = m_previousCommand;
@@ -445,9 +445,9 @@ namespace EASendMail
             try
             {
                 Send(this.m_previousCommand);
-                string rsp = "";
-                string reply_code = "";
-                ReceiveResponse(ref rsp, ref reply_code);
+                string rspcode = "";
+                string rspdesc = "";
+                ReceiveResponse(ref rspcode, ref rspdesc);
             }
             catch(Exception)
             {
@@ -547,12 +547,12 @@ namespace EASendMail
                 m_previousCommand = String.Format("AUTH {0}\r\n", package);
                 Send(m_previousCommand);
 
-                string rspdesc = "";
                 string rspcode = "";
-                ReceiveResponse(ref rspdesc, ref rspcode);
-                if (rspdesc[0] != '3' && rspdesc[0] != '2')
+                string rspdesc = "";
+                ReceiveResponse(ref rspcode, ref rspdesc);
+                if (rspcode[0] != '3' && rspcode[0] != '2')
                 {
-                    SmtpServerException se = new SmtpServerException(rspdesc, rspcode);
+                    SmtpServerException se = new SmtpServerException(rspcode, rspdesc);
                     se.SmtpConversation = this.m_smtpConversation.ToString();
                     se.Server = this.m_server.Copy();
                     se.PreviousCommand = m_previousCommand;
@@ -638,20 +638,20 @@ namespace EASendMail
                 m_previousCommand = String.Format("{0}\r\n", Convert.ToBase64String(data));
                 Send(m_previousCommand);
 
-                ReceiveResponse(ref rspdesc, ref rspcode);
-                if (rspdesc[0] != '3' && rspdesc[0] != '2')
+                ReceiveResponse(ref rspcode, ref rspdesc);
+                if (rspcode[0] != '3' && rspcode[0] != '2')
                 {
-                    SmtpServerException se = new SmtpServerException(rspdesc, rspcode);
+                    SmtpServerException se = new SmtpServerException(rspcode, rspdesc);
                     se.SmtpConversation = this.m_smtpConversation.ToString();
                     se.Server = this.m_server.Copy();
                     se.PreviousCommand = m_previousCommand;
                     throw se;
                 }
 
-                pos = rspcode.IndexOf(' ');
+                pos = rspdesc.IndexOf(' ');
                 if (pos == -1)
                 {
-                    SmtpServerException se = new SmtpServerException(rspdesc, rspcode);
+                    SmtpServerException se = new SmtpServerException(rspcode, rspdesc);
                     se.SmtpConversation = this.m_smtpConversation.ToString();
                     se.Server = this.m_server.Copy();
                     se.PreviousCommand = m_previousCommand;
@@ -659,7 +659,7 @@ namespace EASendMail
                 }
 
                 // challenge sent by the server
-                string challenge = rspcode.Substring(pos + 1).Trim(" \r\n".ToCharArray());
+                string challenge = rspdesc.Substring(pos + 1).Trim(" \r\n".ToCharArray());
                 byte[] orgData = Convert.FromBase64String(challenge);
                 pbuffer = Marshal.AllocHGlobal(orgData.Length);
                 Marshal.Copy(orgData, 0, pbuffer, orgData.Length);
@@ -680,10 +680,10 @@ namespace EASendMail
                 m_previousCommand = String.Format("{0}\r\n", Convert.ToBase64String(data));
                 Send(m_previousCommand);
 
-                ReceiveResponse(ref rspdesc, ref rspcode);
-                if (rspdesc[0] != '3' && rspdesc[0] != '2')
+                ReceiveResponse(ref rspcode, ref rspdesc);
+                if (rspcode[0] != '3' && rspcode[0] != '2')
                 {
-                    SmtpServerException se = new SmtpServerException(rspdesc, rspcode);
+                    SmtpServerException se = new SmtpServerException(rspcode, rspdesc);
                     se.SmtpConversation = this.m_smtpConversation.ToString();
                     se.Server = this.m_server.Copy();
                     se.PreviousCommand = m_previousCommand;
@@ -930,12 +930,12 @@ namespace EASendMail
             m_previousCommand = "AUTH PLAIN\r\n";
             Send(m_previousCommand);
 
-            string rspdesc = "";
             string rspcode = "";
-            ReceiveResponse(ref rspdesc, ref rspcode);
-            if (rspdesc[0] != '3' && rspdesc[0] != '2')
+            string rspdesc = "";
+            ReceiveResponse(ref rspcode, ref rspdesc);
+            if (rspcode[0] != '3' && rspcode[0] != '2')
             {
-                SmtpServerException se = new SmtpServerException(rspdesc, rspcode);
+                SmtpServerException se = new SmtpServerException(rspcode, rspdesc);
                 se.SmtpConversation = this.m_smtpConversation.ToString();
                 se.Server = this.m_server.Copy();
                 se.PreviousCommand = m_previousCommand;
@@ -953,10 +953,10 @@ namespace EASendMail
             m_previousCommand = String.Format("{0}\r\n", token);
             SendCredentials(m_previousCommand);
 
-            ReceiveResponse(ref rspdesc, ref rspcode);
-            if (rspdesc[0] != '3' && rspdesc[0] != '2')
+            ReceiveResponse(ref rspcode, ref rspdesc);
+            if (rspcode[0] != '3' && rspcode[0] != '2')
             {
-                SmtpServerException se = new SmtpServerException(rspdesc, rspcode);
+                SmtpServerException se = new SmtpServerException(rspcode, rspdesc);
                 se.SmtpConversation = this.m_smtpConversation.ToString();
                 se.Server = this.m_server.Copy();
                 se.PreviousCommand = m_previousCommand;
@@ -969,29 +969,29 @@ namespace EASendMail
             m_previousCommand = "AUTH CRAM-MD5\r\n";
             Send(m_previousCommand);
 
-            string rspdesc = "";
             string rspcode = "";
-            ReceiveResponse(ref rspdesc, ref rspcode);
-            if (rspdesc[0] != '3' && rspdesc[0] != '2')
+            string rspdesc = "";
+            ReceiveResponse(ref rspcode, ref rspdesc);
+            if (rspcode[0] != '3' && rspcode[0] != '2')
             {
-                SmtpServerException se = new SmtpServerException(rspdesc, rspcode);
+                SmtpServerException se = new SmtpServerException(rspcode, rspdesc);
                 se.SmtpConversation = this.m_smtpConversation.ToString();
                 se.Server = this.m_server.Copy();
                 se.PreviousCommand = m_previousCommand;
                 throw se;
             }
 
-            int pos = rspcode.IndexOf(' ');
+            int pos = rspdesc.IndexOf(' ');
             if (pos == -1)
             {
-                SmtpServerException se = new SmtpServerException(rspdesc, rspcode);
+                SmtpServerException se = new SmtpServerException(rspcode, rspdesc);
                 se.SmtpConversation = this.m_smtpConversation.ToString();
                 se.Server = this.m_server.Copy();
                 se.PreviousCommand = m_previousCommand;
                 throw se;
             }
 
-            string challenge = rspcode.Substring(pos + 1).Trim(" \r\n".ToCharArray());
+            string challenge = rspdesc.Substring(pos + 1).Trim(" \r\n".ToCharArray());
             byte[] challengeData = Convert.FromBase64String(challenge);
             byte[] key = Encoding.Default.GetBytes(password);
             byte[] digest = new byte[16];
@@ -1009,10 +1009,10 @@ namespace EASendMail
             m_previousCommand = String.Format("{0}\r\n", Convert.ToBase64String(responseData));
             Send(m_previousCommand);
 
-            ReceiveResponse(ref rspdesc, ref rspcode);
-            if (rspdesc[0] != '3' && rspdesc[0] != '2')
+            ReceiveResponse(ref rspcode, ref rspdesc);
+            if (rspcode[0] != '3' && rspcode[0] != '2')
             {
-                SmtpServerException se = new SmtpServerException(rspdesc, rspcode);
+                SmtpServerException se = new SmtpServerException(rspcode, rspdesc);
                 se.SmtpConversation = this.m_smtpConversation.ToString();
                 se.Server = this.m_server.Copy();
                 se.PreviousCommand = m_previousCommand;
@@ -1054,12 +1054,12 @@ namespace EASendMail
             m_previousCommand = "AUTH LOGIN\r\n";
             Send(m_previousCommand);
 
-            string rspdesc = "";
             string rspcode = "";
-            ReceiveResponse(ref rspdesc, ref rspcode);
-            if (rspdesc[0] != '3' && rspdesc[0] != '2')
+            string rspdesc = "";
+            ReceiveResponse(ref rspcode, ref rspdesc);
+            if (rspcode[0] != '3' && rspcode[0] != '2')
             {
-                SmtpServerException se = new SmtpServerException(rspdesc, rspcode);
+                SmtpServerException se = new SmtpServerException(rspcode, rspdesc);
                 se.SmtpConversation = this.m_smtpConversation.ToString();
                 se.Server = this.m_server.Copy();
                 se.PreviousCommand = m_previousCommand;
@@ -1070,10 +1070,10 @@ namespace EASendMail
             byte[] passwordData = Encoding.Default.GetBytes(password);
 
             SendCredentials(String.Format("{0}\r\n", Convert.ToBase64String(userData)));
-            ReceiveResponse(ref rspdesc, ref rspcode);
-            if (rspdesc[0] != '3' && rspdesc[0] != '2')
+            ReceiveResponse(ref rspcode, ref rspdesc);
+            if (rspcode[0] != '3' && rspcode[0] != '2')
             {
-                SmtpServerException se = new SmtpServerException(rspdesc, rspcode);
+                SmtpServerException se = new SmtpServerException(rspcode, rspdesc);
                 se.SmtpConversation = this.m_smtpConversation.ToString();
                 se.Server = this.m_server.Copy();
                 se.PreviousCommand = m_previousCommand;
@@ -1082,10 +1082,10 @@ namespace EASendMail
 
             m_previousCommand = String.Format("{0}\r\n", Convert.ToBase64String(passwordData));
             SendCredentials(m_previousCommand);
-            ReceiveResponse(ref rspdesc, ref rspcode);
-            if (rspdesc[0] != '3' && rspdesc[0] != '2')
+            ReceiveResponse(ref rspcode, ref rspdesc);
+            if (rspcode[0] != '3' && rspcode[0] != '2')
             {
-                SmtpServerException se = new SmtpServerException(rspdesc, rspcode);
+                SmtpServerException se = new SmtpServerException(rspcode, rspdesc);
                 se.SmtpConversation = this.m_smtpConversation.ToString();
                 se.Server = this.m_server.Copy();
                 se.PreviousCommand = m_previousCommand;
@@ -1526,8 +1526,8 @@ namespace EASendMail
             }
 
             // Issue a sender address information.
-            string rspdesc = "";
             string rspcode = "";
+            string rspdesc = "";
 
             string retpath = this.m_server.MailFrom;
             if (retpath == null || retpath.Length == 0)
@@ -1553,10 +1553,10 @@ namespace EASendMail
 
             if (!m_pipelining || !m_server.PIPELINING)
             {
-                ReceiveResponse(ref rspdesc, ref rspcode);
-                if (rspdesc[0] != '2')
+                ReceiveResponse(ref rspcode, ref rspdesc);
+                if (rspcode[0] != '2')
                 {
-                    SmtpServerException se = new SmtpServerException(rspdesc, rspcode);
+                    SmtpServerException se = new SmtpServerException(rspcode, rspdesc);
                     se.SmtpConversation = this.m_smtpConversation.ToString();
                     se.Server = this.m_server.Copy();
                     se.PreviousCommand = m_previousCommand;
@@ -1622,13 +1622,13 @@ namespace EASendMail
 
                 if (!m_pipelining || !m_server.PIPELINING)
                 {
-                    ReceiveResponse(ref rspdesc, ref rspcode);
-                    if (rspdesc[0] != '2')
+                    ReceiveResponse(ref rspcode, ref rspdesc);
+                    if (rspcode[0] != '2')
                     {
                         // Failed on this address.
                         MailAddress hfail = address.Copy();
 
-                        SmtpServerException se = new SmtpServerException(rspdesc, rspcode);
+                        SmtpServerException se = new SmtpServerException(rspcode, rspdesc);
                         se.SmtpConversation = this.m_smtpConversation.ToString();
                         se.Server = this.m_server.Copy();
                         se.PreviousCommand = m_previousCommand;
@@ -1640,7 +1640,7 @@ namespace EASendMail
                         {
                             bool result = false;
                             bool sendnext = m_rcptToErrorContinue;
-                            OnRcptToError(this, rspcode, address.Address, ref sendnext, ref result);
+                            OnRcptToError(this, rspdesc, address.Address, ref sendnext, ref result);
                             if (result == true)
                             {
                                 // cancelled
@@ -1672,7 +1672,7 @@ namespace EASendMail
                 if (success_count == 0)
                 {
                     // all recipients failed
-                    SmtpServerException se = new SmtpServerException(rspdesc, rspcode);
+                    SmtpServerException se = new SmtpServerException(rspcode, rspdesc);
                     se.SmtpConversation = this.m_smtpConversation.ToString();
                     se.Server = this.m_server.Copy();
                     se.PreviousCommand = m_previousCommand;
@@ -1691,10 +1691,10 @@ namespace EASendMail
 
             if (!m_pipelining || !m_server.PIPELINING)
             {
-                ReceiveResponse(ref rspdesc, ref rspcode);
-                if (rspdesc[0] != '3' && rspdesc[0] != '2')
+                ReceiveResponse(ref rspcode, ref rspdesc);
+                if (rspcode[0] != '3' && rspcode[0] != '2')
                 {
-                    SmtpServerException se = new SmtpServerException(rspdesc, rspcode);
+                    SmtpServerException se = new SmtpServerException(rspcode, rspdesc);
                     se.SmtpConversation = this.m_smtpConversation.ToString();
                     se.Server = this.m_server.Copy();
                     se.PreviousCommand = m_previousCommand;
@@ -1718,10 +1718,10 @@ namespace EASendMail
             this.Send(mail);
             this.m_sendingDataStream = false;
 
-            ReceiveResponse(ref rspdesc, ref rspcode);
-            if (rspdesc[0] != '3' && rspdesc[0] != '2')
+            ReceiveResponse(ref rspcode, ref rspdesc);
+            if (rspcode[0] != '3' && rspcode[0] != '2')
             {
-                SmtpServerException se = new SmtpServerException(rspdesc, rspcode);
+                SmtpServerException se = new SmtpServerException(rspcode, rspdesc);
                 se.SmtpConversation = this.m_smtpConversation.ToString();
                 se.Server = this.m_server.Copy();
                 se.PreviousCommand = m_previousCommand;
@@ -2803,20 +2803,20 @@ namespace EASendMail
             }
 
 
-            string rspdesc = "";
             string rspcode = "";
+            string rspdesc = "";
 
-            ReceiveResponse(ref rspdesc, ref rspcode);
-            if (rspdesc[0] != '2')
+            ReceiveResponse(ref rspcode, ref rspdesc);
+            if (rspcode[0] != '2')
             {
-                SmtpServerException se = new SmtpServerException(rspdesc, rspcode);
+                SmtpServerException se = new SmtpServerException(rspcode, rspdesc);
                 se.SmtpConversation = this.m_smtpConversation.ToString();
                 se.Server = this.m_server.Copy();
                 se.PreviousCommand = m_previousCommand;
                 throw se;
             }
 
-            if (rspcode.IndexOf("PIPELINING") != -1)
+            if (rspdesc.IndexOf("PIPELINING") != -1)
             {
                 m_pipelining = true;
             }
@@ -2833,7 +2833,7 @@ namespace EASendMail
             // 250-AUTH=LOGIN
             // 250-AUTH LOGIN CRAM-MD5 PLAIN NTLM
 
-            string upresponse = rspcode.ToUpper();
+            string upresponse = rspdesc.ToUpper();
 
             int pos_auth = upresponse.IndexOf("AUTH ");
 
@@ -4239,16 +4239,16 @@ namespace EASendMail
                     SendHelloAndAuthenticate(m_server, false);
 
                     // send STARTTLS command according to RFC 2487
-                    string rspdesc = "";
                     string rspcode = "";
+                    string rspdesc = "";
 
                     // response after STARTTLS command:
                     // 220 Ready to start TLS\r\n
                     Send("STARTTLS\r\n");
-                    this.ReceiveResponse(ref rspdesc, ref rspcode);
-                    if (rspdesc[0] != '2')
+                    this.ReceiveResponse(ref rspcode, ref rspdesc);
+                    if (rspcode[0] != '2')
                     {
-                        SmtpServerException se = new SmtpServerException(rspdesc, rspcode);
+                        SmtpServerException se = new SmtpServerException(rspcode, rspdesc);
                         se.SmtpConversation = this.m_smtpConversation.ToString();
                         se.Server = this.m_server.Copy();
                         se.PreviousCommand = m_previousCommand;
@@ -4266,13 +4266,13 @@ namespace EASendMail
 
         private void ReceiveGreeting()
         {
-            string rspdesc = "";
             string rspcode = "";
+            string rspdesc = "";
 
-            ReceiveResponse(ref rspdesc, ref rspcode);
-            if (rspdesc[0] != '2')
+            ReceiveResponse(ref rspcode, ref rspdesc);
+            if (rspcode[0] != '2')
             {
-                SmtpServerException se = new SmtpServerException(rspdesc, rspcode);
+                SmtpServerException se = new SmtpServerException(rspcode, rspdesc);
                 se.SmtpConversation = this.m_smtpConversation.ToString();
                 se.Server = this.m_server.Copy();
                 se.PreviousCommand = m_previousCommand;
