@@ -768,7 +768,7 @@ namespace EASendMail
             IntPtr ptrOutDesc = IntPtr.Zero;
             IntPtr ptrInBuffer = IntPtr.Zero;
             IntPtr ptrInDesc = IntPtr.Zero;
-            bool bunicode = true;
+            bool deleteOld = true;
             int res = 0;
 
             IntPtr ptrTSC = Marshal.AllocHGlobal(3 * Marshal.SizeOf(typeof(SspiNative.AuthIdentity)));
@@ -807,7 +807,7 @@ namespace EASendMail
                 outBuffer.BufferSize = outTokenSize;
                 outBuffer.BufferType = SspiNative.SECBUFFER_TOKEN;
                 outBuffer.BufferPointer = outToken;
-                Marshal.StructureToPtr(outBuffer, ptrOutBuffer, bunicode);
+                Marshal.StructureToPtr(outBuffer, ptrOutBuffer, deleteOld);
 
                 outDesc.Version = SspiNative.SECBUFFER_VERSION;
                 outDesc.Count = 1;
@@ -818,7 +818,7 @@ namespace EASendMail
                     inBuffer.BufferSize = inTokenSize;
                     inBuffer.BufferType = SspiNative.SECBUFFER_TOKEN;
                     inBuffer.BufferPointer = inToken;
-                    Marshal.StructureToPtr(inBuffer, ptrInBuffer, bunicode);
+                    Marshal.StructureToPtr(inBuffer, ptrInBuffer, deleteOld);
 
                     inDesc.Version = SspiNative.SECBUFFER_VERSION;
                     inDesc.Count = 1;
@@ -826,17 +826,17 @@ namespace EASendMail
                 }
 
                 ptrInDesc = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(SspiNative.SecBufferDesc)));
-                Marshal.StructureToPtr(inDesc, ptrInDesc, bunicode);
+                Marshal.StructureToPtr(inDesc, ptrInDesc, deleteOld);
 
                 ptrOutDesc = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(SspiNative.SecBufferDesc)));
-                Marshal.StructureToPtr(outDesc, ptrOutDesc, bunicode);
+                Marshal.StructureToPtr(outDesc, ptrOutDesc, deleteOld);
 
                 uint requiredFlags = 0;
 
                 IntPtr ptrContext = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(SspiNative.SecurityHandle)));
                 if (state.Initialized)
                 {
-                    Marshal.StructureToPtr(state.ContextHandle, ptrContext, bunicode);
+                    Marshal.StructureToPtr(state.ContextHandle, ptrContext, deleteOld);
                     state.ContextHandle = (SspiNative.SecurityHandle)Marshal.PtrToStructure(ptrContext, typeof(SspiNative.SecurityHandle));
                 }
 
@@ -4301,7 +4301,7 @@ namespace EASendMail
             m_credentialAcquired = false;
             m_contextCreated = false;
 
-            bool bunicode = true;
+            bool deleteOld = true;
 
             try
             {
@@ -4319,7 +4319,7 @@ namespace EASendMail
                 m_schannelCredentials.Flags = SspiNative.SCH_CRED_NO_DEFAULT_CREDS | SspiNative.SCH_CRED_MANUAL_CRED_VALIDATION;
 
                 IntPtr ptr2 = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(SspiNative.SchannelCredentials)));
-                Marshal.StructureToPtr(m_schannelCredentials, ptr2, bunicode);
+                Marshal.StructureToPtr(m_schannelCredentials, ptr2, deleteOld);
 
                 IntPtr ptrInst = Marshal.StringToBSTR(SspiNative.UnifiedSecurityProviderName);
 
@@ -4374,7 +4374,7 @@ namespace EASendMail
             IntPtr ptrTSC = Marshal.AllocHGlobal(3 * Marshal.SizeOf(typeof(SspiNative.AuthIdentity)));
 
             Exception ep = null;
-            bool bunicode = true;
+            bool deleteOld = true;
 
             try
             {
@@ -4388,14 +4388,14 @@ namespace EASendMail
                 buffer.BufferType = SspiNative.SECBUFFER_TOKEN;
 
                 ptrSecBuffer = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(SspiNative.SecBuffer)));
-                Marshal.StructureToPtr(buffer, ptrSecBuffer, bunicode);
+                Marshal.StructureToPtr(buffer, ptrSecBuffer, deleteOld);
 
                 bufferDesc.Count = 1;
                 bufferDesc.Version = SspiNative.SECBUFFER_VERSION;
                 bufferDesc.Buffers = ptrSecBuffer;
 
                 ptrSecBufferDesc = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(SspiNative.SecBufferDesc)));
-                Marshal.StructureToPtr(bufferDesc, ptrSecBufferDesc, bunicode);
+                Marshal.StructureToPtr(bufferDesc, ptrSecBufferDesc, deleteOld);
 
                 requiredFlags = SspiNative.ISC_REQ_SEQUENCE_DETECT | SspiNative.ISC_REQ_REPLAY_DETECT | SspiNative.ISC_REQ_CONFIDENTIALITY | SspiNative.ISC_REQ_EXTENDED_ERROR | SspiNative.ISC_REQ_ALLOCATE_MEMORY | SspiNative.ISC_REQ_STREAM;
 
@@ -4464,19 +4464,19 @@ namespace EASendMail
             Exception ep = null;
             byte[] response = new byte[0];
 
-            bool bunicode = true;
+            bool deleteOld = true;
 
             try
             {
                 SspiNative.StreamSizes secSize = new SspiNative.StreamSizes();
 
-                IntPtr var = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(SspiNative.StreamSizes)));
-                Marshal.StructureToPtr(secSize, var, bunicode);
+                IntPtr ptrSizes = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(SspiNative.StreamSizes)));
+                Marshal.StructureToPtr(secSize, ptrSizes, deleteOld);
 
-                res = SspiNative.QueryContextAttributes(ref m_contextHandle, SspiNative.SECPKG_ATTR_STREAM_SIZES, var);
+                res = SspiNative.QueryContextAttributes(ref m_contextHandle, SspiNative.SECPKG_ATTR_STREAM_SIZES, ptrSizes);
 
-                secSize = (SspiNative.StreamSizes)Marshal.PtrToStructure(var, typeof(SspiNative.StreamSizes));
-                Marshal.FreeHGlobal(var);
+                secSize = (SspiNative.StreamSizes)Marshal.PtrToStructure(ptrSizes, typeof(SspiNative.StreamSizes));
+                Marshal.FreeHGlobal(ptrSizes);
 
                 if (res < 0)
                 {
@@ -4519,73 +4519,73 @@ namespace EASendMail
                         }
                     }
 
-                    SspiNative.SecBufferDesc MessageDesc = new SspiNative.SecBufferDesc();
+                    SspiNative.SecBufferDesc messageDesc = new SspiNative.SecBufferDesc();
 
-                    IntPtr pt1 = Marshal.AllocHGlobal(nSizeOfBuffer * 4);
+                    IntPtr ptrBuffers = Marshal.AllocHGlobal(nSizeOfBuffer * 4);
 
                     // header, data, trailer and empty buffers
-                    int count2 = 0;
-                    SspiNative.SecBuffer ab1 = new SspiNative.SecBuffer();
+                    int index = 0;
+                    SspiNative.SecBuffer secBuffer = new SspiNative.SecBuffer();
 
-                    ab1.BufferSize = secSize.HeaderSize;
-                    ab1.BufferPointer = nPayloadBuf;
-                    ab1.BufferType = SspiNative.SECBUFFER_STREAM_HEADER;
-                    Marshal.StructureToPtr(ab1, IntPtr.Add(pt1, count2 * nSizeOfBuffer), bunicode);
+                    secBuffer.BufferSize = secSize.HeaderSize;
+                    secBuffer.BufferPointer = nPayloadBuf;
+                    secBuffer.BufferType = SspiNative.SECBUFFER_STREAM_HEADER;
+                    Marshal.StructureToPtr(secBuffer, IntPtr.Add(ptrBuffers, index * nSizeOfBuffer), deleteOld);
 
-                    count2++;
-                    ab1 = new SspiNative.SecBuffer();
-                    ab1.BufferSize = (UInt32)count;
-                    ab1.BufferPointer = nDataBuf;
-                    ab1.BufferType = SspiNative.SECBUFFER_DATA;
-                    Marshal.StructureToPtr(ab1, IntPtr.Add(pt1, count2 * nSizeOfBuffer), bunicode);
+                    index++;
+                    secBuffer = new SspiNative.SecBuffer();
+                    secBuffer.BufferSize = (UInt32)count;
+                    secBuffer.BufferPointer = nDataBuf;
+                    secBuffer.BufferType = SspiNative.SECBUFFER_DATA;
+                    Marshal.StructureToPtr(secBuffer, IntPtr.Add(ptrBuffers, index * nSizeOfBuffer), deleteOld);
 
-                    count2++;
+                    index++;
 
-                    ab1 = new SspiNative.SecBuffer();
-                    ab1.BufferSize = secSize.TrailerSize;
-                    ab1.BufferPointer = IntPtr.Add(nDataBuf, count);
-                    ab1.BufferType = SspiNative.SECBUFFER_STREAM_TRAILER;
-                    Marshal.StructureToPtr(ab1, IntPtr.Add(pt1, count2 * nSizeOfBuffer), bunicode);
+                    secBuffer = new SspiNative.SecBuffer();
+                    secBuffer.BufferSize = secSize.TrailerSize;
+                    secBuffer.BufferPointer = IntPtr.Add(nDataBuf, count);
+                    secBuffer.BufferType = SspiNative.SECBUFFER_STREAM_TRAILER;
+                    Marshal.StructureToPtr(secBuffer, IntPtr.Add(ptrBuffers, index * nSizeOfBuffer), deleteOld);
 
-                    count2++;
+                    index++;
 
-                    ab1 = new SspiNative.SecBuffer();
-                    ab1.BufferSize = 0;
-                    ab1.BufferPointer = IntPtr.Zero;
-                    ab1.BufferType = SspiNative.SECBUFFER_EMPTY;
-                    Marshal.StructureToPtr(ab1, IntPtr.Add(pt1, count2 * nSizeOfBuffer), bunicode);
-                    count2++;
+                    secBuffer = new SspiNative.SecBuffer();
+                    secBuffer.BufferSize = 0;
+                    secBuffer.BufferPointer = IntPtr.Zero;
+                    secBuffer.BufferType = SspiNative.SECBUFFER_EMPTY;
+                    Marshal.StructureToPtr(secBuffer, IntPtr.Add(ptrBuffers, index * nSizeOfBuffer), deleteOld);
+                    index++;
 
-                    MessageDesc.Count = 4;
-                    MessageDesc.Buffers = pt1;
-                    MessageDesc.Version = SspiNative.SECBUFFER_VERSION;
+                    messageDesc.Count = 4;
+                    messageDesc.Buffers = ptrBuffers;
+                    messageDesc.Version = SspiNative.SECBUFFER_VERSION;
 
                     res = SspiNative.EncryptMessage(ref m_contextHandle,
-                    0, ref MessageDesc, 0);
+                    0, ref messageDesc, 0);
 
                     if (res < 0)
                     {
                         Marshal.FreeHGlobal(nPayloadBuf);
-                        Marshal.FreeHGlobal(pt1);
+                        Marshal.FreeHGlobal(ptrBuffers);
                         throw new Win32Exception(res);
                     }
 
                     int cbSize = 0;
-                    count2 = 0;
-                    while (count2 < 3)
+                    index = 0;
+                    while (index < 3)
                     {
-                        ab1 = (SspiNative.SecBuffer)Marshal.PtrToStructure(IntPtr.Add(pt1, count2 * nSizeOfBuffer), typeof(SspiNative.SecBuffer));
+                        secBuffer = (SspiNative.SecBuffer)Marshal.PtrToStructure(IntPtr.Add(ptrBuffers, index * nSizeOfBuffer), typeof(SspiNative.SecBuffer));
 
-                        cbSize += (int)ab1.BufferSize;
+                        cbSize += (int)secBuffer.BufferSize;
 
-                        count2++;
+                        index++;
                     }
                     response = new byte[cbSize];
 
                     Marshal.Copy(nPayloadBuf, response, 0, cbSize);
 
                     Marshal.FreeHGlobal(nPayloadBuf);
-                    Marshal.FreeHGlobal(pt1);
+                    Marshal.FreeHGlobal(ptrBuffers);
 
                     SendSocket(response, false);
 
@@ -4630,7 +4630,7 @@ namespace EASendMail
             Exception ep = null;
             byte[] response = new byte[0];
 
-            bool bunicode = true;
+            bool deleteOld = true;
 
             try
             {
@@ -4644,20 +4644,20 @@ namespace EASendMail
                 Marshal.Copy(bytesrcv, 0, ptrReserve, bytesLength);
 
                 // buffer 0 holds the encrypted data, buffers 1 to 3 receive the output
-                SspiNative.SecBuffer ab1 = new SspiNative.SecBuffer();
-                ab1.BufferSize = (uint)bytesLength;
-                ab1.BufferPointer = ptrReserve;
-                ab1.BufferType = SspiNative.SECBUFFER_DATA;
-                Marshal.StructureToPtr(ab1, ptrbufdesc, bunicode);
+                SspiNative.SecBuffer secBuffer = new SspiNative.SecBuffer();
+                secBuffer.BufferSize = (uint)bytesLength;
+                secBuffer.BufferPointer = ptrReserve;
+                secBuffer.BufferType = SspiNative.SECBUFFER_DATA;
+                Marshal.StructureToPtr(secBuffer, ptrbufdesc, deleteOld);
 
                 int num = 1;
                 while (num <= 3)
                 {
-                    ab1 = new SspiNative.SecBuffer();
-                    ab1.BufferSize = 0;
-                    ab1.BufferPointer = IntPtr.Zero;
-                    ab1.BufferType = SspiNative.SECBUFFER_EMPTY;
-                    Marshal.StructureToPtr(ab1, IntPtr.Add(ptrbufdesc, num * nSizeOfBuffer), bunicode);
+                    secBuffer = new SspiNative.SecBuffer();
+                    secBuffer.BufferSize = 0;
+                    secBuffer.BufferPointer = IntPtr.Zero;
+                    secBuffer.BufferType = SspiNative.SECBUFFER_EMPTY;
+                    Marshal.StructureToPtr(secBuffer, IntPtr.Add(ptrbufdesc, num * nSizeOfBuffer), deleteOld);
 
                     num++;
                 }
@@ -4666,9 +4666,9 @@ namespace EASendMail
                 msgRecv.Buffers = ptrbufdesc;
                 msgRecv.Version = SspiNative.SECBUFFER_VERSION;
 
-                uint num2 = 0;
+                uint qop = 0;
 
-                res = SspiNative.DecryptMessage(ref m_contextHandle, ref msgRecv, 0, ref num2);
+                res = SspiNative.DecryptMessage(ref m_contextHandle, ref msgRecv, 0, ref qop);
 
                 if (res == unchecked((int)SspiNative.SEC_E_INCOMPLETE_MESSAGE))
                 {
@@ -4687,19 +4687,19 @@ namespace EASendMail
 
                 for (num = 0; num < 4; num++)
                 {
-                    ab1 = (SspiNative.SecBuffer)Marshal.PtrToStructure(IntPtr.Add(ptrbufdesc, num * nSizeOfBuffer), typeof(SspiNative.SecBuffer));
+                    secBuffer = (SspiNative.SecBuffer)Marshal.PtrToStructure(IntPtr.Add(ptrbufdesc, num * nSizeOfBuffer), typeof(SspiNative.SecBuffer));
 
-                    if (ab1.BufferType == SspiNative.SECBUFFER_DATA)
+                    if (secBuffer.BufferType == SspiNative.SECBUFFER_DATA)
                     {
-                        response = new byte[(int)ab1.BufferSize];
+                        response = new byte[(int)secBuffer.BufferSize];
 
-                        Marshal.Copy(ab1.BufferPointer, response, 0, (int)ab1.BufferSize);
+                        Marshal.Copy(secBuffer.BufferPointer, response, 0, (int)secBuffer.BufferSize);
                     }
-                    else if (ab1.BufferType == SspiNative.SECBUFFER_EXTRA)
+                    else if (secBuffer.BufferType == SspiNative.SECBUFFER_EXTRA)
                     {
-                        m_bufferRecv = new byte[(int)ab1.BufferSize];
+                        m_bufferRecv = new byte[(int)secBuffer.BufferSize];
 
-                        Marshal.Copy(ab1.BufferPointer, m_bufferRecv, 0, (int)ab1.BufferSize);
+                        Marshal.Copy(secBuffer.BufferPointer, m_bufferRecv, 0, (int)secBuffer.BufferSize);
 
                     }
 
@@ -4724,7 +4724,7 @@ namespace EASendMail
 
         private void NegotiateSsl(object newServer)
         {
-            const bool bunicode = true;
+            const bool deleteOld = true;
 
             int readsize = 131072; //128KB
 
@@ -4738,7 +4738,7 @@ namespace EASendMail
 
             Exception ep = null;
             IntPtr Payload = IntPtr.Zero;
-            IntPtr secbuffer0 = IntPtr.Zero;
+            IntPtr ptrInBuffers = IntPtr.Zero;
             IntPtr ptrPayload = IntPtr.Zero;
             IntPtr secbufferDesc = IntPtr.Zero;
             IntPtr secbuffer = IntPtr.Zero;
@@ -4775,33 +4775,33 @@ namespace EASendMail
                     Marshal.Copy(outPayload, 0, Payload, nPayload);
 
                     // input buffers: received data and an empty buffer for extra data
-                    SspiNative.SecBuffer m_secBuffer1 = new SspiNative.SecBuffer();
+                    SspiNative.SecBuffer inBuffer = new SspiNative.SecBuffer();
 
-                    m_secBuffer1.BufferType = SspiNative.SECBUFFER_TOKEN;
-                    m_secBuffer1.BufferPointer = Payload;
-                    m_secBuffer1.BufferSize = (uint)nPayload;
+                    inBuffer.BufferType = SspiNative.SECBUFFER_TOKEN;
+                    inBuffer.BufferPointer = Payload;
+                    inBuffer.BufferSize = (uint)nPayload;
 
-                    if (secbuffer0 != IntPtr.Zero)
+                    if (ptrInBuffers != IntPtr.Zero)
                     {
-                        Marshal.FreeHGlobal(secbuffer0);
-                        secbuffer0 = IntPtr.Zero;
+                        Marshal.FreeHGlobal(ptrInBuffers);
+                        ptrInBuffers = IntPtr.Zero;
                     }
 
-                    secbuffer0 = Marshal.AllocHGlobal(2 * nSizeOfBuffer);
-                    Marshal.StructureToPtr(m_secBuffer1, secbuffer0, bunicode);
+                    ptrInBuffers = Marshal.AllocHGlobal(2 * nSizeOfBuffer);
+                    Marshal.StructureToPtr(inBuffer, ptrInBuffers, deleteOld);
 
-                    m_secBuffer1 = new SspiNative.SecBuffer();
-                    m_secBuffer1.BufferType = SspiNative.SECBUFFER_EMPTY;
-                    m_secBuffer1.BufferPointer = IntPtr.Zero;
-                    m_secBuffer1.BufferSize = 0;
-                    Marshal.StructureToPtr(m_secBuffer1, IntPtr.Add(secbuffer0, nSizeOfBuffer), bunicode);
+                    inBuffer = new SspiNative.SecBuffer();
+                    inBuffer.BufferType = SspiNative.SECBUFFER_EMPTY;
+                    inBuffer.BufferPointer = IntPtr.Zero;
+                    inBuffer.BufferSize = 0;
+                    Marshal.StructureToPtr(inBuffer, IntPtr.Add(ptrInBuffers, nSizeOfBuffer), deleteOld);
 
-                    SspiNative.SecBufferDesc m_SecBufferDesc;
-                    m_SecBufferDesc = new SspiNative.SecBufferDesc();
+                    SspiNative.SecBufferDesc inDesc;
+                    inDesc = new SspiNative.SecBufferDesc();
 
-                    m_SecBufferDesc.Count = 2;
-                    m_SecBufferDesc.Buffers = secbuffer0;
-                    m_SecBufferDesc.Version = SspiNative.SECBUFFER_VERSION;
+                    inDesc.Count = 2;
+                    inDesc.Buffers = ptrInBuffers;
+                    inDesc.Version = SspiNative.SECBUFFER_VERSION;
 
                     if (ptrPayload != IntPtr.Zero)
                     {
@@ -4809,17 +4809,17 @@ namespace EASendMail
                         ptrPayload = IntPtr.Zero;
                     }
                     ptrPayload = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(SspiNative.SecBufferDesc)));
-                    Marshal.StructureToPtr(m_SecBufferDesc, ptrPayload, bunicode);
+                    Marshal.StructureToPtr(inDesc, ptrPayload, deleteOld);
 
                     // output buffer
-                    SspiNative.SecBufferDesc m_SecBufferDesc1;
-                    m_SecBufferDesc1 = new SspiNative.SecBufferDesc();
+                    SspiNative.SecBufferDesc outDesc;
+                    outDesc = new SspiNative.SecBufferDesc();
 
-                    SspiNative.SecBuffer m_secBuffer;
-                    m_secBuffer = new SspiNative.SecBuffer();
-                    m_secBuffer.BufferSize = 0;
-                    m_secBuffer.BufferPointer = IntPtr.Zero;
-                    m_secBuffer.BufferType = SspiNative.SECBUFFER_TOKEN;
+                    SspiNative.SecBuffer outBuffer;
+                    outBuffer = new SspiNative.SecBuffer();
+                    outBuffer.BufferSize = 0;
+                    outBuffer.BufferPointer = IntPtr.Zero;
+                    outBuffer.BufferType = SspiNative.SECBUFFER_TOKEN;
 
                     if (secbuffer != IntPtr.Zero)
                     {
@@ -4827,11 +4827,11 @@ namespace EASendMail
                         secbuffer = IntPtr.Zero;
                     }
                     secbuffer = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(SspiNative.SecBuffer)));
-                    Marshal.StructureToPtr(m_secBuffer, secbuffer, bunicode);
+                    Marshal.StructureToPtr(outBuffer, secbuffer, deleteOld);
 
-                    m_SecBufferDesc1.Count = 1;
-                    m_SecBufferDesc1.Version = SspiNative.SECBUFFER_VERSION;
-                    m_SecBufferDesc1.Buffers = secbuffer;
+                    outDesc.Count = 1;
+                    outDesc.Version = SspiNative.SECBUFFER_VERSION;
+                    outDesc.Buffers = secbuffer;
 
                     if (secbufferDesc != IntPtr.Zero)
                     {
@@ -4840,11 +4840,11 @@ namespace EASendMail
                     }
 
                     secbufferDesc = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(SspiNative.SecBufferDesc)));
-                    Marshal.StructureToPtr(m_SecBufferDesc1, secbufferDesc, bunicode);
+                    Marshal.StructureToPtr(outDesc, secbufferDesc, deleteOld);
 
                     IntPtr ptrPI = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(SspiNative.SecurityHandle)));
                     
-                    Marshal.StructureToPtr(m_contextHandle, ptrPI, bunicode);
+                    Marshal.StructureToPtr(m_contextHandle, ptrPI, deleteOld);
 
                     SspiNative.SecurityHandle tempContext;
                     tempContext = new SspiNative.SecurityHandle();
@@ -4865,19 +4865,19 @@ namespace EASendMail
                     if (res == (int)SspiNative.SEC_E_OK || res == (int)SspiNative.SEC_I_CONTINUE_NEEDED ||
                         (res < 0 && (responseFlags & SspiNative.ISC_REQ_EXTENDED_ERROR) > 0))
                     {
-                        m_SecBufferDesc1 = (SspiNative.SecBufferDesc)Marshal.PtrToStructure(secbufferDesc, typeof(SspiNative.SecBufferDesc));
-                        SspiNative.SecBuffer m_secBufferout = (SspiNative.SecBuffer)Marshal.PtrToStructure(m_SecBufferDesc1.Buffers, typeof(SspiNative.SecBuffer));
+                        outDesc = (SspiNative.SecBufferDesc)Marshal.PtrToStructure(secbufferDesc, typeof(SspiNative.SecBufferDesc));
+                        SspiNative.SecBuffer outToken = (SspiNative.SecBuffer)Marshal.PtrToStructure(outDesc.Buffers, typeof(SspiNative.SecBuffer));
 
-                        if (m_secBufferout.BufferSize > 0 && m_secBufferout.BufferPointer != IntPtr.Zero)
+                        if (outToken.BufferSize > 0 && outToken.BufferPointer != IntPtr.Zero)
                         {
-                            byte[] data3 = new byte[(int)m_secBufferout.BufferSize];
+                            byte[] tokenBytes = new byte[(int)outToken.BufferSize];
 
-                            Marshal.Copy(m_secBufferout.BufferPointer, data3, 0, (int)m_secBufferout.BufferSize);
+                            Marshal.Copy(outToken.BufferPointer, tokenBytes, 0, (int)outToken.BufferSize);
 
-                            SspiNative.FreeContextBuffer(m_secBufferout.BufferPointer);
+                            SspiNative.FreeContextBuffer(outToken.BufferPointer);
 
                             // send the handshake token to the server
-                            SendSocket(data3, false);
+                            SendSocket(tokenBytes, false);
                         }
                     }
 
@@ -4888,15 +4888,15 @@ namespace EASendMail
                             // finished
                             m_contextCreated = true;
 
-                            m_SecBufferDesc = (SspiNative.SecBufferDesc)
+                            inDesc = (SspiNative.SecBufferDesc)
                                 Marshal.PtrToStructure(ptrPayload, typeof(SspiNative.SecBufferDesc));
 
-                            IntPtr inBuffers = m_SecBufferDesc.Buffers;
-                            m_secBuffer1 = (SspiNative.SecBuffer)Marshal.PtrToStructure(IntPtr.Add(inBuffers, nSizeOfBuffer), typeof(SspiNative.SecBuffer));
-                            if (m_secBuffer1.BufferType == SspiNative.SECBUFFER_EXTRA && m_secBuffer1.BufferSize > 0)
+                            IntPtr inBuffers = inDesc.Buffers;
+                            inBuffer = (SspiNative.SecBuffer)Marshal.PtrToStructure(IntPtr.Add(inBuffers, nSizeOfBuffer), typeof(SspiNative.SecBuffer));
+                            if (inBuffer.BufferType == SspiNative.SECBUFFER_EXTRA && inBuffer.BufferSize > 0)
                             {
-                                m_bufferRecv = new byte[(int)m_secBuffer1.BufferSize];
-                                Buffer.BlockCopy(outPayload, (int)(nPayload - m_secBuffer1.BufferSize), m_bufferRecv, 0, (int)m_secBuffer1.BufferSize);
+                                m_bufferRecv = new byte[(int)inBuffer.BufferSize];
+                                Buffer.BlockCopy(outPayload, (int)(nPayload - inBuffer.BufferSize), m_bufferRecv, 0, (int)inBuffer.BufferSize);
                             }
                             else
                             {
@@ -4917,19 +4917,19 @@ namespace EASendMail
                         }
                         else
                         {
-                            m_SecBufferDesc = (SspiNative.SecBufferDesc)
+                            inDesc = (SspiNative.SecBufferDesc)
                                 Marshal.PtrToStructure(ptrPayload, typeof(SspiNative.SecBufferDesc));
 
-                            IntPtr inBuffers = m_SecBufferDesc.Buffers;
-                            m_secBuffer1 = (SspiNative.SecBuffer)Marshal.PtrToStructure(IntPtr.Add(inBuffers, nSizeOfBuffer), typeof(SspiNative.SecBuffer));
-                            if (m_secBuffer1.BufferType == SspiNative.SECBUFFER_EXTRA && m_secBuffer1.BufferSize > 0)
+                            IntPtr inBuffers = inDesc.Buffers;
+                            inBuffer = (SspiNative.SecBuffer)Marshal.PtrToStructure(IntPtr.Add(inBuffers, nSizeOfBuffer), typeof(SspiNative.SecBuffer));
+                            if (inBuffer.BufferType == SspiNative.SECBUFFER_EXTRA && inBuffer.BufferSize > 0)
                             {
                                 // keep the extra data for the next round
-                                m_bufferRecv = new byte[(int)m_secBuffer1.BufferSize];
+                                m_bufferRecv = new byte[(int)inBuffer.BufferSize];
 
-                                Buffer.BlockCopy(outPayload, (int)(nPayload - m_secBuffer1.BufferSize), m_bufferRecv, 0, (int)m_secBuffer1.BufferSize);
+                                Buffer.BlockCopy(outPayload, (int)(nPayload - inBuffer.BufferSize), m_bufferRecv, 0, (int)inBuffer.BufferSize);
 
-                                nPayload = (int)m_secBuffer1.BufferSize;
+                                nPayload = (int)inBuffer.BufferSize;
 
                                 Buffer.BlockCopy(m_bufferRecv, 0, outPayload, 0, (int)nPayload);
 
@@ -4955,10 +4955,10 @@ namespace EASendMail
                 Payload = IntPtr.Zero;
             }
 
-            if (secbuffer0 != IntPtr.Zero)
+            if (ptrInBuffers != IntPtr.Zero)
             {
-                Marshal.FreeHGlobal(secbuffer0);
-                secbuffer0 = IntPtr.Zero;
+                Marshal.FreeHGlobal(ptrInBuffers);
+                ptrInBuffers = IntPtr.Zero;
             }
             if (ptrPayload != IntPtr.Zero)
             {
