@@ -62,50 +62,50 @@ namespace EASendMail
             if (data != null)
             {
                 MessageBuffer mail = (MessageBuffer)data;
-                string strKey = "";
-                int pos = 0;
-                int pb = 0;
-                if (from == null && MimeCodec.FindHeaderField(mail,"From",ref strKey,ref pos,ref pb) )
-                    from = new MailAddress(strKey);
+                string headerValue = "";
+                int headerStart = 0;
+                int headerEnd = 0;
+                if (from == null && MimeCodec.FindHeaderField(mail,"From",ref headerValue,ref headerStart,ref headerEnd) )
+                    from = new MailAddress(headerValue);
                 if (recipients == null)
                 {
                     System.Text.StringBuilder strb = new System.Text.StringBuilder();
                     MessageBuffer tmail = mail.Copy();
-                    while (MimeCodec.FindHeaderField(tmail, "To", ref strKey, ref pos, ref pb))
+                    while (MimeCodec.FindHeaderField(tmail, "To", ref headerValue, ref headerStart, ref headerEnd))
                     {
-                        tmail = MessageBuffer.Advance(tmail, pb);
-                        pos = 0;
-                        pb = 0;
-                        strb.Append(strKey);
+                        tmail = MessageBuffer.Advance(tmail, headerEnd);
+                        headerStart = 0;
+                        headerEnd = 0;
+                        strb.Append(headerValue);
                         strb.Append(",");
                     }
                     recipients = new AddressCollection(strb.ToString(), true);
                     strb.Remove(0, strb.Length);
                     tmail = mail.Copy();
-                    while (MimeCodec.FindHeaderField(tmail, "Cc", ref strKey, ref pos, ref pb))
+                    while (MimeCodec.FindHeaderField(tmail, "Cc", ref headerValue, ref headerStart, ref headerEnd))
                     {
-                        tmail = MessageBuffer.Advance(tmail, pb);
-                        pos = 0;
-                        pb = 0;
-                        strb.Append(strKey);
+                        tmail = MessageBuffer.Advance(tmail, headerEnd);
+                        headerStart = 0;
+                        headerEnd = 0;
+                        strb.Append(headerValue);
                         strb.Append(",");
                     }
                     AddressCollection addrCc = new AddressCollection(strb.ToString(), true);
                     for (int i = 0; i < addrCc.Count; i++)
-                        ((System.Collections.ArrayList)recipients).Add(addrCc[i]);
+                        recipients.Add(addrCc[i]);
                     strb.Remove(0, strb.Length);
                     tmail = mail.Copy();
-                    while (MimeCodec.FindHeaderField(tmail, "Bcc", ref strKey, ref pos, ref pb))
+                    while (MimeCodec.FindHeaderField(tmail, "Bcc", ref headerValue, ref headerStart, ref headerEnd))
                     {
-                        tmail = MessageBuffer.Advance(tmail, pb);
-                        pos = 0;
-                        pb = 0;
-                        strb.Append(strKey);
+                        tmail = MessageBuffer.Advance(tmail, headerEnd);
+                        headerStart = 0;
+                        headerEnd = 0;
+                        strb.Append(headerValue);
                         strb.Append(",");
                     }
                     AddressCollection addrBcc = new AddressCollection(strb.ToString(), true);
                     for (int i = 0; i < addrBcc.Count; i++)
-                        ((System.Collections.ArrayList)recipients).Add(addrBcc[i]);
+                        recipients.Add(addrBcc[i]);
                 }
             }
             m_from = from.Copy();			

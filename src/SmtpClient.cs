@@ -1121,18 +1121,18 @@ namespace EASendMail
         /// <param name="recipients">The recipients addresses.</param>
 		public void SendRawMail(SmtpServer server, byte[] mail, MailAddress from, AddressCollection recipients) 
 		{
-            ServerProtocol bt = ServerProtocol.SMTP;
+            ServerProtocol protocol = ServerProtocol.SMTP;
             if (server != null)
             {
-                bt = server.Protocol;
+                protocol = server.Protocol;
                 server.Validate();
             }
 
-            if (bt == ServerProtocol.ExchangeEWS)
+            if (protocol == ServerProtocol.ExchangeEWS)
             {
                 SendMailEws(server, mail);
             }
-            else if (bt == ServerProtocol.ExchangeWebDav)
+            else if (protocol == ServerProtocol.ExchangeWebDav)
             {
                 SendMailWebDav(server, mail);
             }
@@ -1140,13 +1140,13 @@ namespace EASendMail
             {
                 MessageBuffer rc = (MessageBuffer)mail;
                 string headervalue = "";
-                int VirtualIncSize = 0;
-                int lineSize = 0;
+                int headerStart = 0;
+                int headerEnd = 0;
                 
                 if (from == null && MimeCodec.FindHeaderField(rc, "From",
                     ref headervalue,
-                    ref VirtualIncSize,
-                    ref lineSize))
+                    ref headerStart,
+                    ref headerEnd))
                 {                  
                     from = new MailAddress(headervalue);
                 }
@@ -1157,12 +1157,12 @@ namespace EASendMail
                     MessageBuffer rc2 = rc.Copy();
                     while (MimeCodec.FindHeaderField(rc2, "To",
                         ref headervalue,
-                        ref VirtualIncSize,
-                        ref lineSize))
+                        ref headerStart,
+                        ref headerEnd))
                     {
-                        rc2 = MessageBuffer.Advance(rc2, lineSize); // skip current line                        
-                        VirtualIncSize = 0;
-                        lineSize = 0;
+                        rc2 = MessageBuffer.Advance(rc2, headerEnd); // skip current line                        
+                        headerStart = 0;
+                        headerEnd = 0;
                         sb.Append(headervalue);
                         sb.Append(",");
                     }
@@ -1172,12 +1172,12 @@ namespace EASendMail
                     rc2 = rc.Copy();
                     while (MimeCodec.FindHeaderField(rc2, "Cc",
                         ref headervalue,
-                        ref VirtualIncSize,
-                        ref lineSize))
+                        ref headerStart,
+                        ref headerEnd))
                     {
-                        rc2 = MessageBuffer.Advance(rc2, lineSize); // skip current line
-                        VirtualIncSize = 0;
-                        lineSize = 0;
+                        rc2 = MessageBuffer.Advance(rc2, headerEnd); // skip current line
+                        headerStart = 0;
+                        headerEnd = 0;
                         sb.Append(headervalue);
                         sb.Append(",");
                     }
@@ -1191,12 +1191,12 @@ namespace EASendMail
                     rc2 = rc.Copy();
                     while (MimeCodec.FindHeaderField(rc2, "Bcc",
                         ref headervalue,
-                        ref VirtualIncSize,
-                        ref lineSize))
+                        ref headerStart,
+                        ref headerEnd))
                     {
-                        rc2 = MessageBuffer.Advance(rc2, lineSize); // skip current line
-                        VirtualIncSize = 0;
-                        lineSize = 0;
+                        rc2 = MessageBuffer.Advance(rc2, headerEnd); // skip current line
+                        headerStart = 0;
+                        headerEnd = 0;
                         sb.Append(headervalue);
                         sb.Append(",");
                     }
