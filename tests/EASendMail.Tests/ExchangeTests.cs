@@ -83,7 +83,7 @@ namespace EASendMail.Tests
 
             Assert.Equal(new[] { "PUT", "PROPPATCH", "MOVE", "PUT", "MOVE" }, exchange.Log.Where(l => !l.EndsWith(" 401")).Select(l => l.Split(' ')[0]));
             Assert.All(exchange.Log, l => Assert.StartsWith("/exchange/user/drafts/", l.Split(' ')[1]));
-            string[] stored = Directory.GetFiles(folder).OrderBy(f => File.GetLastWriteTimeUtc(f)).ToArray();
+            string[] stored = Directory.GetFiles(folder).OrderBy(f => File.ReadAllBytes(f).SequenceEqual(s_raw)).ToArray();
             Assert.Equal(2, stored.Length);
             string first = File.ReadAllText(stored[0]);
             Assert.StartsWith("X-Submitted-Bcc: bcc@example.com\r\n", first);
