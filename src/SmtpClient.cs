@@ -2042,15 +2042,15 @@ namespace EASendMail
                 request.ContentType = "message/rfc822";
                 request.ContentLength = data.Length;
 
-                HttpAsyncObj async_obj = new HttpAsyncObj(this, request, data);
-                async_obj.m_bfireevent = true;
+                HttpAsyncObj requestState = new HttpAsyncObj(this, request, data);
+                requestState.m_bfireevent = true;
 
                 this.m_smtpConversation.Append("Ready to PUT data\r\n");
                 this.WriteLog("Ready to PUT data\r\n");
 
-                request.BeginGetRequestStream(new System.AsyncCallback(HttpPostRequestCallback), async_obj);
+                request.BeginGetRequestStream(new System.AsyncCallback(HttpPostRequestCallback), requestState);
 
-                while (!async_obj.AsyncWaitHandle.WaitOne(100, false))
+                while (!requestState.AsyncWaitHandle.WaitOne(100, false))
                 {
                     if (OnIdle != null)
                     {
@@ -2060,10 +2060,10 @@ namespace EASendMail
                         {
                             try
                             {
-                                if (async_obj.rqstStream != null)
+                                if (requestState.rqstStream != null)
                                 {
-                                    async_obj.rqstStream.Close();
-                                    async_obj.rqstStream = null;
+                                    requestState.rqstStream.Close();
+                                    requestState.rqstStream = null;
                                 }
                             }
                             catch (Exception)
@@ -2074,20 +2074,20 @@ namespace EASendMail
                     }
                 }
 
-                if (async_obj.m_ep != null)
+                if (requestState.m_ep != null)
                 {
-                    throw async_obj.m_ep;
+                    throw requestState.m_ep;
                 }
 
                 this.m_smtpConversation.Append("End to PUT data\r\n");
                 this.WriteLog("End to PUT data\r\n");
 
-                HttpAsyncObj async_obj_2 = new HttpAsyncObj(this, request, null);
-                async_obj_2.m_bfireevent = true;
+                HttpAsyncObj responseState = new HttpAsyncObj(this, request, null);
+                responseState.m_bfireevent = true;
 
-                request.BeginGetResponse(new System.AsyncCallback(HttpReceiveResponseCallback), async_obj_2);
+                request.BeginGetResponse(new System.AsyncCallback(HttpReceiveResponseCallback), responseState);
 
-                while (!async_obj_2.AsyncWaitHandle.WaitOne(100, false))
+                while (!responseState.AsyncWaitHandle.WaitOne(100, false))
                 {
                     if (OnIdle != null)
                     {
@@ -2097,10 +2097,10 @@ namespace EASendMail
                         {
                             try
                             {
-                                if (async_obj_2.m_response != null)
+                                if (responseState.m_response != null)
                                 {
-                                    async_obj_2.m_response.Close();
-                                    async_obj_2.m_response = null;
+                                    responseState.m_response.Close();
+                                    responseState.m_response = null;
                                 }
                             }
                             catch (Exception)
@@ -2111,23 +2111,23 @@ namespace EASendMail
                     }
                 }
 
-                if (async_obj_2.m_response != null)
+                if (responseState.m_response != null)
                 {
-                    async_obj_2.m_response.Close();
-                    async_obj_2.m_response = null;
+                    responseState.m_response.Close();
+                    responseState.m_response = null;
                 }
 
-                if (async_obj_2.m_ep != null)
+                if (responseState.m_ep != null)
                 {
-                    throw async_obj_2.m_ep;
+                    throw responseState.m_ep;
                 }
                 
-                this.m_smtpConversation.Append(async_obj_2.ResponseText);
-                this.WriteLog(async_obj_2.ResponseText);
+                this.m_smtpConversation.Append(responseState.ResponseText);
+                this.WriteLog(responseState.ResponseText);
 
                 int start = 0, end = 0;
                 string bcc = "";
-                HttpWebRequest request3 = null;
+                HttpWebRequest proppatchRequest = null;
 
                 if (MimeCodec.FindHeaderField((MessageBuffer)data, "Bcc",
                     ref bcc, 
@@ -2147,36 +2147,36 @@ namespace EASendMail
                     this.m_smtpConversation.Append("Add Bcc\r\n");
                     this.WriteLog("Add Bcc\r\n");
 
-                    request3 = System.Net.WebRequest.Create(url) as HttpWebRequest;
+                    proppatchRequest = System.Net.WebRequest.Create(url) as HttpWebRequest;
 
                     if (m_owaCookies != null)
                     {
-                        request3.CookieContainer = new CookieContainer();
+                        proppatchRequest.CookieContainer = new CookieContainer();
 
                         foreach (Cookie c in m_owaCookies)
                         {
-                            request3.CookieContainer.Add(c);
+                            proppatchRequest.CookieContainer.Add(c);
                         }
                     }
                     if (domain.Length == 0)
                     {
-                        request3.Credentials = new NetworkCredential(user, password2);
+                        proppatchRequest.Credentials = new NetworkCredential(user, password2);
                     }
                     else
                     {
-                        request3.Credentials = new NetworkCredential(user, password2, domain);
+                        proppatchRequest.Credentials = new NetworkCredential(user, password2, domain);
                     }
 
 
-                    request3.Method = "PROPPATCH";
-                    request3.ContentLength = byteArray.Length;
-                    request3.ContentType = "text/xml";
+                    proppatchRequest.Method = "PROPPATCH";
+                    proppatchRequest.ContentLength = byteArray.Length;
+                    proppatchRequest.ContentType = "text/xml";
 
-                    async_obj = new HttpAsyncObj(this, request3, byteArray);
+                    requestState = new HttpAsyncObj(this, proppatchRequest, byteArray);
 
-                    request3.BeginGetRequestStream(new System.AsyncCallback(HttpPostRequestCallback), async_obj);
+                    proppatchRequest.BeginGetRequestStream(new System.AsyncCallback(HttpPostRequestCallback), requestState);
 
-                    while (!async_obj.AsyncWaitHandle.WaitOne(100, false))
+                    while (!requestState.AsyncWaitHandle.WaitOne(100, false))
                     {
                         if (OnIdle != null)
                         {
@@ -2186,10 +2186,10 @@ namespace EASendMail
                             {
                                 try
                                 {
-                                    if (async_obj.rqstStream != null)
+                                    if (requestState.rqstStream != null)
                                     {
-                                        async_obj.rqstStream.Close();
-                                        async_obj.rqstStream = null;
+                                        requestState.rqstStream.Close();
+                                        requestState.rqstStream = null;
                                     }
                                 }
                                 catch (Exception)
@@ -2200,16 +2200,16 @@ namespace EASendMail
                         }
                     }
 
-                    if (async_obj.m_ep != null)
+                    if (requestState.m_ep != null)
                     {
-                        throw async_obj.m_ep;
+                        throw requestState.m_ep;
                     }
 
-                    async_obj_2 = new HttpAsyncObj(this, request3, null);
+                    responseState = new HttpAsyncObj(this, proppatchRequest, null);
 
-                    request3.BeginGetResponse(new System.AsyncCallback(HttpReceiveResponseCallback), async_obj_2);
+                    proppatchRequest.BeginGetResponse(new System.AsyncCallback(HttpReceiveResponseCallback), responseState);
 
-                    while (!async_obj_2.AsyncWaitHandle.WaitOne(100, false))
+                    while (!responseState.AsyncWaitHandle.WaitOne(100, false))
                     {
                         if (OnIdle != null)
                         {
@@ -2219,10 +2219,10 @@ namespace EASendMail
                             {
                                 try
                                 {
-                                    if (async_obj_2.m_response != null)
+                                    if (responseState.m_response != null)
                                     {
-                                        async_obj_2.m_response.Close();
-                                        async_obj_2.m_response = null;
+                                        responseState.m_response.Close();
+                                        responseState.m_response = null;
                                     }
                                 }
                                 catch (Exception)
@@ -2233,15 +2233,15 @@ namespace EASendMail
                         }
                     }
 
-                    if (async_obj_2.m_response != null)
+                    if (responseState.m_response != null)
                     {
-                        async_obj_2.m_response.Close();
-                        async_obj_2.m_response = null;
+                        responseState.m_response.Close();
+                        responseState.m_response = null;
                     }
 
-                    if (async_obj_2.m_ep != null)
+                    if (responseState.m_ep != null)
                     {
-                        throw async_obj_2.m_ep;
+                        throw responseState.m_ep;
                     }
 
                     this.m_smtpConversation.Append("End to Add Bcc\r\n");
@@ -2249,39 +2249,39 @@ namespace EASendMail
                 }
 
                 // WebDAV MOVE to the submission URI sends the message
-                HttpWebRequest request4 = System.Net.WebRequest.Create(url) as HttpWebRequest;
+                HttpWebRequest moveRequest = System.Net.WebRequest.Create(url) as HttpWebRequest;
 
                 if (m_owaCookies != null)
                 {
-                    request4.CookieContainer = new CookieContainer();
+                    moveRequest.CookieContainer = new CookieContainer();
 
                     foreach (Cookie c in m_owaCookies)
                     {
-                        request4.CookieContainer.Add(c);
+                        moveRequest.CookieContainer.Add(c);
                     }
                 }
 
                 if (domain.Length == 0)
                 {
-                    request4.Credentials = new NetworkCredential(user, password2);
+                    moveRequest.Credentials = new NetworkCredential(user, password2);
                 }
                 else
                 {
-                    request4.Credentials = new NetworkCredential(user, password2, domain);
+                    moveRequest.Credentials = new NetworkCredential(user, password2, domain);
                 }
 
 
-                request4.Method = "MOVE";
-                request4.Headers.Add("Destination", destination);
+                moveRequest.Method = "MOVE";
+                moveRequest.Headers.Add("Destination", destination);
 
-                async_obj_2 = new HttpAsyncObj(this, request4, null);
+                responseState = new HttpAsyncObj(this, moveRequest, null);
                 
                 this.m_smtpConversation.Append("Ready to MOVE\r\n");
                 this.WriteLog("Ready to MOVE\r\n");
 
-                request4.BeginGetResponse(new System.AsyncCallback(HttpReceiveResponseCallback), async_obj_2);
+                moveRequest.BeginGetResponse(new System.AsyncCallback(HttpReceiveResponseCallback), responseState);
 
-                while (!async_obj_2.AsyncWaitHandle.WaitOne(100, false))
+                while (!responseState.AsyncWaitHandle.WaitOne(100, false))
                 {
                     if (OnIdle != null)
                     {
@@ -2291,10 +2291,10 @@ namespace EASendMail
                         {
                             try
                             {
-                                if (async_obj_2.m_response != null)
+                                if (responseState.m_response != null)
                                 {
-                                    async_obj_2.m_response.Close();
-                                    async_obj_2.m_response = null;
+                                    responseState.m_response.Close();
+                                    responseState.m_response = null;
                                 }
                             }
                             catch (Exception)
@@ -2305,22 +2305,22 @@ namespace EASendMail
                     }
                 }
 
-                if (async_obj_2.m_response != null)
+                if (responseState.m_response != null)
                 {
-                    async_obj_2.m_response.Close();
-                    async_obj_2.m_response = null;
+                    responseState.m_response.Close();
+                    responseState.m_response = null;
                 }
 
-                if (async_obj_2.m_ep != null)
+                if (responseState.m_ep != null)
                 {
-                    throw async_obj_2.m_ep;
+                    throw responseState.m_ep;
                 }
 
                 this.m_smtpConversation.Append("End to Move\r\n");
                 this.WriteLog("End to Move\r\n");
 
 
-                return async_obj_2.ResponseText;
+                return responseState.ResponseText;
 
             }
             catch (Exception ep)
@@ -2377,15 +2377,15 @@ namespace EASendMail
                 request.ContentType = "text/xml";
                 request.ContentLength = soap.Length;
 
-                HttpAsyncObj async_obj = new HttpAsyncObj(this, request, soap);
-                async_obj.m_bfireevent = true;
+                HttpAsyncObj requestState = new HttpAsyncObj(this, request, soap);
+                requestState.m_bfireevent = true;
 
                 this.m_smtpConversation.Append("Ready to post data\r\n");
                 this.WriteLog("Ready to post data\r\n");
 
-                request.BeginGetRequestStream(new System.AsyncCallback(HttpPostRequestCallback), async_obj);
+                request.BeginGetRequestStream(new System.AsyncCallback(HttpPostRequestCallback), requestState);
 
-                while (!async_obj.AsyncWaitHandle.WaitOne(100, false))
+                while (!requestState.AsyncWaitHandle.WaitOne(100, false))
                 {
                     if (OnIdle != null)
                     {
@@ -2395,10 +2395,10 @@ namespace EASendMail
                         {
                             try
                             {
-                                if (async_obj.rqstStream != null)
+                                if (requestState.rqstStream != null)
                                 {
-                                    async_obj.rqstStream.Close();
-                                    async_obj.rqstStream = null;
+                                    requestState.rqstStream.Close();
+                                    requestState.rqstStream = null;
                                 }
                             }
                             catch (Exception)
@@ -2409,22 +2409,22 @@ namespace EASendMail
                     }
                 }
 
-                if (async_obj.m_ep != null)
+                if (requestState.m_ep != null)
                 {
-                    throw async_obj.m_ep;
+                    throw requestState.m_ep;
                 }
 
                 this.m_smtpConversation.Append("End to post data\r\n");
                 this.WriteLog("End to post data\r\n");
 
-                HttpAsyncObj async_obj_2 = new HttpAsyncObj(this, request, null);
+                HttpAsyncObj responseState = new HttpAsyncObj(this, request, null);
 
                 this.m_smtpConversation.Append("Ready to get data\r\n");
                 this.WriteLog("Ready to get data\r\n");
 
-                request.BeginGetResponse(new System.AsyncCallback(HttpReceiveResponseCallback), async_obj_2);
+                request.BeginGetResponse(new System.AsyncCallback(HttpReceiveResponseCallback), responseState);
                 
-                while (!async_obj_2.AsyncWaitHandle.WaitOne(100, false))
+                while (!responseState.AsyncWaitHandle.WaitOne(100, false))
                 {
                     if (OnIdle != null)
                     {
@@ -2434,10 +2434,10 @@ namespace EASendMail
                         {
                             try
                             {
-                                if (async_obj_2.m_response != null)
+                                if (responseState.m_response != null)
                                 {
-                                    async_obj_2.m_response.Close();
-                                    async_obj_2.m_response = null;
+                                    responseState.m_response.Close();
+                                    responseState.m_response = null;
                                 }
                             }
                             catch (Exception)
@@ -2448,23 +2448,23 @@ namespace EASendMail
                     }
                 }
 
-                if (async_obj_2.m_response != null)
+                if (responseState.m_response != null)
                 {
-                    async_obj_2.m_response.Close();
-                    async_obj_2.m_response = null;
+                    responseState.m_response.Close();
+                    responseState.m_response = null;
                 }
 
-                if (async_obj_2.m_ep != null)
+                if (responseState.m_ep != null)
                 {
-                    throw async_obj_2.m_ep;
+                    throw responseState.m_ep;
                 }
                 
                 this.m_smtpConversation.Append("End to get data\r\n");
                 this.WriteLog("End to get data\r\n");
-                this.m_smtpConversation.Append(async_obj_2.ResponseText);
-                this.WriteLog(async_obj_2.ResponseText);
+                this.m_smtpConversation.Append(responseState.ResponseText);
+                this.WriteLog(responseState.ResponseText);
 
-                return async_obj_2.ResponseText;
+                return responseState.ResponseText;
                 
             }
             catch (Exception ep)
