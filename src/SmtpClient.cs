@@ -3180,13 +3180,13 @@ namespace EASendMail
         {
             byte[] recvBuffer = new byte[length];
             int nStart = 0;
-            int nceiving = recvBuffer.Length;
+            int nRemaining = recvBuffer.Length;
             do
             {
-                int nRet = ReceiveSocket(recvBuffer, nStart, nceiving);
-                nceiving = nceiving - nRet;
+                int nRet = ReceiveSocket(recvBuffer, nStart, nRemaining);
+                nRemaining = nRemaining - nRet;
                 nStart = nStart + nRet;
-            } while (nceiving > 0);
+            } while (nRemaining > 0);
             
             return recvBuffer;
         }
