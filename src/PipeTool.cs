@@ -481,7 +481,7 @@ internal sealed class NamedPipeClient
             protocol = server.Protocol;
         }
 
-        byte[] data = oMail.u_EncodedContent(protocol);
+        byte[] data = oMail.GetEncodedContent(protocol);
 
         //append X-DK-File header
         if (strDKFile.Length > 0)

@@ -1298,13 +1298,13 @@ namespace EASendMail
 
                 if (server.Protocol == ServerProtocol.ExchangeEWS)
                 {
-                    byte[] rawMail = mail.u_EncodedContent(ServerProtocol.ExchangeEWS);
+                    byte[] rawMail = mail.GetEncodedContent(ServerProtocol.ExchangeEWS);
                     SendMailEws(server, rawMail);
                     return;
                 }
                 else if (server.Protocol == ServerProtocol.ExchangeWebDav)
                 {
-                    byte[] rawMail = mail.u_EncodedContent(ServerProtocol.ExchangeWebDav);
+                    byte[] rawMail = mail.GetEncodedContent(ServerProtocol.ExchangeWebDav);
                     SendMailWebDav(server, rawMail);
                     return;
                 }
@@ -1344,19 +1344,19 @@ namespace EASendMail
         /// <param name="mail">SmtpMail object</param>
         public void TestRecipients(SmtpServer server, SmtpMail mail)
         {
-            ServerProtocol bt = ServerProtocol.SMTP;
+            ServerProtocol protocol = ServerProtocol.SMTP;
 
             if (server != null)
             {
-                bt = server.Protocol;
+                protocol = server.Protocol;
             }
 
-            if (bt == ServerProtocol.ExchangeEWS)
+            if (protocol == ServerProtocol.ExchangeEWS)
             {
                 throw new Exception("Exchange Web Service does not support this method!");
             }
 
-            if (bt == ServerProtocol.ExchangeWebDav)
+            if (protocol == ServerProtocol.ExchangeWebDav)
             {
                 throw new Exception("Exchange WebDav does not support this method!");
             }
@@ -4173,18 +4173,18 @@ namespace EASendMail
         /// </summary>  
         public void Connect(SmtpServer server)
         {
-            ServerProtocol bt = ServerProtocol.SMTP;
+            ServerProtocol protocol = ServerProtocol.SMTP;
             if (server != null)
             {
-                bt = server.Protocol;
+                protocol = server.Protocol;
             }
 
-            if (bt == ServerProtocol.ExchangeEWS)
+            if (protocol == ServerProtocol.ExchangeEWS)
             {
                 throw new Exception("Exchange Web Service does not support this method!");
             }
 
-            if (bt == ServerProtocol.ExchangeWebDav)
+            if (protocol == ServerProtocol.ExchangeWebDav)
             {
                 throw new Exception("Exchange WebDav does not support this method!");
             }
@@ -5606,19 +5606,19 @@ namespace EASendMail
         public SmtpClientAsyncResult BeginTestRecipients(SmtpServer server, SmtpMail mail, 
             AsyncCallback callback, Object state)
         {
-            ServerProtocol bt = ServerProtocol.SMTP;
+            ServerProtocol protocol = ServerProtocol.SMTP;
 
             if (server != null)
             {
-                bt = server.Protocol;
+                protocol = server.Protocol;
             }
 
-            if (bt == ServerProtocol.ExchangeEWS)
+            if (protocol == ServerProtocol.ExchangeEWS)
             {
                 throw new Exception("Exchange Web Service does not support this method!");
             }
 
-            if (bt == ServerProtocol.ExchangeWebDav)
+            if (protocol == ServerProtocol.ExchangeWebDav)
             {
                 throw new Exception("Exchange WebDav does not support this method!");
             }
@@ -5694,14 +5694,14 @@ namespace EASendMail
         public SmtpClientAsyncResult BeginSendMail(SmtpServer server, SmtpMail mail, 
             AsyncCallback callback, Object state)
         {
-            ServerProtocol bt = ServerProtocol.SMTP;
+            ServerProtocol protocol = ServerProtocol.SMTP;
 
             if (server != null)
             {
-                bt = server.Protocol;
+                protocol = server.Protocol;
             }
 
-            SmtpClientAsyncResult r = new SmtpClientAsyncResult(mail.u_EncodedContent(bt), 
+            SmtpClientAsyncResult r = new SmtpClientAsyncResult(mail.GetEncodedContent(protocol), 
                 (mail.ReturnPath.Address.Length == 0) ? mail.From: mail.ReturnPath,
                 mail.Recipients, server, callback, state);
             r.m_server.DeliveryNotification = mail.DeliveryNotification;

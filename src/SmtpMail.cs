@@ -174,10 +174,10 @@ namespace EASendMail
         /// </summary>
         public byte[] EncodedContent
         {
-            get { return u_EncodedContent(ServerProtocol.SMTP); }
+            get { return GetEncodedContent(ServerProtocol.SMTP); }
         }
 
-        internal byte[] u_EncodedContent(ServerProtocol protocol)
+        internal byte[] GetEncodedContent(ServerProtocol protocol)
         {
             StringBuilder sb = new StringBuilder();
             string domain = MimeCodec.GetLocalHostDomain();
