@@ -178,8 +178,8 @@ internal class SspiNative
     public struct NegotiationState
     {
         public bool Initialized;
-        public bool Complete;
-        public bool Continue;
+        public bool CredentialAcquired;
+        public bool ContextCreated;
         public SecurityHandle CredentialHandle;
         public SecurityHandle ContextHandle;
     }

@@ -534,12 +534,12 @@ namespace EASendMail
 
             SspiNative.NegotiationState secctx = new SspiNative.NegotiationState();
             secctx.Initialized = false;
-            secctx.Complete = false;
-            secctx.Continue = false;
+            secctx.CredentialAcquired = false;
+            secctx.ContextCreated = false;
 
             Exception ep = null;
             int res = 0;
-            bool isUnicode = true;
+            bool deleteOld = true;
             IntPtr pAuthenData = IntPtr.Zero;
 
             try
@@ -611,7 +611,7 @@ namespace EASendMail
                 ai.PasswordLength = (UInt32)password.Length;
 
                 pAuthenData = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(SspiNative.AuthIdentity)));
-                Marshal.StructureToPtr(ai, pAuthenData, isUnicode);
+                Marshal.StructureToPtr(ai, pAuthenData, deleteOld);
 
                 // "NTLM"/"NTLM" means the credentials of the current user
                 if (String.Compare(user, "NTLM", true) == 0 && String.Compare(password, "NTLM", true) == 0)
@@ -731,16 +731,16 @@ namespace EASendMail
                 pAuthBuffer = IntPtr.Zero;
             }
 
-            if (secctx.Continue)
+            if (secctx.ContextCreated)
             {
                 SspiNative.DeleteSecurityContext(ref secctx.ContextHandle);
-                secctx.Continue = false;
+                secctx.ContextCreated = false;
             }
 
-            if (secctx.Complete)
+            if (secctx.CredentialAcquired)
             {
                 SspiNative.FreeCredentialsHandle(ref secctx.CredentialHandle);
-                secctx.Complete = false;
+                secctx.CredentialAcquired = false;
             }
 
             if (inst != IntPtr.Zero)
@@ -792,7 +792,7 @@ namespace EASendMail
                         throw new Win32Exception(res);
                     }
 
-                    state.Complete = true;
+                    state.CredentialAcquired = true;
                 }
 
                 SspiNative.SecBufferDesc outDesc = new SspiNative.SecBufferDesc();
@@ -862,7 +862,7 @@ namespace EASendMail
                     throw new Win32Exception(res);
                 }
 
-                state.Continue = true;
+                state.ContextCreated = true;
 
                 if (res == (int)SspiNative.SEC_I_COMPLETE_NEEDED || res == (int)SspiNative.SEC_I_COMPLETE_AND_CONTINUE)
                 {
@@ -3677,11 +3677,11 @@ namespace EASendMail
 
                 SspiNative.NegotiationState secctx = new SspiNative.NegotiationState();
                 secctx.Initialized = false;
-                secctx.Complete = false;
-                secctx.Continue = false;
+                secctx.CredentialAcquired = false;
+                secctx.ContextCreated = false;
 
                 Exception ep = null;
-                bool isUnicode = true;
+                bool deleteOld = true;
                 IntPtr pAuthenData = IntPtr.Zero;
 
                 try
@@ -3747,7 +3747,7 @@ namespace EASendMail
 
                     pAuthenData = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(SspiNative.AuthIdentity)));
 
-                    Marshal.StructureToPtr(ai, pAuthenData, isUnicode);
+                    Marshal.StructureToPtr(ai, pAuthenData, deleteOld);
 
 
                     if (String.Compare(user, "NTLM", true) == 0 && String.Compare(password, "NTLM", true) == 0)
@@ -3878,16 +3878,16 @@ namespace EASendMail
                     pAuthBuffer = IntPtr.Zero;
                 }
 
-                if (secctx.Continue)
+                if (secctx.ContextCreated)
                 {
                     SspiNative.DeleteSecurityContext(ref secctx.ContextHandle);
-                    secctx.Continue = false;
+                    secctx.ContextCreated = false;
                 }
 
-                if (secctx.Complete)
+                if (secctx.CredentialAcquired)
                 {
                     SspiNative.FreeCredentialsHandle(ref secctx.CredentialHandle);
-                    secctx.Complete = false;
+                    secctx.CredentialAcquired = false;
                 }
 
                 if (inst != IntPtr.Zero)
