@@ -4638,17 +4638,17 @@ namespace EASendMail
 
                 SspiNative.SecBufferDesc msgRecv = new SspiNative.SecBufferDesc();
 
-                IntPtr ptrbufdesc = Marshal.AllocHGlobal(4 * nSizeOfBuffer);
-                IntPtr ptrReserve = Marshal.AllocHGlobal(payloadLen);
+                IntPtr ptrBuffers = Marshal.AllocHGlobal(4 * nSizeOfBuffer);
+                IntPtr ptrData = Marshal.AllocHGlobal(payloadLen);
 
-                Marshal.Copy(bytesrcv, 0, ptrReserve, bytesLength);
+                Marshal.Copy(bytesrcv, 0, ptrData, bytesLength);
 
                 // buffer 0 holds the encrypted data, buffers 1 to 3 receive the output
                 SspiNative.SecBuffer secBuffer = new SspiNative.SecBuffer();
                 secBuffer.BufferSize = (uint)bytesLength;
-                secBuffer.BufferPointer = ptrReserve;
+                secBuffer.BufferPointer = ptrData;
                 secBuffer.BufferType = SspiNative.SECBUFFER_DATA;
-                Marshal.StructureToPtr(secBuffer, ptrbufdesc, deleteOld);
+                Marshal.StructureToPtr(secBuffer, ptrBuffers, deleteOld);
 
                 int num = 1;
                 while (num <= 3)
@@ -4657,13 +4657,13 @@ namespace EASendMail
                     secBuffer.BufferSize = 0;
                     secBuffer.BufferPointer = IntPtr.Zero;
                     secBuffer.BufferType = SspiNative.SECBUFFER_EMPTY;
-                    Marshal.StructureToPtr(secBuffer, IntPtr.Add(ptrbufdesc, num * nSizeOfBuffer), deleteOld);
+                    Marshal.StructureToPtr(secBuffer, IntPtr.Add(ptrBuffers, num * nSizeOfBuffer), deleteOld);
 
                     num++;
                 }
 
                 msgRecv.Count = 4;
-                msgRecv.Buffers = ptrbufdesc;
+                msgRecv.Buffers = ptrBuffers;
                 msgRecv.Version = SspiNative.SECBUFFER_VERSION;
 
                 uint qop = 0;
@@ -4673,21 +4673,21 @@ namespace EASendMail
                 if (res == unchecked((int)SspiNative.SEC_E_INCOMPLETE_MESSAGE))
                 {
                     // Read more data from the server
-                    Marshal.FreeHGlobal(ptrbufdesc);
-                    Marshal.FreeHGlobal(ptrReserve);
+                    Marshal.FreeHGlobal(ptrBuffers);
+                    Marshal.FreeHGlobal(ptrData);
                     return response;
                 }
 
                 if (res < 0)
                 {
-                    Marshal.FreeHGlobal(ptrbufdesc);
-                    Marshal.FreeHGlobal(ptrReserve);
+                    Marshal.FreeHGlobal(ptrBuffers);
+                    Marshal.FreeHGlobal(ptrData);
                     throw new Win32Exception(res);
                 }
 
                 for (num = 0; num < 4; num++)
                 {
-                    secBuffer = (SspiNative.SecBuffer)Marshal.PtrToStructure(IntPtr.Add(ptrbufdesc, num * nSizeOfBuffer), typeof(SspiNative.SecBuffer));
+                    secBuffer = (SspiNative.SecBuffer)Marshal.PtrToStructure(IntPtr.Add(ptrBuffers, num * nSizeOfBuffer), typeof(SspiNative.SecBuffer));
 
                     if (secBuffer.BufferType == SspiNative.SECBUFFER_DATA)
                     {
@@ -4706,8 +4706,8 @@ namespace EASendMail
                 }
 
 
-                Marshal.FreeHGlobal(ptrbufdesc);
-                Marshal.FreeHGlobal(ptrReserve);
+                Marshal.FreeHGlobal(ptrBuffers);
+                Marshal.FreeHGlobal(ptrData);
             }
             catch (Exception err)
             {
@@ -4737,11 +4737,11 @@ namespace EASendMail
             IntPtr ptrTSC = Marshal.AllocHGlobal(3 * Marshal.SizeOf(typeof(SspiNative.AuthIdentity)));
 
             Exception ep = null;
-            IntPtr Payload = IntPtr.Zero;
-            IntPtr ptrInBuffers = IntPtr.Zero;
             IntPtr ptrPayload = IntPtr.Zero;
-            IntPtr secbufferDesc = IntPtr.Zero;
-            IntPtr secbuffer = IntPtr.Zero;
+            IntPtr ptrInBuffers = IntPtr.Zero;
+            IntPtr ptrInDesc = IntPtr.Zero;
+            IntPtr ptrOutDesc = IntPtr.Zero;
+            IntPtr ptrOutBuffer = IntPtr.Zero;
 
             contextAttrib = SspiNative.ISC_REQ_SEQUENCE_DETECT | SspiNative.ISC_REQ_REPLAY_DETECT | SspiNative.ISC_REQ_CONFIDENTIALITY | SspiNative.ISC_REQ_EXTENDED_ERROR | SspiNative.ISC_REQ_ALLOCATE_MEMORY | SspiNative.ISC_REQ_STREAM;
 
@@ -4765,20 +4765,20 @@ namespace EASendMail
                         nPayload += size_read;
                     }
 
-                    if (Payload != IntPtr.Zero)
+                    if (ptrPayload != IntPtr.Zero)
                     {
-                        Marshal.FreeHGlobal(Payload);
-                        Payload = IntPtr.Zero;
+                        Marshal.FreeHGlobal(ptrPayload);
+                        ptrPayload = IntPtr.Zero;
                     }
 
-                    Payload = Marshal.AllocHGlobal(nPayload);
-                    Marshal.Copy(outPayload, 0, Payload, nPayload);
+                    ptrPayload = Marshal.AllocHGlobal(nPayload);
+                    Marshal.Copy(outPayload, 0, ptrPayload, nPayload);
 
                     // input buffers: received data and an empty buffer for extra data
                     SspiNative.SecBuffer inBuffer = new SspiNative.SecBuffer();
 
                     inBuffer.BufferType = SspiNative.SECBUFFER_TOKEN;
-                    inBuffer.BufferPointer = Payload;
+                    inBuffer.BufferPointer = ptrPayload;
                     inBuffer.BufferSize = (uint)nPayload;
 
                     if (ptrInBuffers != IntPtr.Zero)
@@ -4803,13 +4803,13 @@ namespace EASendMail
                     inDesc.Buffers = ptrInBuffers;
                     inDesc.Version = SspiNative.SECBUFFER_VERSION;
 
-                    if (ptrPayload != IntPtr.Zero)
+                    if (ptrInDesc != IntPtr.Zero)
                     {
-                        Marshal.FreeHGlobal(ptrPayload);
-                        ptrPayload = IntPtr.Zero;
+                        Marshal.FreeHGlobal(ptrInDesc);
+                        ptrInDesc = IntPtr.Zero;
                     }
-                    ptrPayload = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(SspiNative.SecBufferDesc)));
-                    Marshal.StructureToPtr(inDesc, ptrPayload, deleteOld);
+                    ptrInDesc = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(SspiNative.SecBufferDesc)));
+                    Marshal.StructureToPtr(inDesc, ptrInDesc, deleteOld);
 
                     // output buffer
                     SspiNative.SecBufferDesc outDesc;
@@ -4821,51 +4821,51 @@ namespace EASendMail
                     outBuffer.BufferPointer = IntPtr.Zero;
                     outBuffer.BufferType = SspiNative.SECBUFFER_TOKEN;
 
-                    if (secbuffer != IntPtr.Zero)
+                    if (ptrOutBuffer != IntPtr.Zero)
                     {
-                        Marshal.FreeHGlobal(secbuffer);
-                        secbuffer = IntPtr.Zero;
+                        Marshal.FreeHGlobal(ptrOutBuffer);
+                        ptrOutBuffer = IntPtr.Zero;
                     }
-                    secbuffer = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(SspiNative.SecBuffer)));
-                    Marshal.StructureToPtr(outBuffer, secbuffer, deleteOld);
+                    ptrOutBuffer = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(SspiNative.SecBuffer)));
+                    Marshal.StructureToPtr(outBuffer, ptrOutBuffer, deleteOld);
 
                     outDesc.Count = 1;
                     outDesc.Version = SspiNative.SECBUFFER_VERSION;
-                    outDesc.Buffers = secbuffer;
+                    outDesc.Buffers = ptrOutBuffer;
 
-                    if (secbufferDesc != IntPtr.Zero)
+                    if (ptrOutDesc != IntPtr.Zero)
                     {
-                        Marshal.FreeHGlobal(secbufferDesc);
-                        secbufferDesc = IntPtr.Zero;
+                        Marshal.FreeHGlobal(ptrOutDesc);
+                        ptrOutDesc = IntPtr.Zero;
                     }
 
-                    secbufferDesc = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(SspiNative.SecBufferDesc)));
-                    Marshal.StructureToPtr(outDesc, secbufferDesc, deleteOld);
+                    ptrOutDesc = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(SspiNative.SecBufferDesc)));
+                    Marshal.StructureToPtr(outDesc, ptrOutDesc, deleteOld);
 
-                    IntPtr ptrPI = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(SspiNative.SecurityHandle)));
+                    IntPtr ptrContext = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(SspiNative.SecurityHandle)));
                     
-                    Marshal.StructureToPtr(m_contextHandle, ptrPI, deleteOld);
+                    Marshal.StructureToPtr(m_contextHandle, ptrContext, deleteOld);
 
                     SspiNative.SecurityHandle tempContext;
                     tempContext = new SspiNative.SecurityHandle();
 
                     res = SspiNative.InitializeSecurityContextW(
-                        ref m_credentialHandle, ptrPI,
+                        ref m_credentialHandle, ptrContext,
                         IntPtr.Zero,
                         contextAttrib, 0,
                         SspiNative.SECURITY_NATIVE_DREP,
-                        ptrPayload,
+                        ptrInDesc,
                         0,
                         ref tempContext,
-                        secbufferDesc, ref responseFlags, ptrTSC);
+                        ptrOutDesc, ref responseFlags, ptrTSC);
 
-                    m_contextHandle = (SspiNative.SecurityHandle)Marshal.PtrToStructure(ptrPI, typeof(SspiNative.SecurityHandle));
-                    Marshal.FreeHGlobal(ptrPI);
+                    m_contextHandle = (SspiNative.SecurityHandle)Marshal.PtrToStructure(ptrContext, typeof(SspiNative.SecurityHandle));
+                    Marshal.FreeHGlobal(ptrContext);
 
                     if (res == (int)SspiNative.SEC_E_OK || res == (int)SspiNative.SEC_I_CONTINUE_NEEDED ||
                         (res < 0 && (responseFlags & SspiNative.ISC_REQ_EXTENDED_ERROR) > 0))
                     {
-                        outDesc = (SspiNative.SecBufferDesc)Marshal.PtrToStructure(secbufferDesc, typeof(SspiNative.SecBufferDesc));
+                        outDesc = (SspiNative.SecBufferDesc)Marshal.PtrToStructure(ptrOutDesc, typeof(SspiNative.SecBufferDesc));
                         SspiNative.SecBuffer outToken = (SspiNative.SecBuffer)Marshal.PtrToStructure(outDesc.Buffers, typeof(SspiNative.SecBuffer));
 
                         if (outToken.BufferSize > 0 && outToken.BufferPointer != IntPtr.Zero)
@@ -4889,7 +4889,7 @@ namespace EASendMail
                             m_contextCreated = true;
 
                             inDesc = (SspiNative.SecBufferDesc)
-                                Marshal.PtrToStructure(ptrPayload, typeof(SspiNative.SecBufferDesc));
+                                Marshal.PtrToStructure(ptrInDesc, typeof(SspiNative.SecBufferDesc));
 
                             IntPtr inBuffers = inDesc.Buffers;
                             inBuffer = (SspiNative.SecBuffer)Marshal.PtrToStructure(IntPtr.Add(inBuffers, nSizeOfBuffer), typeof(SspiNative.SecBuffer));
@@ -4918,7 +4918,7 @@ namespace EASendMail
                         else
                         {
                             inDesc = (SspiNative.SecBufferDesc)
-                                Marshal.PtrToStructure(ptrPayload, typeof(SspiNative.SecBufferDesc));
+                                Marshal.PtrToStructure(ptrInDesc, typeof(SspiNative.SecBufferDesc));
 
                             IntPtr inBuffers = inDesc.Buffers;
                             inBuffer = (SspiNative.SecBuffer)Marshal.PtrToStructure(IntPtr.Add(inBuffers, nSizeOfBuffer), typeof(SspiNative.SecBuffer));
@@ -4949,10 +4949,10 @@ namespace EASendMail
                 ep = err;
             }
 
-            if (Payload != IntPtr.Zero)
+            if (ptrPayload != IntPtr.Zero)
             {
-                Marshal.FreeHGlobal(Payload);
-                Payload = IntPtr.Zero;
+                Marshal.FreeHGlobal(ptrPayload);
+                ptrPayload = IntPtr.Zero;
             }
 
             if (ptrInBuffers != IntPtr.Zero)
@@ -4960,20 +4960,20 @@ namespace EASendMail
                 Marshal.FreeHGlobal(ptrInBuffers);
                 ptrInBuffers = IntPtr.Zero;
             }
-            if (ptrPayload != IntPtr.Zero)
+            if (ptrInDesc != IntPtr.Zero)
             {
-                Marshal.FreeHGlobal(ptrPayload);
-                ptrPayload = IntPtr.Zero;
+                Marshal.FreeHGlobal(ptrInDesc);
+                ptrInDesc = IntPtr.Zero;
             }
-            if (secbufferDesc != IntPtr.Zero)
+            if (ptrOutDesc != IntPtr.Zero)
             {
-                Marshal.FreeHGlobal(secbufferDesc);
-                secbufferDesc = IntPtr.Zero;
+                Marshal.FreeHGlobal(ptrOutDesc);
+                ptrOutDesc = IntPtr.Zero;
             }
-            if (secbuffer != IntPtr.Zero)
+            if (ptrOutBuffer != IntPtr.Zero)
             {
-                Marshal.FreeHGlobal(secbuffer);
-                secbuffer = IntPtr.Zero;
+                Marshal.FreeHGlobal(ptrOutBuffer);
+                ptrOutBuffer = IntPtr.Zero;
             }
 
             if (ptrTSC != IntPtr.Zero)
