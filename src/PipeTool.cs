@@ -281,7 +281,7 @@ internal sealed class NamedPipeClient
 
     private static String pipeName = @"\\.\pipe\{60D44363-67D1-48ba-96A2-600D04F4F228}";
 
-    private IntPtr hPipe = new IntPtr(-1);
+    private IntPtr hPipe = INVALID_HANDLE_VALUE;
     private static IntPtr INVALID_HANDLE_VALUE = new IntPtr(-1);
 
     private static uint OPEN_EXISTING = 3;
@@ -290,7 +290,7 @@ internal sealed class NamedPipeClient
     private static uint ERROR_PIPE_BUSY = 231;
     private static uint PIPE_READMODE_MESSAGE = 0x00000002;
     private static uint SECURITY_IDENTIFICATION = 0x00000000;
-    private static int invokeDataSizeLength = 12;
+    private static int headerLength = 12;
     public static int MagicNumber = 61185;
 
     [StructLayout(LayoutKind.Sequential, Pack=1)]
@@ -359,12 +359,12 @@ internal sealed class NamedPipeClient
 
     public PipeMessage ReadMessage()
     {
-        byte[] databuffer = new byte[invokeDataSizeLength];
-        ReadBytes(databuffer, 0, invokeDataSizeLength);
+        byte[] databuffer = new byte[headerLength];
+        ReadBytes(databuffer, 0, headerLength);
 
-        IntPtr headerBuffer =  Marshal.AllocHGlobal(invokeDataSizeLength);
+        IntPtr headerBuffer =  Marshal.AllocHGlobal(headerLength);
 
-        Marshal.Copy(databuffer, 0, headerBuffer, invokeDataSizeLength);
+        Marshal.Copy(databuffer, 0, headerBuffer, headerLength);
 
         int sig, type, dataLen;
 
@@ -400,7 +400,7 @@ internal sealed class NamedPipeClient
 
     public void SendInstanceMessage(String str)
     {
-        int ivs = IPAddress.HostToNetworkOrder(MagicNumber);
+        int magic = IPAddress.HostToNetworkOrder(MagicNumber);
         int t = IPAddress.HostToNetworkOrder((int)PipeMessageType.Instance);
 
         String str2 = String.Format("inst: {0}\r\n", str);
@@ -411,7 +411,7 @@ internal sealed class NamedPipeClient
         int dlen = IPAddress.HostToNetworkOrder(bstrLen); 
 
         IntPtr buffer = Marshal.AllocHGlobal(16);
-        Marshal.WriteInt32(buffer, ivs);
+        Marshal.WriteInt32(buffer, magic);
         Marshal.WriteInt32(IntPtr.Add(buffer, 4), t);
         Marshal.WriteInt32(IntPtr.Add(buffer, 8), tlen);
         Marshal.WriteInt32(IntPtr.Add(buffer, 12), dlen);
@@ -428,7 +428,7 @@ internal sealed class NamedPipeClient
 
     public void SendConfigMessage(SmtpServer server, byte[] data)
     {
-        int ivs = IPAddress.HostToNetworkOrder(MagicNumber);
+        int magic = IPAddress.HostToNetworkOrder(MagicNumber);
         int t = IPAddress.HostToNetworkOrder((int)PipeMessageType.Mail);
         int dataLen = data.Length; 
         byte[] svrData = null;
@@ -447,7 +447,7 @@ internal sealed class NamedPipeClient
         int dlen = IPAddress.HostToNetworkOrder(dataLen); 
 
         IntPtr buffer = Marshal.AllocHGlobal(16);
-        Marshal.WriteInt32(buffer, ivs);
+        Marshal.WriteInt32(buffer, magic);
         Marshal.WriteInt32(IntPtr.Add(buffer, 4), t);
         Marshal.WriteInt32(IntPtr.Add(buffer, 8), tlen);
         Marshal.WriteInt32(IntPtr.Add(buffer, 12), dlen);
@@ -489,7 +489,7 @@ internal sealed class NamedPipeClient
             oMail.Headers.ReplaceHeader("X-DK-File", strDKFile);
         }
 
-        int ivs = IPAddress.HostToNetworkOrder(MagicNumber);
+        int magic = IPAddress.HostToNetworkOrder(MagicNumber);
         int t = IPAddress.HostToNetworkOrder((int)PipeMessageType.Mail);
         int dataLen = data.Length; 
 
@@ -573,7 +573,7 @@ internal sealed class NamedPipeClient
 
 
         IntPtr buffer = Marshal.AllocHGlobal(16);
-        Marshal.WriteInt32(buffer, ivs);
+        Marshal.WriteInt32(buffer, magic);
         Marshal.WriteInt32(IntPtr.Add(buffer, 4), t);
         Marshal.WriteInt32(IntPtr.Add(buffer, 8), tlen);
         Marshal.WriteInt32(IntPtr.Add(buffer, 12), dlen);
@@ -720,7 +720,7 @@ internal sealed class NamedPipeClient
         if (hPipe != INVALID_HANDLE_VALUE)
         {
             CloseHandle(hPipe);
-            hPipe = new IntPtr(-1);
+            hPipe = INVALID_HANDLE_VALUE;
         }
     }
 }
