@@ -108,7 +108,7 @@ namespace EASendMail
                         recipients.Add(addrBcc[i]);
                 }
             }
-            m_from = from.Copy();			
+            m_from = (from == null) ? null : from.Copy();			
 			m_recipients = recipients;
 			m_data = data;
 			m_state = state;
