@@ -41,7 +41,7 @@ public sealed class SmtpServer
     public SmtpServer(String server, int port)
 	{	
 		Server = server;
-        m_Port = port;
+        Port = port;
 	}
 
     /// <summary>
