@@ -3154,7 +3154,7 @@ namespace EASendMail
                 // 1: Content-Length: [body-length]
                 // 2: body-length > 0
                 int index = hc.SearchKey("Content-Length");
-                if (index > 0)
+                if (index >= 0)
                 {
                     int body_len = 0;
                     try
