@@ -2836,6 +2836,10 @@ namespace EASendMail
             string upresponse = rspdesc.ToUpper();
 
             int pos_auth = upresponse.IndexOf("AUTH ");
+            if (pos_auth == -1)
+            {
+                pos_auth = upresponse.IndexOf("AUTH=");
+            }
 
             SmtpAuthType authtype = server.AuthType;
 
