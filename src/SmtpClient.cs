@@ -1525,6 +1525,12 @@ namespace EASendMail
                 throw new Exception("No recipients specified!");
             }
 
+            // a recipient test sends no DATA to end a pipelined batch, so read each reply in turn
+            if (mail == null)
+            {
+                m_pipelining = false;
+            }
+
             // Issue a sender address information.
             string rspcode = "";
             string rspdesc = "";
