@@ -1461,7 +1461,7 @@ namespace EASendMail
                         se.Server = this.m_server.Copy();
                         se.PreviousCommand = m_previousCommand;
                         hfail.RcptToError = se;
-                        m_recipientsFailed.Add(address);
+                        m_recipientsFailed.Add(hfail);
                         if (OnRcptToError != null)
                         {
                             bool cancel = false;
@@ -1639,7 +1639,7 @@ namespace EASendMail
                         se.Server = this.m_server.Copy();
                         se.PreviousCommand = m_previousCommand;
                         hfail.RcptToError = se;
-                        m_recipientsFailed.Add(address);
+                        m_recipientsFailed.Add(hfail);
 
                         // give the application a chance to ignore the invalid recipient
                         if (OnRcptToError != null)
