@@ -638,20 +638,23 @@ namespace EASendMail
 
         public static string ReadFile(string fileName, Encoding encoding)
         {
-            if (string.Compare(fileName, 0, "http", 0, "http".Length, true) == 0) {
+            if (string.Compare(fileName, 0, "http://", 0, "http://".Length, true) == 0 || string.Compare(fileName, 0, "https://", 0, "https://".Length, true) == 0) {
                 WebRequest webRequest = WebRequest.Create(fileName);
-                WebResponse response = webRequest.GetResponse();
-                Stream responseStream = response.GetResponseStream();
+                using WebResponse response = webRequest.GetResponse();
+                using Stream responseStream = response.GetResponseStream();
                 var sb = new StringBuilder();
                 var buffer = new byte[512];
+                // a character cut at the chunk's end waits in the decoder for the next chunk
+                Decoder decoder = encoding.GetDecoder();
+                var chars = new char[encoding.GetMaxCharCount(buffer.Length)];
                 int count;
                 while ((count = responseStream.Read(buffer, 0, buffer.Length)) > 0)
-                    sb.Append(encoding.GetString(buffer, 0, count));
+                    sb.Append(chars, 0, decoder.GetChars(buffer, 0, count, chars, 0));
                 responseStream.Close();
                 response.Close();
                 return sb.ToString();
             }
-            var fileStream = new FileStream(fileName, FileMode.Open, FileAccess.Read, FileShare.Read);
+            using var fileStream = new FileStream(fileName, FileMode.Open, FileAccess.Read, FileShare.Read);
             var content = new byte[fileStream.Length];
             fileStream.Read(content, 0, (int)fileStream.Length);
             fileStream.Close();
@@ -1010,7 +1013,7 @@ namespace EASendMail
                 lineLength = 12;
             int remainder = lineLength % 4;
             if (remainder != 0)
-                lineLength += remainder;
+                lineLength -= remainder;
             int length = data.Length;
             var triple = new byte[3];
             int readOffset = 0;
@@ -1071,7 +1074,7 @@ namespace EASendMail
                 return result;
             try {
                 extension = fileName.Substring(index);
-                RegistryKey registryKey = Registry.ClassesRoot.OpenSubKey(extension);
+                using RegistryKey registryKey = Registry.ClassesRoot.OpenSubKey(extension);
                 result = (registryKey.GetValue("Content Type") as string);
                 if (result == null)
                     result = "application/octet-stream";
