@@ -650,14 +650,11 @@ namespace EASendMail
                 int count;
                 while ((count = responseStream.Read(buffer, 0, buffer.Length)) > 0)
                     sb.Append(chars, 0, decoder.GetChars(buffer, 0, count, chars, 0));
-                responseStream.Close();
-                response.Close();
                 return sb.ToString();
             }
             using var fileStream = new FileStream(fileName, FileMode.Open, FileAccess.Read, FileShare.Read);
             var content = new byte[fileStream.Length];
             fileStream.Read(content, 0, (int)fileStream.Length);
-            fileStream.Close();
             return encoding.GetString(content, 0, content.Length);
         }
 
